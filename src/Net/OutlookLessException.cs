@@ -1,0 +1,11 @@
+namespace BelraTix.Net{
+    using System;
+
+    /// <summary>
+    /// Raised when a sync type needs Outlook but the app runs without it.
+    /// </summary>
+    class OutlookLessException : Exception {
+        public OutlookLessException (String p) : base (p) { }
+        
+    }
+}

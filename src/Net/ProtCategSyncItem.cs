@@ -1,0 +1,264 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Data.SQLite;
+using log4net;
+using BelraTix.Model;
+using BelraTix.Utils;
+using BelraTix.Db;
+using BelraTix.Outl;
+using BelraTix.Forms;
+using BelraTix.Properties;
+
+namespace BelraTix.Net
+{
+	class ProtCategSyncItem : ProtSyncItem
+	{
+		private static readonly ILog log = LogManager.GetLogger("ProtCategSyncItem");
+		
+		List<Category> categlist;
+		
+		public override String GetType2()
+		{
+			return Resources.request_synccategories;
+		}
+		
+		public ProtCategSyncItem(SyncReqest sreq) : base(sreq){
+		}
+		
+		/// <summary>
+		/// Returns -1 before calculateChangeList has loaded the list or when the id is unknown.
+		/// </summary>
+		public override long getVerForEntryId(string entryid){
+			if (categlist==null) return -1;
+			var l = from categ in categlist where categ.entryid.Equals(entryid) select categ;
+			Category category = l.Count()==0 ? null : l.First();
+			if (category==null) return -1;
+			return category.lastModificationTime;
+		}
+		
+		public override String getItemDescr(String entryid){
+			CategoryData categdata = getCategory(entryid,false);
+			if (categdata.opresult >= 0) return Ut.nz(categdata.text);
+			return "";
+		}
+		
+		public CategoryData getCategory(String entryid, bool verbose)
+		{
+			if (categlist == null) return new CategoryData(-1, Resources.dberror, 0);
+			
+			var l = from categ in categlist where categ.entryid.Equals(entryid) select categ;
+			Category category = l.Count()==0 ? null : l.First();
+			
+			if (category == null) return new CategoryData(-1, Resources.dberror, 0);
+			if (verbose) {
+				Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Resources.sending_category, category.text));
+			}
+			return new CategoryData(0, category.text, category.colorid);
+		}
+		
+		/// <summary>
+		/// An empty fid means the device item has no local counterpart yet, so it is created.
+		/// Returns null if creation fails, "" if the change yields no category, otherwise the local
+		/// entry id.
+		/// </summary>
+		public String setCategory(ChangeAction cha, SCateg categ){
+			
+			Category category = null;
+			try	{
+				if (cha.fid.Length==0){
+					try{
+						category = OController.Instance.createCategory(categ);
+					}catch(Exception e){
+						log.Error("cannot create category, name " +categ.text, e);
+						return null;
+					}
+					categlist.Add(category);
+				}else{
+					category = OController.Instance.changeCategory(cha.fid, categ);					
+					var l = from icateg in categlist where icateg.entryid.Equals(cha.fid) select icateg;
+					Category category0 = l.Count()==0 ? null : l.First();
+					if (category0!=null) category0.lastModificationTime = category.lastModificationTime;
+					// Changing a category can give it a new entry id. The old entry and its sync
+					// log row are then dropped and the new one is tracked in their place.
+					if (!cha.fid.Equals(category.entryid)){
+						categlist.Remove(category0);
+						deleteCategory(cha);
+						categlist.Add(category);
+					}
+				}
+				if (category==null) return "";
+				return category.entryid;
+			}catch(Exception e){
+				Logger.logMessage(Logger.Severity.ERROR, String.Format(Resources.sync_error, (e.Message==null ? "" : e.Message)));
+				log.Error("category could not be saved", e);
+				throw e;
+			}
+		}
+		
+		/// <summary>
+		/// The sync log row is removed even when the local category is already gone, so the item is
+		/// not reported again as deleted.
+		/// </summary>
+		public void deleteCategory(ChangeAction cha){
+			var l = from categ in categlist where categ.entryid.Equals(cha.fid) select categ;
+			Category category = l.Count()==0 ? null : l.First();
+			if (category!=null) OController.Instance.deleteCategory(cha.fid);
+			
+			Dao.Instance.deleteSyncLogItem(sreq.type, cha.fid, deviceid);
+		}
+
+		/* Calculates which changes the PocketPC must perform to adapt to the changes
+		 * in the outlook categories.
+		 */
+		public override ChangeAction[] calculateChangeList()
+		{
+			var returnlist = new List<ChangeAction>();
+			// list is consumed as matching proceeds (items are removed once handled), while
+			// categlist keeps the full set for later lookups by entry id.
+			var list = new List<Category>(OController.Instance.getCategories());
+			categlist = new List<Category>(list);
+			foreach(Category categ in list){
+				categ.action = Category.ACTION_MODIFIED;
+			}
+			
+			SQLiteConnection conn = null;
+			try{
+				conn = Dao.Instance.getConn();
+				var cmd = new SQLiteCommand("SELECT * FROM SYNCLOG WHERE TYPE=@type AND DEVICEID=@deviceid", conn);
+				cmd.Parameters.AddWithValue("@type", sreq.type);
+				cmd.Parameters.AddWithValue("@deviceid", deviceid);
+				var reader = cmd.ExecuteReader();
+				while (reader.Read())
+				{
+					var id = reader.GetInt64(0);
+					var iid = reader.GetInt64(2);
+					var lastmodiftime = reader.GetInt64(3);
+					var entryid = reader.GetString(4);
+					
+					var l = from categ in list where categ.entryid.Equals(entryid) select categ;
+					Category category = l.Count()==0 ? null : l.First();
+					
+					// A sync log row with no local category means it was deleted locally since the
+					// last sync. It is marked ACTION_ADDTOPOCKET and, if nothing on the device
+					// claims it, ends up as a DEL in the final loop.
+					if (category==null) {
+						Category newcategory = new Category(null, 0);
+						newcategory.id = id;
+						newcategory.iid = iid;
+						newcategory.entryid = entryid;
+						newcategory.action = Category.ACTION_ADDTOPOCKET;
+						list.Add(newcategory);
+						continue;
+					}
+					
+					//Always make a "1" to all categories already synced. Perhaps, it has been 
+					// changed (the opposite didn't happen)
+					if (category.action!=Category.ACTION_ADDTOPOCKET){
+						category.id = id;
+						category.iid = iid;
+						// A differing modification time counts as changed in either direction;
+						// only an exact match gives ACTION_NOTHING.
+						if (lastmodiftime != category.lastModificationTime){
+							category.action = Category.ACTION_MODIFIED;
+						}else{
+							category.action = Category.ACTION_NOTHING;
+						}
+					}
+				}
+				reader.Close();
+			}finally{
+				if (conn!=null) conn.Close();
+			}
+			
+			foreach (ProtSyncItem.ChItem i in chitems)
+			{
+				var l = from categ in list where categ.iid == i.id select categ;
+				Category category = l.Count()==0 ? null : l.First();
+				
+				if (category==null)
+				{
+					// The device item is unknown by id, so fall back to a content match against
+					// local categories that were never logged (id==0). This pairs items that
+					// already exist on both sides instead of duplicating them.
+					var l2 = from categ in list where i.details!=null && i.details is Category && 
+						categ.equalsTc(i.details as Category) && categ.action!=Category.ACTION_ADDTOPOCKET && categ.id==0 
+						select categ;
+					Category category2 = l2.Count()==0 ? null : l2.First();
+					if (category2==null){
+						if (i.action == ProtSyncItem.ChItem.MODIFY){
+							returnlist.Add(new ChangeAction(i.id,"",ChangeAction.ADD)); //pocket doesn't have => ADD
+						}else if (i.action == ProtSyncItem.ChItem.DELETE){
+							returnlist.Add(new ChangeAction(i.id,"",ChangeAction.DEL)); //pocket that hasn't...
+						}
+					}else{
+						if (i.action == ProtSyncItem.ChItem.MODIFY){
+							returnlist.Add(new ChangeAction(i.id,category2.entryid,ChangeAction.UPDATE));
+							// For a content match, UPDATE links the two and is always sent first;
+							// the second action says which side's data wins the conflict.
+							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+								returnlist.Add(new ChangeAction(i.id,category2.entryid,ChangeAction.ADD));
+							}else{
+								returnlist.Add(new ChangeAction(i.id,category2.entryid,ChangeAction.MODIFY));
+							}
+							// Removing the matched category keeps the final loop from also sending
+							// it as a new item.
+							list.Remove(category2);
+						}else if (i.action == ProtSyncItem.ChItem.DELETE){
+							returnlist.Add(new ChangeAction(i.id,"",ChangeAction.DEL));
+						}
+					}
+				}else{
+					//The pocket has this category
+					
+					if (i.action == ProtSyncItem.ChItem.MODIFY){
+						if (category.action == Category.ACTION_NOTHING){
+							returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.ADD));
+						}else if (category.action == Category.ACTION_MODIFIED){
+							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+								returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.ADD));
+							}else{
+								returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.MODIFY));
+							}
+						}else if (category.action == Category.ACTION_ADDTOPOCKET){
+							// Deleted locally but changed on the device: with the device winning,
+							// the stale local link is dropped (id 0) and the device copy is
+							// re-added as new; otherwise the device copy is deleted.
+							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+								returnlist.Add(new ChangeAction(0,category.entryid, ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(i.id,"", ChangeAction.ADD));
+							}else{
+								//option: conflictwin - outlook
+								returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.DEL));
+							}
+						}
+					}else if (i.action == ProtSyncItem.ChItem.DELETE){
+						if (category.action == Category.ACTION_NOTHING){
+							returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.DEL));
+						}else if (category.action == Category.ACTION_MODIFIED){
+							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+								returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.DEL));
+							}else{
+								// Deleted on the device but changed locally: with the local side
+								// winning, the device deletion is confirmed and the local copy is
+								// pushed back with id 0, i.e. as a new item.
+								returnlist.Add(new ChangeAction(i.id,"", ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(0,category.entryid, ChangeAction.MODIFY));
+							}
+						}else if (category.action == Category.ACTION_ADDTOPOCKET){
+							returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.DEL));
+						}
+					}
+					list.Remove(category);
+				}
+			}
+			
+			//remaining categories that still need an action on the pocket
+			foreach(Category categ in list)
+				if (categ.action != Category.ACTION_NOTHING)
+					returnlist.Add(new ChangeAction(categ.iid,categ.entryid,categ.action==Category.ACTION_MODIFIED ? ChangeAction.MODIFY : ChangeAction.DEL));
+			
+			return returnlist.ToArray();
+		}
+	}
+}

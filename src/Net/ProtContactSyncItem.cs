@@ -1,0 +1,270 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Data.SQLite;
+using log4net;
+using BelraTix.Model;
+using BelraTix.Utils;
+using BelraTix.Db;
+using BelraTix.Outl;
+using BelraTix.Forms;
+using BelraTix.Properties;
+using Contact = BelraTix.Model.Contact;
+
+namespace BelraTix.Net
+{
+	class ProtContactSyncItem : ProtSyncItem
+	{
+		private static readonly ILog log = LogManager.GetLogger("ProtContactSyncItem");
+		
+		List<Contact> contactlist;
+		List<CalEvent> calevents;
+		
+		public override String GetType2()
+		{
+			return Resources.request_synccontacts;
+		}
+		
+		private string bdentryids = "";
+		
+		public ProtContactSyncItem(SyncReqest sreq) : base(sreq){
+			calevents = new List<CalEvent>();
+		}
+		
+		public override String getItemDescr(String entryid){
+			ContactData contactdata = getContact(entryid, false);
+			if (contactdata.opresult >= 0) return contactdata.contact.getFLName();
+			return "";
+		}
+		
+		public ContactData getContact(String entryid, bool verbose)
+		{
+			if (contactlist == null) return new ContactData(-1, new SContact(true));
+			
+			var l = from icont in contactlist where icont.entryid.Equals(entryid) select icont;
+			Contact contact = l.Count()==0 ? null : l.First();
+			
+			if (contact == null) return new ContactData(-1, new SContact(true));
+			if (verbose) {
+				Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Resources.sending_contact, contact.scontact.firstname, contact.scontact.lastname));
+			}
+			return new ContactData(0, contact.scontact);
+		}
+		
+		/// <summary>
+		/// An empty fid means create. Returns null when creation fails, otherwise the local entry
+		/// id.
+		/// </summary>
+		public String setContact(ChangeAction cha, SContact contact){
+			
+			Contact ncontact = null;
+			if (cha.fid.Length==0){
+				try{
+					ncontact = OController.Instance.createContact(contact, calevents, bdentryids);
+					// Event ids created for the new contact are appended so later contacts in the
+					// same run see them and don't recreate the same events.
+					if (ncontact.eventids != null && ncontact.eventids.Length>0){
+						bdentryids += ncontact.eventids;
+					}
+				}catch(Exception e){
+					log.Error("setContact", e);
+					return null;
+				}
+				contactlist.Add(ncontact);
+			}else{
+				ncontact = OController.Instance.changeContact(cha.fid, contact);
+				
+				var l = from icont in contactlist where icont.entryid.Equals(cha.fid) select icont;
+				Contact contact0 = l.Count()==0 ? null : l.First();
+				if (contact0!=null) contact0.lastModificationTime = ncontact.lastModificationTime;
+				// A new entry id after the change means the item was replaced. The fresh object is
+				// reread from the mail client, and the old entry and its log row are dropped.
+				if (!cha.fid.Equals(ncontact.entryid)){
+					contactlist.Remove(contact0);
+					Contact oldcontact = OController.Instance.getContact(ncontact.entryid);
+					oldcontact.entryid = ncontact.entryid;
+					deleteContact(cha);
+					contactlist.Add(oldcontact);
+				}
+			}
+			if (ncontact==null) return "";
+			return ncontact.entryid;
+		}
+		
+		public override long getVerForEntryId(string entryid){
+			if (contactlist==null) return -1;
+			var connect = from icont in contactlist where icont.entryid.Equals(entryid) select icont;
+			Contact contact = connect.Count()==0 ? null : connect.First();
+			if (contact==null) return -1;
+			return contact.lastModificationTime;
+		}
+		
+		/// <summary>
+		/// The sync log row is removed even if the local contact no longer exists.
+		/// </summary>
+		public void deleteContact(ChangeAction cha){
+			var l = from icont in contactlist where icont.entryid.Equals(cha.fid) select icont;
+			Contact contact = l.Count()==0 ? null : l.First();
+			if (contact!=null) OController.Instance.deleteContact(cha.fid);
+			
+			Dao.Instance.deleteSyncLogItem(sreq.type, cha.fid, deviceid);
+		}
+
+		/* Calculates which changes the PocketPC must perform to adapt to the changes
+		 * in the outlook contacts.
+		 */
+		public override ChangeAction[] calculateChangeList()
+		{
+			// Events are loaded before contacts so that contact creation in setContact can reuse
+			// existing ones.
+			calevents.AddRange(OController.Instance.getEvents(true, this));
+
+			var returnlist = new List<ChangeAction>();
+			var list = new List<Contact>(OController.Instance.getContacts(this));
+			contactlist = new List<Contact>(list);
+
+			// Concatenated event ids of all current contacts; setContact passes and extends this
+			// string.
+			var sbbd = new StringBuilder () ;
+			foreach (Contact contact in contactlist) {
+				sbbd.Append (Ut.nz (contact.eventids)) ;
+			}
+			bdentryids = sbbd.ToString ();
+			
+
+			foreach(Contact contact in list){
+				contact.action = Contact.ACTION_MODIFIED;
+			}
+			
+			SQLiteConnection conn = null;
+			try{
+				conn = Dao.Instance.getConn();
+				var cmd = new SQLiteCommand("SELECT * FROM SYNCLOG WHERE TYPE=@type AND DEVICEID=@deviceid", conn);
+				cmd.Parameters.AddWithValue("@type", sreq.type);
+				cmd.Parameters.AddWithValue("@deviceid", deviceid);
+				var reader = cmd.ExecuteReader();
+				while (reader.Read())
+				{
+					var id = reader.GetInt64(0);
+					var iid = reader.GetInt64(2);
+					var lastmodiftime = reader.GetInt64(3);
+					var entryid = reader.GetString(4);
+					
+					var l = from icont in list where icont.entryid.Equals(entryid) select icont;
+					Contact contact = l.Count()==0 ? null : l.First();
+					
+					// A logged contact that is missing locally was deleted here; unless the device
+					// claims it, it becomes a DEL in the final loop.
+					if (contact==null) {
+						Contact newcontact = new Contact();
+						newcontact.id = id;
+						newcontact.iid = iid;
+						newcontact.entryid = entryid;
+						newcontact.action = Contact.ACTION_ADDTOPOCKET;
+						list.Add(newcontact);
+						continue;
+					}
+					
+					//Always make a "1" to all contacts already synced. Perhaps, it has been 
+					// changed (the opposite didn't happen)
+					if (contact.action!=Contact.ACTION_ADDTOPOCKET){
+						contact.id = id;
+						contact.iid = iid;
+						// Any difference in modification time, earlier or later, counts as
+						// modified.
+						if (lastmodiftime != contact.lastModificationTime){
+							contact.action = Contact.ACTION_MODIFIED;
+						}else{
+							contact.action = Contact.ACTION_NOTHING;
+						}
+					}
+				}
+				reader.Close();
+			}finally{
+				if (conn!=null) conn.Close();
+			}
+			
+			foreach (ProtSyncItem.ChItem i in chitems)
+			{
+				var l = from icont in list where icont.iid == i.id select icont;
+				Contact contact = l.Count()==0 ? null : l.First();
+				
+				if (contact==null)
+				{
+					// An unknown device id falls back to a content match with never-logged local
+					// contacts (id==0), so duplicates are avoided on the first sync.
+					var l2 = from icont in list where i.details!=null && i.details is Contact && 
+						icont.equalsTc(i.details as Contact) && icont.action!=Contact.ACTION_ADDTOPOCKET && icont.id==0 
+						select icont;
+					Contact contact2 = l2.Count()==0 ? null : l2.First();
+					if (contact2==null){
+						if (i.action == ProtSyncItem.ChItem.MODIFY){
+							returnlist.Add(new ChangeAction(i.id,"",ChangeAction.ADD)); //pocket doesn't have => ADD
+						}else if (i.action == ProtSyncItem.ChItem.DELETE){
+							returnlist.Add(new ChangeAction(i.id,"",ChangeAction.DEL)); //pocket that hasn't...
+						}
+					}else{
+						// Unlike categories, a content match sends only UPDATE, with no follow-up
+						// action chosen by the conflict winner.
+						if (i.action == ProtSyncItem.ChItem.MODIFY){
+							returnlist.Add(new ChangeAction(i.id,contact2.entryid,ChangeAction.UPDATE));
+							list.Remove(contact2);
+						}else if (i.action == ProtSyncItem.ChItem.DELETE){
+							returnlist.Add(new ChangeAction(i.id,"",ChangeAction.DEL));
+						}
+					}
+				}else{
+					//The pocket has this contact
+					
+					if (i.action == ProtSyncItem.ChItem.MODIFY){
+						if (contact.action == Contact.ACTION_NOTHING){
+							returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.ADD));
+						}else if (contact.action == Contact.ACTION_MODIFIED){
+							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+								returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.ADD));
+							}else{
+								returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.MODIFY));
+							}
+						}else if (contact.action == Contact.ACTION_ADDTOPOCKET){
+							// Deleted locally but changed on the device: with the device winning,
+							// the local link is dropped and the device copy is re-added; otherwise
+							// the device copy is deleted.
+							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+								returnlist.Add(new ChangeAction(0,contact.entryid, ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(i.id,"", ChangeAction.ADD));
+							}else{
+								//option: conflictwin - outlook
+								returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.DEL));
+							}
+						}
+					}else if (i.action == ProtSyncItem.ChItem.DELETE){
+						if (contact.action == Contact.ACTION_NOTHING){
+							returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.DEL));
+						}else if (contact.action == Contact.ACTION_MODIFIED){
+							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+								returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.DEL));
+							}else{
+								// Deleted on the device but changed locally: with the local side
+								// winning, the deletion is confirmed and the local copy is resent
+								// as new (id 0).
+								returnlist.Add(new ChangeAction(i.id,"", ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(0,contact.entryid, ChangeAction.MODIFY));
+							}
+						}else if (contact.action == Contact.ACTION_ADDTOPOCKET){
+							returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.DEL));
+						}
+					}
+					list.Remove(contact);
+				}
+			}
+			
+			//remaining contacts that still need an action on the pocket
+			foreach(Contact contact in list)
+				if (contact.action != Contact.ACTION_NOTHING)
+					returnlist.Add(new ChangeAction(contact.iid,contact.entryid,contact.action==Contact.ACTION_MODIFIED ? ChangeAction.MODIFY : ChangeAction.DEL));
+			
+			return returnlist.ToArray();
+		}
+	}
+}
