@@ -7,6 +7,10 @@ namespace BelraTix.Model
 {
     class Category
     {
+        public const int ACTION_NOTHING = 0;
+        public const int ACTION_MODIFIED = 1;
+        public const int ACTION_ADDTOPOCKET = 2;
+
         public string text;   
         public int colorid;
 

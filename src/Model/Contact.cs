@@ -8,6 +8,9 @@ namespace BelraTix.Model
 {
     class Contact
     {
+        public const int ACTION_NOTHING = 0;
+        public const int ACTION_MODIFIED = 1;
+        public const int ACTION_ADDTOPOCKET = 2;
 
         public SContact scontact;
 

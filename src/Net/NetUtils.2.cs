@@ -8,12 +8,19 @@ using System.Security;
 
 namespace BelraTix.Net {
 	public struct ChangeAction {
+		public const int UPDATE = 1;
+		public const int MODIFY = 2;
+		public const int ADD = 3;
+		public const int DEL = 4;
+		public const int ACTION_UPDATE = UPDATE;
+		public const int ACTION_GET = MODIFY;
+		public const int ACTION_PUT = ADD;
+		public const int ACTION_DELETELOCAL = DEL;
+
 		public long id;
 		public string fid;
 		/// <summary>
-		/// Added(0)
-		/// Changed(1)
-		/// Deleted(2)
+		/// One of the codes above.
 		/// </summary>
 		public int action;
 		public ChangeAction(long id, string fid, int action) {

@@ -18,6 +18,10 @@ namespace BelraTix.Net {
     /// thread, then fetched in slices, and each applied action is recorded in SYNCLOG by pairItem.
     /// </summary>
     public abstract class ProtSyncItem : ProtItem {
+        public const int SYNCED = 0;
+        public const int CHANGED = 1;
+        public const int REMOVED = 2;
+
         private static readonly ILog log = LogManager.GetLogger ("ProtSyncItem");
 
         protected SyncReqest sreq;
@@ -248,6 +252,11 @@ namespace BelraTix.Net {
 
 
         public class ChItem {
+            public const int MODIFY = 1;
+            public const int DELETE = 2;
+            public const int CHANGE_MODIFIED = MODIFY;
+            public const int CHANGE_REMOVED = DELETE;
+
             public long id;
             public int action;
             public Object details;

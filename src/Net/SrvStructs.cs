@@ -88,7 +88,7 @@ namespace BelraTix.Net {
 		public int ccer;
 		
 		public SrvInfo(long rid, long protoVersion, string uid, int sslPort, int ccer) {
-			this.rid = 0;
+			this.rid = rid;
 			this.protoVersion = protoVersion;
 			this.uid = uid;
 			machinename = Environment.MachineName;
@@ -622,5 +622,63 @@ namespace BelraTix.Net {
 				return "";
 			}
 		}
+	}
+	
+	/// <summary>
+	/// Starts a sync session: the device uid, the sync type (1 notes, 2 categories, 3 tasks,
+	/// 4 contacts, 5 files, 6 calendar, 10 registration check) and the side that wins a conflict
+	/// (0 the device).
+	/// </summary>
+	public struct SyncReqest {
+		public string uid;
+		public int type;
+		public int conflwin;
+	}
+	
+	public struct PairRequest {
+		public string uid;
+		public string device;
+		public string model;
+		public string brand;
+	}
+	
+	public struct SCateg {
+		public string text;
+		/// <summary>
+		/// Below 0: no colour.
+		/// </summary>
+		public int colorid;
+	}
+	
+	/// <summary>
+	/// A change on the phone: 1 modified, 2 removed.
+	/// </summary>
+	public struct SChItem {
+		public long id;
+		public int action;
+	}
+	
+	public struct SIdNote {
+		public long id;
+		public SNote note;
+	}
+	
+	public struct SIdTask {
+		public long id;
+		public STask task;
+	}
+	
+	public struct SIdContact {
+		public long id;
+		public SContact contact;
+	}
+	
+	public struct SIdCalEvent {
+		public long id;
+		public SCalEvent calevent;
+	}
+	
+	public struct DirEntry {
+		public string path;
 	}
 }

@@ -132,7 +132,7 @@ namespace BelraTix.Outl
 						
 					}
 					
-					this.oApp = (Outlook.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+					this.oApp = new Outlook.Application();
 				}
 				return this.oApp;
 			}
@@ -168,7 +168,7 @@ namespace BelraTix.Outl
 		                object it = calitems[i];
 		                if (!(it is Outlook.NoteItem))
 		                {
-		                    System.Runtime.InteropServices.Marshal.ReleaseComObject(it);
+		                    releaseComObject(it);
 		                    i++;
 		                    continue;
 		                }
@@ -177,12 +177,12 @@ namespace BelraTix.Outl
 		                // Categories are stored with semicolons in the model, so commas are
 		                // converted on read.
 		                s.Add(new Note(nt.EntryID, nt.LastModificationTime.Ticks, nt.Body, nt.Categories.commasToSemis()));
-		                System.Runtime.InteropServices.Marshal.ReleaseComObject(nt);
+		                releaseComObject(nt);
 		                i++;
 		            }
 				} finally {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(calitems);
-    				System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(calitems);
+    				releaseComObject(folder);
 				}
 				
 	            return s.ToArray();
@@ -195,6 +195,21 @@ namespace BelraTix.Outl
 		private string nz(string s){
 			if (s == null) return "";
 			return s;
+		}
+		
+		/// <summary>
+		/// Releases a COM object. Managed objects (the Outlook stand-in) are left alone, because
+		/// Marshal.ReleaseComObject throws for anything that is not a COM object.
+		/// </summary>
+		private static void releaseComObject(object o){
+			if (o != null && System.Runtime.InteropServices.Marshal.IsComObject(o)) System.Runtime.InteropServices.Marshal.ReleaseComObject(o);
+		}
+		
+		/// <summary>
+		/// The same for FinalReleaseComObject, where a call is not inside a catch.
+		/// </summary>
+		private static void finalReleaseComObject(object o){
+			if (o != null && System.Runtime.InteropServices.Marshal.IsComObject(o)) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(o);
 		}
 		
 		public static string removeTimeZoneFromString(string s){
@@ -376,7 +391,7 @@ namespace BelraTix.Outl
 	                        a.status = CalEvent.outlToAndrResponseStatus((int) i.ResponseStatus);
                         }
                         
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(r);
+                        releaseComObject(r);
                         oattd.Add(a);
 
                     }
@@ -401,12 +416,12 @@ namespace BelraTix.Outl
 	                            {
 	                            	if (nz(email).Equals(a.email, StringComparison.CurrentCultureIgnoreCase))
 		                            {
-	                            		System.Runtime.InteropServices.Marshal.ReleaseComObject(r);
+	                            		releaseComObject(r);
 		                                // Removing shifts the 1-based indexes, so the loop stops
 		                                // right after the first match.
 		                                rs.Remove(j + 1); break;
 		                            }
-	                            	System.Runtime.InteropServices.Marshal.ReleaseComObject(r);
+	                            	releaseComObject(r);
 	                            }
 	                        }
 	                    }
@@ -439,7 +454,7 @@ namespace BelraTix.Outl
                          // Adding a recipient turns a plain save into an invitation send, but only
                          // if nothing else has been decided yet.
                          if (needsSend == -1) needsSend = -100;
-                         System.Runtime.InteropServices.Marshal.ReleaseComObject(r);
+                         releaseComObject(r);
                         
                     }else if (outlookUserAddress.Equals(found.email,StringComparison.CurrentCultureIgnoreCase)){
                         // Our own entry triggers a response when its status changed or the event
@@ -450,7 +465,7 @@ namespace BelraTix.Outl
                     }
                 }
             }
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(rs);
+			releaseComObject(rs);
 			
     		
     		if (syncAttendees && !notrecurrentfields) {
@@ -473,7 +488,7 @@ namespace BelraTix.Outl
 						if (outltz != null){
 							i.StartTimeZone = outltz;
 							i.EndTimeZone = outltz;
-							System.Runtime.InteropServices.Marshal.ReleaseComObject(outltz);
+							releaseComObject(outltz);
 						} else {
 							log.Error("could not find timezone " + tzid);
 						}
@@ -662,7 +677,7 @@ namespace BelraTix.Outl
 	    					}
 	    				}
 	    			}
-	    			System.Runtime.InteropServices.Marshal.ReleaseComObject(rp);
+	    			releaseComObject(rp);
 					
 				}
     			
@@ -697,7 +712,7 @@ namespace BelraTix.Outl
 						
 					} finally {
 						if (ae != null){
-							System.Runtime.InteropServices.Marshal.ReleaseComObject(ae);
+							releaseComObject(ae);
 							ae = null;
 						}
 					}
@@ -711,13 +726,13 @@ namespace BelraTix.Outl
 				log.Warn("organizer property not available",e);
 			} finally {
 				if (pa != null){
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(pa);
+					releaseComObject(pa);
 				}
 				if (ns != null){
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(ns);
+					releaseComObject(ns);
 				}
 				if (ae != null){
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(ae);
+					releaseComObject(ae);
 				}
 			}
 			string myaddress = getOutlookUserAddress();
@@ -776,7 +791,7 @@ namespace BelraTix.Outl
 				c.timezone = "";
 				log.Error("could not get timezone",e);
 			} finally{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(pa);
+				releaseComObject(pa);
 			}
         	
 			
@@ -821,10 +836,10 @@ namespace BelraTix.Outl
 						} else {
 							c.attendees += "|~~" + att;
 						}
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(o);
+						releaseComObject(o);
 					}
         		}
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(r);
+				releaseComObject(r);
         	}
         	if (i.IsRecurring)
         	{
@@ -856,7 +871,7 @@ namespace BelraTix.Outl
 				}
 				
 				c.recurrencetype = recurtypetonum(rp.RecurrenceType);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(rp);
+				releaseComObject(rp);
         	}
         	else
         	{
@@ -960,10 +975,10 @@ namespace BelraTix.Outl
 									}
 								}
 							}
-							System.Runtime.InteropServices.Marshal.ReleaseComObject(a);
+							releaseComObject(a);
 							break;
 						} else {
-							System.Runtime.InteropServices.Marshal.ReleaseComObject(a);
+							releaseComObject(a);
 						}
 					}
 				}
@@ -1031,7 +1046,7 @@ namespace BelraTix.Outl
 					task.rinterval = 1;
 				}
 				
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(rp);
+				releaseComObject(rp);
 				
         	}
         	else
@@ -1061,7 +1076,7 @@ namespace BelraTix.Outl
 		                object it = taskitems[i];
 		                if (!(it is Outlook.TaskItem))
 		                {
-		                    System.Runtime.InteropServices.Marshal.ReleaseComObject(it);
+		                    releaseComObject(it);
 		                    i++;
 		                    continue;
 		                }
@@ -1080,7 +1095,7 @@ namespace BelraTix.Outl
 							} catch (Exception)
 							{}
 							finally{
-								if (pa != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(pa);
+								if (pa != null) releaseComObject(pa);
 							}
 		
 		                    // The index advances only after a successful read, because a COM
@@ -1092,12 +1107,12 @@ namespace BelraTix.Outl
 		                    throw new Exception(String.Format(Resources.task_read_error, ti.Subject, e.Message), e);
 		                }
 						finally{
-							System.Runtime.InteropServices.Marshal.ReleaseComObject(it);
+							releaseComObject(it);
 						}
 		            }
 				} finally {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(taskitems);
-	            	System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(taskitems);
+	            	releaseComObject(folder);
 				}
                 return s.ToArray();
 			}
@@ -1130,7 +1145,7 @@ namespace BelraTix.Outl
 	                    object it = calitems[i];
 	                    if (!(it is Outlook.ContactItem))
 	                    {
-	                        System.Runtime.InteropServices.Marshal.ReleaseComObject(it);
+	                        releaseComObject(it);
 	                        i++;
 	                        continue;
 	                    }
@@ -1167,15 +1182,15 @@ namespace BelraTix.Outl
 	                    finally
 	                    {
 	
-	                        System.Runtime.InteropServices.Marshal.ReleaseComObject(it);
+	                        releaseComObject(it);
 	                    }
 	
 	                }
 	            }
 	            finally
 	            {
-	                System.Runtime.InteropServices.Marshal.ReleaseComObject(calitems);
-	                System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+	                releaseComObject(calitems);
+	                releaseComObject(folder);
 	            }
 	
 	            return s.ToArray();
@@ -1214,7 +1229,7 @@ namespace BelraTix.Outl
                    			}
                    			this.fillCalEvent(ai, ref sce2);
                   			cc2 = new CalEvent(entryid2, ai.LastModificationTime.Ticks, sce2);
-		                    System.Runtime.InteropServices.Marshal.ReleaseComObject(ai);
+		                    releaseComObject(ai);
 		                    cc2.parentEvent = cc.entryid;
                     		cc2.scalevent.deleted = e.Deleted ?1 : 0;
 		                    cc2.scalevent.originaldate = DateUtils.DateToIsoString(e.OriginalDate, cc.scalevent.allday == 1);
@@ -1250,10 +1265,10 @@ namespace BelraTix.Outl
 					
 					s.Add(cc2);
 
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(e);
+					releaseComObject(e);
                 }
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(es);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(recp);
+				releaseComObject(es);
+				releaseComObject(recp);
 			}
 			return s.ToArray();
 		}
@@ -1279,7 +1294,7 @@ namespace BelraTix.Outl
 	                    object it = calitems[i];
 	                    if (!(it is Outlook.AppointmentItem))
 	                    {
-	                        System.Runtime.InteropServices.Marshal.ReleaseComObject(it);
+	                        releaseComObject(it);
 	                        i++;
 	                        continue;
 	                    }
@@ -1295,13 +1310,13 @@ namespace BelraTix.Outl
 		                }
 	                    finally{
 	                    	
-		                    System.Runtime.InteropServices.Marshal.ReleaseComObject(ai);
+		                    releaseComObject(ai);
 	                    }
 	                    i = i + 1;
 	                }
 	            } finally{
-	                System.Runtime.InteropServices.Marshal.ReleaseComObject(calitems);
-	                System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+	                releaseComObject(calitems);
+	                releaseComObject(folder);
 	            }
 	            return s.ToArray();
 			}
@@ -1316,7 +1331,7 @@ namespace BelraTix.Outl
 				try{
 					ob = Ns.GetItemFromID(entryid, folder.StoreID);
 				} catch (Exception) {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(folder);
 					return null;
 				}
 				if (ob is Outlook.TaskItem){
@@ -1329,8 +1344,8 @@ namespace BelraTix.Outl
 					}
 				}
 					if (ti == null){
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(ob);
+						releaseComObject(folder);
+						releaseComObject(ob);
 						return null; 
 					}
 				   
@@ -1346,11 +1361,11 @@ namespace BelraTix.Outl
 							} catch (Exception)
 							{}
 							finally{
-								if (pa != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(pa);
+								if (pa != null) releaseComObject(pa);
 							}
 							
-				   System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-				   System.Runtime.InteropServices.Marshal.ReleaseComObject(ob);
+				   releaseComObject(folder);
+				   releaseComObject(ob);
 		           return st;
 			}
 		}
@@ -1365,7 +1380,7 @@ namespace BelraTix.Outl
 				try{
 					ob = Ns.GetItemFromID(entryid, folder.StoreID);
 				} catch (Exception) {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(folder);
 					return null;
 				}
 				
@@ -1376,8 +1391,8 @@ namespace BelraTix.Outl
 					}
 				}
 					if (ci == null){
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(ob);
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+						releaseComObject(ob);
+						releaseComObject(folder);
 						return null; 
 					}
 	                    //must do release
@@ -1386,8 +1401,8 @@ namespace BelraTix.Outl
 
 				BelraTix.Model.Contact tc = new BelraTix.Model.Contact(ctc);
 				tc.lastModificationTime = ci.LastModificationTime.Ticks;
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(ob);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+				releaseComObject(ob);
+				releaseComObject(folder);
 				return tc;
 			}
 		}
@@ -1403,9 +1418,9 @@ namespace BelraTix.Outl
 	                // Categories have no modification time. Name hash plus color serves as one, so
 	                // renaming or recoloring changes the value. The name doubles as the entry id.
 	                res.Add(new Category(cat.Name, Math.Abs(cat.Name.GetHashCode()) + (int)cat.Color, cat.Name, (int)cat.Color));
-	                System.Runtime.InteropServices.Marshal.ReleaseComObject(cat);
+	                releaseComObject(cat);
 	            }
-	            System.Runtime.InteropServices.Marshal.ReleaseComObject(cats);
+	            releaseComObject(cats);
 	
 	            return res.ToArray();
 
@@ -1424,8 +1439,8 @@ namespace BelraTix.Outl
 				Note n = new Note(nit.Body, nit.Categories.commasToSemis());
 				n.lastModificationTime = nit.LastModificationTime.Ticks;
 				n.entryid = nit.EntryID;
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(nit);
-	            System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+				releaseComObject(nit);
+	            releaseComObject(folder);
 				return n;
 			}
 		}
@@ -1438,8 +1453,8 @@ namespace BelraTix.Outl
 				Category cat = new Category(c.Name, (int) c.Color);
 				cat.lastModificationTime = Math.Abs(c.Name.GetHashCode()) + (int) c.Color;
 				cat.entryid = c.Name;
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(c);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(cs);
+				releaseComObject(c);
+				releaseComObject(cs);
 				return cat;
 			}
 		}
@@ -1677,7 +1692,7 @@ namespace BelraTix.Outl
                                 rp.Occurrences = task.roccurences;
                             }
                         }
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(rp);
+						releaseComObject(rp);
 						
 	                
             		}
@@ -1768,7 +1783,7 @@ namespace BelraTix.Outl
 	            Outlook.TaskItem i = itmns.Add(Outlook.OlItemType.olTaskItem) as Outlook.TaskItem;
 			
 	            fillTaskItem(i, task, true);
-	            System.Runtime.InteropServices.Marshal.ReleaseComObject(itmns);
+	            releaseComObject(itmns);
 				
 				
 	            // The due date is captured before Save, because saving a recurring task can move
@@ -1779,7 +1794,7 @@ namespace BelraTix.Outl
 	            if (i.IsRecurring) {
 	            	Outlook.RecurrencePattern trp = i.GetRecurrencePattern();
 	            	regenerate = trp.Regenerate;
-	            	System.Runtime.InteropServices.Marshal.ReleaseComObject(trp);
+	            	releaseComObject(trp);
 	            }
 	            
 	            //open task items, regenerate tasks skip today
@@ -1813,8 +1828,8 @@ namespace BelraTix.Outl
 				t.lastModificationTime = i.LastModificationTime.Ticks;
 				t.entryid= i.EntryID;
 				
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(i);
+				releaseComObject(folder);
+				releaseComObject(i);
 				return t;
 			}
     	}
@@ -1845,7 +1860,7 @@ namespace BelraTix.Outl
                     }
                     
                 }
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(raa);
+                releaseComObject(raa);
             }
             catch (Exception)
             { }
@@ -1864,11 +1879,11 @@ namespace BelraTix.Outl
                         s.Add(bday[0]);
                     }
                 }
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(raa);
+                releaseComObject(raa);
             }
             catch (Exception)
             { }
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(pa);
+			releaseComObject(pa);
             return s;
         }
 		
@@ -1882,7 +1897,7 @@ namespace BelraTix.Outl
 	
 	            fillContactItem(i, contact);
 	            i.Save();
-	            System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+	            releaseComObject(folder);
 				
 				CalEvent[] eevents = this.getSpecialEventsForContact(i).ToArray();
 				StringBuilder sb = new StringBuilder();
@@ -1906,7 +1921,7 @@ namespace BelraTix.Outl
 								} catch (Exception e2){
 									log.Error("could not relink event to contact",e2);
 								}
-								System.Runtime.InteropServices.Marshal.ReleaseComObject(pa);
+								releaseComObject(pa);
 								break;
 							}
 						}
@@ -1924,11 +1939,11 @@ namespace BelraTix.Outl
 								((Outlook.AppointmentItem) ob).Delete();
 								Logger.logMessage(Logger.Severity.WARNING, String.Format(Resources.deleted_duplicate_bian,contact.firstname,contact.lastname));
 							}
-							System.Runtime.InteropServices.Marshal.ReleaseComObject(ob);
+							releaseComObject(ob);
 						}
 					}
 					
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(efolder);
+					releaseComObject(efolder);
 				}
 				
 				Contact c = new Contact(contact);
@@ -1936,7 +1951,7 @@ namespace BelraTix.Outl
 				c.lastModificationTime = i.LastModificationTime.Ticks;
 				c.eventids = sb.ToString();
 				
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(i);
+				releaseComObject(i);
 				
 				return c;
 			}
@@ -1978,12 +1993,12 @@ namespace BelraTix.Outl
 							Outlook.MeetingItem mi = (Outlook.MeetingItem) rai2;
 							
 							Outlook.AppointmentItem aio =  mi.GetAssociatedAppointment(true);
-							System.Runtime.InteropServices.Marshal.ReleaseComObject(mi);
+							releaseComObject(mi);
 							if (aio == null){
 								Logger.logMessage(Logger.Severity.ERROR, Resources.proterror);
 								log.Error("could not reconstruct event from workaround ics file");
 							} else {
-								System.Runtime.InteropServices.Marshal.ReleaseComObject(i);
+								releaseComObject(i);
 								i = aio;
 								status = fillCalEventItem(i, calevent,1);
 							}
@@ -2013,7 +2028,7 @@ namespace BelraTix.Outl
 	            		//something has changed the event, get most recent version
 						newCalEvent.lastModificationTime = i.LastModificationTime.Ticks;
 						newCalEvent.entryid = i.EntryID;
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(i);
+						releaseComObject(i);
 				} else {
 					
 					string entryid=null;
@@ -2026,7 +2041,7 @@ namespace BelraTix.Outl
 					}
 					newCalEvent = changeEvent(entryid,calevent);
 				}
-	            System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+	            releaseComObject(folder);
 	            return newCalEvent;
 			}
         }
@@ -2040,7 +2055,7 @@ namespace BelraTix.Outl
 				try{
 					ob = Ns.GetItemFromID(entryid, folder.StoreID);
 				} catch (Exception) {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(folder);
 					return;
 				}
 				if (ob == null) return;
@@ -2054,8 +2069,8 @@ namespace BelraTix.Outl
 					Logger.logMessage(Logger.Severity.MESSAGE,String.Format(Resources.deleting_note,ti.Subject.nz()));
 					ti.Delete();
 				}
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(ob);
+				releaseComObject(folder);
+				releaseComObject(ob);
 			}
 		}
 		
@@ -2068,17 +2083,17 @@ namespace BelraTix.Outl
 	                Outlook.Category ca = cats[i];
 	                if (ca.Name.Equals(entryid)){
 	                	cato = i;
-	                	System.Runtime.InteropServices.Marshal.ReleaseComObject(ca);
+	                	releaseComObject(ca);
 	                	break;
 	                }
-	                System.Runtime.InteropServices.Marshal.ReleaseComObject(ca);
+	                releaseComObject(ca);
 	                
 	            }
 	            if (cato > -1){
 	            	Logger.logMessage(Logger.Severity.MESSAGE, Resources.deleting_category);
 	            	cats.Remove(cato);
 	            }
-	            System.Runtime.InteropServices.Marshal.ReleaseComObject(cats);
+	            releaseComObject(cats);
 			}
 		}
 
@@ -2091,7 +2106,7 @@ namespace BelraTix.Outl
 				try{
 					oit = Ns.GetItemFromID(entryid, folder.StoreID);
 				} catch (Exception) {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(folder);
 					return;
 				}
 				if (oit == null){
@@ -2113,8 +2128,8 @@ namespace BelraTix.Outl
 				        ti.Delete();
 				    }
 				
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(oit);
+				releaseComObject(folder);
+				releaseComObject(oit);
 			}
 		}
 		
@@ -2128,7 +2143,7 @@ namespace BelraTix.Outl
 				try{
 					oti = Ns.GetItemFromID(entryid, folder.StoreID);
 				} catch (Exception) {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(folder);
 					return null;
 				}
 				if (oti is Outlook.NoteItem){
@@ -2138,8 +2153,8 @@ namespace BelraTix.Outl
 					}
 				}
 				if (ti == null){
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(oti);
+					releaseComObject(folder);
+					releaseComObject(oti);
 					return null; 
 				}
 				ti.Body = note.text;
@@ -2148,8 +2163,8 @@ namespace BelraTix.Outl
 		        Note n = new Note(note.text, note.categories);
 		        n.entryid = ti.EntryID;
 				n.lastModificationTime = ti.LastModificationTime.Ticks;
-		        System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-		        System.Runtime.InteropServices.Marshal.ReleaseComObject(oti);
+		        releaseComObject(folder);
+		        releaseComObject(oti);
 				return n;
 			}
 		}
@@ -2165,17 +2180,17 @@ namespace BelraTix.Outl
 	                	break;
 	                }
 	                
-	                System.Runtime.InteropServices.Marshal.ReleaseComObject(cat);
+	                releaseComObject(cat);
 	                cat = null;
 	            }
-	            System.Runtime.InteropServices.Marshal.ReleaseComObject(cs); 
+	            releaseComObject(cs); 
 		        if (cat == null) return null;
 		        Outlook.OlCategoryColor color = (Outlook.OlCategoryColor) categ.colorid;
 		        // A color change is applied by deleting and recreating the category, so it keeps
 		        // the same name under a new color.
 		        if (cat.Color != color) {
 		        	//recreate cat
-		        	System.Runtime.InteropServices.Marshal.ReleaseComObject(cat);
+		        	releaseComObject(cat);
 		        	deleteCategory(entryid);
 		        	return createCategory(categ);
 		        }
@@ -2183,7 +2198,7 @@ namespace BelraTix.Outl
 				Category n = new Category(cat.Name,(int) cat.Color);
 		        n.lastModificationTime = Math.Abs(cat.Name.GetHashCode()) + (int) cat.Color;
 		        n.entryid = cat.Name;
-		        System.Runtime.InteropServices.Marshal.ReleaseComObject(cat);
+		        releaseComObject(cat);
 				return n;
 			}
 		} 
@@ -2197,7 +2212,7 @@ namespace BelraTix.Outl
 				try{
 					oit = Ns.GetItemFromID(entryid, folder.StoreID);
 				} catch (Exception) {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(folder);
 					return null;
 				}
 				if (oit is Outlook.TaskItem){
@@ -2207,8 +2222,8 @@ namespace BelraTix.Outl
 					}
 				}
 				if (ti == null){
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(oit);
+					releaseComObject(folder);
+					releaseComObject(oit);
 					return null; 
 				}
 				
@@ -2254,8 +2269,8 @@ namespace BelraTix.Outl
 	            	}
 				}
 		        t1.lastModificationTime = ti.LastModificationTime.Ticks;
-		        System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-		        System.Runtime.InteropServices.Marshal.ReleaseComObject(oit);
+		        releaseComObject(folder);
+		        releaseComObject(oit);
 				return t1;
 			}
 		}
@@ -2269,7 +2284,7 @@ namespace BelraTix.Outl
 				try{
 					oi = Ns.GetItemFromID(entryid, folder.StoreID);
 				} catch (Exception) {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(folder);
 					return null;
 				}
 				if (oi is Outlook.ContactItem){
@@ -2279,8 +2294,8 @@ namespace BelraTix.Outl
 					}
 				}
 					if (ti == null){
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(oi);
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+						releaseComObject(oi);
+						releaseComObject(folder);
 						return null; 
 					}
 				fillContactItem(ti, contact);
@@ -2288,8 +2303,8 @@ namespace BelraTix.Outl
 				BelraTix.Model.Contact c = new BelraTix.Model.Contact(contact);
 				c.entryid= ti.EntryID;
 				c.lastModificationTime = ti.LastModificationTime.Ticks;
-		        System.Runtime.InteropServices.Marshal.ReleaseComObject(oi);
-		        System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+		        releaseComObject(oi);
+		        releaseComObject(folder);
 				return c;
 			}
 		}
@@ -2304,7 +2319,7 @@ namespace BelraTix.Outl
 			try{
 				oi = Ns.GetItemFromID(entryid, folder.StoreID);
 			} catch (Exception) {
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+				releaseComObject(folder);
 				return null;
 			}
 			if (oi is Outlook.AppointmentItem){
@@ -2314,11 +2329,11 @@ namespace BelraTix.Outl
 				}
 			}
 			if (ti == null){
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(oi);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+				releaseComObject(oi);
+				releaseComObject(folder);
 				return null; 
 			}
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+            releaseComObject(folder);
             return ti;
         }
 
@@ -2344,7 +2359,7 @@ namespace BelraTix.Outl
 				try{
 					oi = Ns.GetItemFromID(origentryid, folder.StoreID);
 				} catch (Exception) {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(folder);
 					return null;
 				}
 				if (oi is Outlook.AppointmentItem){
@@ -2354,8 +2369,8 @@ namespace BelraTix.Outl
 					}
 				}
 				if (ti == null){
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(oi);
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(oi);
+					releaseComObject(folder);
 					return null; 
 				}
 				// Without a ";ticks" part the id refers to the whole appointment. With one, it
@@ -2385,7 +2400,7 @@ namespace BelraTix.Outl
                             //update ai so that mi doesn't hook to do shenanigans
                             try
                             {
-		            		System.Runtime.InteropServices.Marshal.FinalReleaseComObject(ti);
+		            		finalReleaseComObject(ti);
 		            		ti = (Outlook.AppointmentItem) Ns.GetItemFromID(origentryid, folder.StoreID);
                             }
                             catch (Exception e )
@@ -2408,7 +2423,7 @@ namespace BelraTix.Outl
 
                     if (mi != null)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(mi);
+                        releaseComObject(mi);
                     }
 	            	
 	           
@@ -2435,8 +2450,8 @@ namespace BelraTix.Outl
 						t.lastModificationTime = ti.LastModificationTime.Ticks;
 	            	}
 	            	
-		            System.Runtime.InteropServices.Marshal.ReleaseComObject(oi);
-		            System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+		            releaseComObject(oi);
+		            releaseComObject(folder);
 					return t;
 	            }
 				
@@ -2451,8 +2466,8 @@ namespace BelraTix.Outl
 	            {
 	            	Logger.logMessage(Logger.Severity.ERROR, String.Format(Resources.unknown_event_delete,ti.Subject,d));
 	            	CalEvent t =  new CalEvent(";del;", 0 , new SCalEvent(true));
-		            System.Runtime.InteropServices.Marshal.ReleaseComObject(ti);
-		            System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+		            releaseComObject(ti);
+		            releaseComObject(folder);
 	            	return t;
 	            }
 
@@ -2473,7 +2488,7 @@ namespace BelraTix.Outl
 	                    {
 	                        Outlook.AppointmentItem aiex = iep.AppointmentItem;
 	                        d = iep.AppointmentItem.Start;
-	                        System.Runtime.InteropServices.Marshal.ReleaseComObject(aiex);
+	                        releaseComObject(aiex);
 
 	                    }
 	                    catch (Exception e)
@@ -2483,9 +2498,9 @@ namespace BelraTix.Outl
 
 	                    }
 	                }
-	                System.Runtime.InteropServices.Marshal.ReleaseComObject(iep);
+	                releaseComObject(iep);
 	            }
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(ieps);
+				releaseComObject(ieps);
 				
 				Outlook.AppointmentItem oc = null;
                 try{
@@ -2549,7 +2564,7 @@ namespace BelraTix.Outl
 		            				System.Threading.Thread.Sleep(2000);
                                     
 		            				d = oc.Start;
-		            				System.Runtime.InteropServices.Marshal.FinalReleaseComObject (oc);
+		            				finalReleaseComObject (oc);
 		            				oc = rip.GetOccurrence(d);
 		            			} catch (Exception e){
                                     if (calevent.deleted == 0)
@@ -2599,11 +2614,11 @@ namespace BelraTix.Outl
 	        		
                     if (rep != null)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(rep);
+                        releaseComObject(rep);
                     }
                     if (oc != null)
                     {
-                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oc);
+                        finalReleaseComObject(oc);
                     }
 					oc = null;
 					try{
@@ -2622,12 +2637,12 @@ namespace BelraTix.Outl
 					// The parent's modification time is reported as id, so the caller sees that
 					// the series changed too.
 					result.id = ti.LastModificationTime.Ticks;
-					if (oc != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(oc);
+					if (oc != null) releaseComObject(oc);
 	            }
 	            
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(rip);
-	            System.Runtime.InteropServices.Marshal.ReleaseComObject(ti);
-	            System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+				releaseComObject(rip);
+	            releaseComObject(ti);
+	            releaseComObject(folder);
 				return result;
 	
 			}
@@ -2642,7 +2657,7 @@ namespace BelraTix.Outl
 				try{
 					oit = Ns.GetItemFromID(entryid, folder.StoreID);
 				} catch (Exception) {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(folder);
 					return;
 				}
 				if (oit == null) return;
@@ -2657,8 +2672,8 @@ namespace BelraTix.Outl
 						Logger.logMessage(Logger.Severity.MESSAGE,String.Format(Resources.deleting_contact,ti.FirstName.nz(),ti.LastName.nz()));
 				        ti.Delete();
 				    }
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(oit);
+				releaseComObject(folder);
+				releaseComObject(oit);
 			}
 		}
 		
@@ -2680,7 +2695,7 @@ namespace BelraTix.Outl
 				try{
 					otio = Ns.GetItemFromID(entryid, folder.StoreID);
 				} catch (Exception) {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+					releaseComObject(folder);
 					return;
 				}
 				if (otio == null) return;
@@ -2698,7 +2713,7 @@ namespace BelraTix.Outl
 		                Logger.logMessage(Logger.Severity.MESSAGE,String.Format(Resources.deleting_calevent,ti.Subject.nz()));
 		                Outlook.Recipients recs= ti.Recipients;
 		                int l = recs.Count;
-		                System.Runtime.InteropServices.Marshal.ReleaseComObject(recs);
+		                releaseComObject(recs);
 		                try{
 			                if (l > 0 ){
 			                	// A cancellation goes out only for meetings with recipients that
@@ -2718,8 +2733,8 @@ namespace BelraTix.Outl
 		                Logger.logMessage(Logger.Severity.WARNING,String.Format(Resources.occurence_not_deleted,ti.Subject.nz()));
 		            }
 				}
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(otio);
+				releaseComObject(folder);
+				releaseComObject(otio);
 			}
         }
 
@@ -2744,10 +2759,10 @@ namespace BelraTix.Outl
 		        	us = r.Address;
 		        } finally {
 		        	if (ae != null){
-		        		System.Runtime.InteropServices.Marshal.ReleaseComObject(ae);
+		        		releaseComObject(ae);
 		        	}
 		        }
-		        System.Runtime.InteropServices.Marshal.ReleaseComObject(r);
+		        releaseComObject(r);
 		        return us;
 			}
         }
@@ -2778,7 +2793,7 @@ namespace BelraTix.Outl
                 retVal = r.Address == null ? r.Name : r.Address;
             } finally{
             	if (ae != null) {
-            		System.Runtime.InteropServices.Marshal.ReleaseComObject(ae);
+            		releaseComObject(ae);
             	}
             }
             return retVal;
@@ -2804,7 +2819,7 @@ namespace BelraTix.Outl
 			            Outlook.ExchangeUser signee = ae.GetExchangeUser();
 			            if (signee !=null){
 				            string exchangeUserAddress = signee.PrimarySmtpAddress;
-				            System.Runtime.InteropServices.Marshal.ReleaseComObject(signee);
+				            releaseComObject(signee);
 				            return exchangeUserAddress.nz();
 			            } else {
 							log.Warn("could not resolve exchange user " + ae.Name.nz());
@@ -2813,7 +2828,7 @@ namespace BelraTix.Outl
 		        	} else {
 						Outlook.PropertyAccessor pa = ae.PropertyAccessor;
 						string us = pa.GetProperty(PR_SMTP_ADDRESS) as string;
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(pa);
+						releaseComObject(pa);
 						return us.nz();
 		        	}
 		        }

@@ -33,6 +33,7 @@ namespace BelraTix.Properties {
         internal static string app_ending { get { return ResourceManager.GetString("app_ending", resourceCulture); } }
         internal static string appiniterror { get { return ResourceManager.GetString("appiniterror", resourceCulture); } }
         internal static string built_in_cert { get { return ResourceManager.GetString("built_in_cert", resourceCulture); } }
+        internal static string CERT_PWD { get { return ResourceManager.GetString("CERT_PWD", resourceCulture); } }
         internal static string calc_progress { get { return ResourceManager.GetString("calc_progress", resourceCulture); } }
         internal static string calendar_read_error { get { return ResourceManager.GetString("calendar_read_error", resourceCulture); } }
         internal static System.Drawing.Bitmap cancel { get { object obj = ResourceManager.GetObject("cancel", resourceCulture); return (System.Drawing.Bitmap)obj; } }

@@ -36,7 +36,8 @@ namespace BelraTix.Utils
                     return;
             }
 
-            // Three immediate attempts with no delay. If all fail, the window is left open.
+            // Invoke can throw while the window handle is not yet created, so closing is retried
+            // up to three times, one second apart.
             for (int i = 0; i < 3; i++)
             {
                 try
@@ -54,6 +55,8 @@ namespace BelraTix.Utils
                 catch (Exception)
                 {
                 }
+
+                Thread.Sleep(1000);
             }
         }
 

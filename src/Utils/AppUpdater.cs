@@ -33,6 +33,7 @@ namespace BelraTix.Utils
 
         public static void performUpdates()
         {
+            furiganaUpdate();
         }
     }
 }

@@ -6,15 +6,15 @@ namespace BelraTix.Utils
     /**
      * Class with some generic function
      */
-    class Ut
+    static class Ut
     {
-        public static string nz(string s)
+        public static string nz(this string s)
         {
             if (s == null) return "";
             return s;
         }
 
-        public static string nzt(string s)
+        public static string nzt(this string s)
         {
             if (s == null) return "";
             return s.Trim();
@@ -61,7 +61,7 @@ namespace BelraTix.Utils
             return false;
         }
 
-        public static String commasToSemis(String s) {
+        public static String commasToSemis(this String s) {
             if (s == null) return null;
             return s.Replace(',', ';');
         }
