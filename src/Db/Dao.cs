@@ -27,7 +27,7 @@ namespace BelraTix.Db
         /// not change.
         /// </summary>
         private static readonly string[] schema = {
-            "CREATE TABLE IF NOT EXISTS DEVICES (ID INTEGER PRIMARY KEY AUTOINCREMENT, UID TEXT, BRAND TEXT, DEVICE TEXT, MODEL TEXT, MTIME INTEGER NOT NULL DEFAULT 0)",
+            "CREATE TABLE IF NOT EXISTS DEVICES (ID INTEGER PRIMARY KEY AUTOINCREMENT, UID TEXT, BRAND TEXT, DEVICE TEXT, MODEL TEXT, MTIME INTEGER NOT NULL DEFAULT 0, SYNCDIR TEXT)",
             "CREATE TABLE IF NOT EXISTS SYNCLOG (ID INTEGER PRIMARY KEY AUTOINCREMENT, TYPE INTEGER, IID INTEGER, VER INTEGER, ENTRYID TEXT, DEVICEID INTEGER)",
             "CREATE TABLE IF NOT EXISTS FILELOG (ID INTEGER PRIMARY KEY AUTOINCREMENT, PATH TEXT, MD5 TEXT, TIME TEXT, SIZE INTEGER, DIRECTORY INTEGER, DEVICEID INTEGER)",
             "CREATE TABLE IF NOT EXISTS DBINFO (UID TEXT)"
@@ -148,7 +148,7 @@ namespace BelraTix.Db
         {
             List<Device> list = new List<Device>();
             using (SQLiteConnection conn = getConn())
-            using (SQLiteDataReader r = getReader(conn, "SELECT ID, UID, BRAND, DEVICE, MODEL, MTIME FROM DEVICES ORDER BY ID"))
+            using (SQLiteDataReader r = getReader(conn, "SELECT ID, UID, BRAND, DEVICE, MODEL, MTIME, SYNCDIR FROM DEVICES ORDER BY ID"))
             {
                 while (r.Read())
                 {
@@ -159,7 +159,8 @@ namespace BelraTix.Db
                         Brand = r.IsDBNull(2) ? "" : r.GetString(2),
                         SDevice = r.IsDBNull(3) ? "" : r.GetString(3),
                         Model = r.IsDBNull(4) ? "" : r.GetString(4),
-                        MTime = new DateTime(r.GetInt64(5))
+                        MTime = new DateTime(r.GetInt64(5)),
+                        SyncDir = r.IsDBNull(6) ? "" : r.GetString(6)
                     });
                 }
             }
@@ -169,6 +170,11 @@ namespace BelraTix.Db
         public void updateDeviceTimeStamp(long id, DateTime t)
         {
             execNq("UPDATE DEVICES SET MTIME=@p0 WHERE ID=@p1", t.Ticks, id);
+        }
+
+        public void updateDeviceSyncDir(long id, string dir)
+        {
+            execNq("UPDATE DEVICES SET SYNCDIR=@p0 WHERE ID=@p1", dir, id);
         }
 
         public void deleteSyncLogItem(int type, string entryid, long deviceid)

@@ -14,5 +14,9 @@ namespace BelraTix.Model
         public string SDevice { get; set; }
         public string Model { get; set; }
         public DateTime MTime { get; set; }
+        /// <summary>
+        /// The PC folder that file sync keeps equal to the phone's; empty when none is chosen.
+        /// </summary>
+        public string SyncDir { get; set; }
     }
 }

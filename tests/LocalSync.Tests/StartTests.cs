@@ -36,5 +36,19 @@ namespace BelraTix.Tests
             Assert.True(File.Exists(Path.Combine(AppHost.AppFolder, "localsync.db")));
             Assert.True(File.Exists(Path.Combine(AppHost.AppFolder, "localsync.txt")));
         }
+
+        [Fact]
+        public void registrationCheckAnswersGoForAPairedDeviceOnly()
+        {
+            Pairing.pair(app, "start-paired");
+            using (Phone phone = new Phone())
+            {
+                var ok = phone.callStruct("belratix.InitiateSyncRequest", new { uid = "start-paired", type = 10, conflwin = 0 });
+                Assert.Equal(0L, Convert.ToInt64(ok["rid"]));
+                Assert.Equal("go", ok["text"]);
+                var unknown = phone.callStruct("belratix.InitiateSyncRequest", new { uid = "start-unknown", type = 10, conflwin = 0 });
+                Assert.Equal(-3L, Convert.ToInt64(unknown["rid"]));
+            }
+        }
     }
 }

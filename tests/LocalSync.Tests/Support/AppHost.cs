@@ -81,7 +81,13 @@ namespace BelraTix.Tests.Support
                 ui(() => Main.Close());
             }
             catch (Exception) { }
-            main.Join(30000);
+            // Under Mono the main loop does not always end when the main window closes after a
+            // modal dialog was shown; Exit ends it.
+            if (!main.Join(5000))
+            {
+                Application.Exit();
+                main.Join(30000);
+            }
         }
     }
 
