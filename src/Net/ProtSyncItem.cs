@@ -129,14 +129,14 @@ namespace BelraTix.Net {
 
         /// <summary>
         /// Both indexes are inclusive and clamped into range. For example, with 10 actions, asking
-        /// for (8, 20) returns items 8 and 9. Calling it before the list exists, or with an empty
-        /// list, is not guarded.
+        /// for (8, 20) returns items 8 and 9. An empty list, or a start index past the end index,
+        /// gives one action -1. Calling it before the list exists is not guarded.
         /// </summary>
         public ChangeAction[] getChangeSubList (int fromIndex, int toIndex) {
             int fromn = Math.Min (Math.Max (0, fromIndex), chactions.Length - 1);
             int ton = Math.Min (Math.Max (0, toIndex), chactions.Length - 1);
             int lent = ton - fromn + 1;
-            if (lent == 0) {
+            if (lent <= 0 || chactions.Length == 0) {
                 ChangeAction[] ret = new ChangeAction[1];
                 ret [0].action = -1;
                 return ret;

@@ -383,10 +383,9 @@ namespace BelraTix.Net {
 
                     //is this a new instance occurrence that has a head on the client?
                     bool newSerieFound = false;
-                    // afmap holds only parid values of recurring client items; if tsc is not
-                    // recurring its parid may be absent and the indexer throws
-                    // KeyNotFoundException.
-                    if (tsc != null && tsc.taskdata.order < 0 && t.taskdata.isrecurring == 1 &&
+                    // afmap holds only parid values of recurring client items, so tsc must be
+                    // recurring before its parid is looked up.
+                    if (tsc != null && tsc.taskdata.order < 0 && tsc.taskdata.isrecurring == 1 &&
                         isHead (t) && DateUtils.StringToDate (t.taskdata.duedate) >= afmap[tsc.taskdata.parid])
                     {
                         newSerieFound = true;

@@ -60,7 +60,7 @@ namespace Microsoft.Office.Interop.Outlook
 
         public Recipient CurrentUser
         {
-            get { return new Recipient(store.UserName, store.UserAddress); }
+            get { store.ReadUser(); return new Recipient(store.UserName, store.UserAddress); }
         }
 
         public Categories Categories

@@ -13,7 +13,8 @@
 //     </item></folder>
 //     <sent kind="request|cancel|response" .../>      what Send() would have mailed
 //   </outlook>
-// userName and userAddress are the current user (NameSpace.CurrentUser); write them before starting.
+// userName and userAddress are the current user (NameSpace.CurrentUser); they are read from the file
+// again whenever the current user is asked for or the store is written, so they can be set at any time.
 namespace Microsoft.Office.Interop.Outlook
 {
     using System;
@@ -152,6 +153,7 @@ namespace Microsoft.Office.Interop.Outlook
         {
             lock (this)
             {
+                ReadUser();
                 var root = new XElement("outlook", new XAttribute("userName", UserName), new XAttribute("userAddress", UserAddress),
                     new XAttribute("storeKey", StoreKey), new XAttribute("nextId", nextId), new XAttribute("stamp", lastStamp));
                 root.Add(new XElement("categories", Categories.Select(c => new XElement("category",
@@ -177,6 +179,20 @@ namespace Microsoft.Office.Interop.Outlook
                 {
                     File.Move(tmp, FilePath);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Takes userName and userAddress from the file as it is now.
+        /// </summary>
+        internal void ReadUser()
+        {
+            lock (this)
+            {
+                if (!File.Exists(FilePath)) return;
+                XElement root = XDocument.Load(FilePath).Root;
+                UserName = (string)root.Attribute("userName") ?? "";
+                UserAddress = (string)root.Attribute("userAddress") ?? "";
             }
         }
 
