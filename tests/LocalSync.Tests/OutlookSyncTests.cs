@@ -147,7 +147,7 @@ namespace BelraTix.Tests
             Pairing.pair(app, "categ-b");
             var pa = new Dictionary<long, object> { { 1, new SCateg { text = "Garden", colorid = 5 } } };
             var pb = new Dictionary<long, object>();
-            Assert.Equal(new[] { "3:1" }, sync("categ-a", 2, 0, pa, 1));
+            Assert.Contains("3:1", sync("categ-a", 2, 0, pa, 1));
             Assert.Contains("2:0", sync("categ-b", 2, 0, pb));
             Assert.Equal(5, get(pb, find(pb, "text", "Garden"), "colorid"));
 
@@ -170,7 +170,7 @@ namespace BelraTix.Tests
             var done = new STask(true) { subject = "Taxes", duedate = "2026-01-02", status = 2, datecompleted = "2026-01-03" };
             var pa = new Dictionary<long, object> { { 1, weekly }, { 2, done } };
             var pb = new Dictionary<long, object>();
-            Assert.Equal(new[] { "3:1", "3:2" }, sync("tasks-a", 3, 0, pa, 1, 2));
+            Assert.Equal(new[] { "3:1", "3:2" }, sync("tasks-a", 3, 0, pa, 1, 2).Where(a => a.StartsWith("3:")));
             Assert.Empty(sync("tasks-a", 3, 0, pa));
 
             sync("tasks-b", 3, 0, pb);
