@@ -233,10 +233,15 @@ namespace BelraTix.Net {
 				}
 			}
 			if (dp) {
-				Model.Logger.logMessage(Model.Logger.Severity.MESSAGE, string.Format(Properties.Resources.ssl_info,
-				                                                               sstr.CipherAlgorithm,sstr.CipherStrength,sstr.SslProtocol,
-				                                                               sstr.KeyExchangeAlgorithm,sstr.KeyExchangeStrength,
-				                                                               sstr.HashAlgorithm,sstr.HashStrength));
+				try {
+					Model.Logger.logMessage(Model.Logger.Severity.MESSAGE, string.Format(Properties.Resources.ssl_info,
+					                                                               sstr.CipherAlgorithm,sstr.CipherStrength,sstr.SslProtocol,
+					                                                               sstr.KeyExchangeAlgorithm,sstr.KeyExchangeStrength,
+					                                                               sstr.HashAlgorithm,sstr.HashStrength));
+				} catch (ArgumentOutOfRangeException ex) {
+					// Mono has no HashStrength for some hashes; the connection goes on without the line.
+					log.Debug("no ssl info", ex);
+				}
 			}
 		}
 		
