@@ -85,10 +85,6 @@ namespace BelraTix.Model
             if (!nzr(scontact.businessphone).Equals(nzr(c.scontact.businessphone))) return false;
             if (!nz(scontact.bzip).Equals(nz(c.scontact.bzip))) return false;
             if (!nzr(scontact.carphone).Equals(nzr(c.scontact.carphone))) return false;
-            // This exact-text check runs after the order-insensitive listIsEqual above, so the
-            // categories must also match in order and separator for the contacts to count as
-            // equal.
-            if (!nz(scontact.categories).Equals(nz(c.scontact.categories))) return false;
             if (!nz(scontact.companyname).Equals(nz(c.scontact.companyname))) return false;
             if (!nz(scontact.email1).Equals(nz(c.scontact.email1))) return false;
             if (!nz(scontact.email2).Equals(nz(c.scontact.email2))) return false;

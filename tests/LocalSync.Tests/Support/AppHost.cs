@@ -25,6 +25,9 @@ namespace BelraTix.Tests.Support
             ConfigHome = Path.Combine(Path.GetTempPath(), "localsync-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(ConfigHome);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+            // The Outlook stand-in's current user, whom the organizer and attendee paths compare with.
+            Directory.CreateDirectory(Path.Combine(ConfigHome, "Local Sync Outlook"));
+            File.WriteAllText(Path.Combine(ConfigHome, "Local Sync Outlook", "outlook.xml"), "<outlook userName=\"Test User\" userAddress=\"me@example.com\"/>");
         }
 
         public static string AppFolder { get { return Path.Combine(ConfigHome, "Local Sync"); } }
