@@ -303,10 +303,9 @@ namespace BelraTix.Outl
 				if (c.remindermin >= 0) i.ReminderMinutesBeforeStart = c.remindermin;
     			i.ReminderSet = false;
     		} else {
-				// This uses the reminder time already on the item. For a one-off event whose
-				// reminder would fire in the past, the reminder stays off so Outlook does not
-				// raise it at once; recurring events keep theirs.
-				DateTime m = i.Start.AddMinutes(-i.ReminderMinutesBeforeStart);
+				// For a one-off event whose new reminder would fire in the past, the reminder
+				// stays off so Outlook does not raise it at once; recurring events keep theirs.
+				DateTime m = i.Start.AddMinutes(-c.remindermin);
 
                 if (m < DateTime.Now && c.recurrencetype < 0)
                 {
@@ -506,10 +505,8 @@ namespace BelraTix.Outl
 	    				}
 	    				
                         start = DateUtils.StringToDate(removeTimeZoneFromString(c.dtstart));
-                        if (start.Hour != rp.StartTime.Hour){
-                            if (start.Minute != rp.StartTime.Minute){
-                                rp.StartTime = start;
-                            }
+                        if (start.Hour != rp.StartTime.Hour || start.Minute != rp.StartTime.Minute){
+                            rp.StartTime = start;
                         }
                         
 	    			} else {

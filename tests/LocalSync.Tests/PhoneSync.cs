@@ -72,7 +72,8 @@ namespace BelraTix.Tests
             using (Phone p = new Phone())
             {
                 long rid = Convert.ToInt64(p.callStruct("belratix.InitiateSyncRequest", new { uid, type, conflwin })["rid"]);
-                if (type == 6) p.call("belratix.SetCalendarExtras", rid, items.Count, 700);
+                // The events the phone holds or reports (0 starts without history); 700 allows deletes.
+                if (type == 6) p.call("belratix.SetCalendarExtras", rid, items.Count + changes.Count, 700);
                 p.call("belratix.InsertChangeItems", rid, changes.Select(c => new { id = c.Key, action = c.Value }).ToList());
                 p.call("belratix.Insert" + data + "s", rid, changes.Where(c => c.Value == 1)
                     .Select(c => new Dictionary<string, object> { { "id", c.Key }, { member, items[c.Key] } }).ToList());
