@@ -7,6 +7,7 @@ using BelraTix.Model;
 using BelraTix.Net;
 using BelraTix.Outl;
 using BelraTix.Tests.Support;
+using BelraTix.Utils;
 using Xunit;
 
 namespace BelraTix.Tests
@@ -36,6 +37,15 @@ namespace BelraTix.Tests
             {
                 Assert.Equal(Convert.ToString(typeof(SCalEvent).GetField(f).GetValue(sent)), Convert.ToString(got[f]));
             }
+        }
+
+        /// <summary>
+        /// What the Outlook stand-in records as mailed by Send(), of one kind.
+        /// </summary>
+        private static List<XElement> mailed(string kind)
+        {
+            return XElement.Load(Path.Combine(AppHost.ConfigHome, "Local Sync Outlook", "outlook.xml")).Elements("sent")
+                .Where(e => (string)e.Attribute("kind") == kind).ToList();
         }
 
         private static CalEvent outlook(string fid)
@@ -157,14 +167,40 @@ namespace BelraTix.Tests
             a.put(id, m);
             a.sync();
             Assert.Contains("Test User|~me@example.com|~1|~1|~1", outlook(fid).scalevent.attendees);
-            XElement store = XElement.Load(Path.Combine(AppHost.ConfigHome, "Local Sync Outlook", "outlook.xml"));
-            Assert.Contains(store.Elements("sent"), e => (string)e.Attribute("subject") == "Review" && (string)e.Attribute("response") == "3");
+            Assert.Contains(mailed("response"), e => (string)e.Attribute("subject") == "Review" && (string)e.Attribute("response") == "3");
 
             m.attendees = others + "2";
             a.put(id, m);
             a.sync();
             Assert.Equal(";del;", a.answers[id]);
             Assert.Null(outlook(fid));
+        }
+
+        [Fact]
+        public void ownMeetingSendsInvitationsUnlessNoappointemailIsSet()
+        {
+            PhoneSync a = new PhoneSync(app, "cal-g", 6);
+            SCalEvent m = ev("Planning", DateTime.Today.AddDays(12).AddHours(15), 30);
+            m.organizer = "me@example.com";
+            m.attendees = "Ann|~ann@example.com|~1|~1|~0";
+            SCalEvent quiet = m;
+            quiet.title = "Planning quietly";
+            long idq = a.add(quiet);
+            AppSettings.Instance.setSettings("noappointemail", true);
+            try
+            {
+                a.sync();
+            }
+            finally
+            {
+                AppSettings.Instance.setSettings("noappointemail", false);
+            }
+            a.add(m);
+            a.sync();
+            var sent = mailed("request");
+            Assert.Contains(sent, e => (string)e.Attribute("subject") == "Planning" && (string)e.Attribute("to") == "ann@example.com");
+            Assert.DoesNotContain(sent, e => (string)e.Attribute("subject") == quiet.title);
+            Assert.Contains("ann@example.com", outlook(a.fids[idq]).scalevent.attendees);
         }
 
         [Fact]
