@@ -78,7 +78,9 @@ namespace BelraTix.Tests
                 p.call("belratix.Insert" + data + "s", rid, changes.Where(c => c.Value == 1)
                     .Select(c => new Dictionary<string, object> { { "id", c.Key }, { member, items[c.Key] } }).ToList());
                 p.call("belratix.CalculateChangeList", rid);
-                AppHost.waitFor(() => (int)p.call("belratix.GetRequestStatus", rid) != 0);
+                int status = 0;
+                AppHost.waitFor(() => (status = (int)p.call("belratix.GetRequestStatus", rid)) != 0);
+                Assert.Equal(1, status);
                 int n = (int)p.call("belratix.GetChangeListSize", rid);
                 object[] chas = n == 0 ? new object[0] : (object[])p.call("belratix.GetChangeList", rid, 0, n - 1);
                 foreach (Dictionary<string, object> cha in chas)
