@@ -91,7 +91,8 @@ namespace BelraTix.Model
             if (string.IsNullOrWhiteSpace(description)) return "";
             string desc = description.Trim();
             string names = namesPart(desc);
-            var zones = TimeZoneInfo.GetSystemTimeZones();
+            // Mono leaves the local zone (e.g. "Etc/UTC") out of the system list.
+            var zones = TimeZoneInfo.GetSystemTimeZones().Concat(new[] { TimeZoneInfo.Local });
             TimeZoneInfo z = zones.FirstOrDefault(t => eq(t.Id, desc) || eq(t.DisplayName, desc) || eq(t.StandardName, desc))
                 ?? zones.FirstOrDefault(t => names.Length > 0 && eq(namesPart(t.DisplayName), names));
             foreach (string city in names.Split(','))

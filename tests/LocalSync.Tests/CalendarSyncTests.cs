@@ -62,6 +62,7 @@ namespace BelraTix.Tests
             s.description = "bring the card";
             s.hasalarm = 1;
             s.remindermin = 60;
+            s.timezone = TimeZoneInfo.Local.Id;
             SCalEvent d = new SCalEvent(true);
             d.title = "Holiday";
             d.allday = 1;
@@ -73,7 +74,7 @@ namespace BelraTix.Tests
             a.sync();
 
             b.sync();
-            same(s, b[a.fids[ids]], "title", "location", "description", "dtstart", "dtend", "allday", "hasalarm", "remindermin");
+            same(s, b[a.fids[ids]], "title", "location", "description", "dtstart", "dtend", "allday", "hasalarm", "remindermin", "timezone");
             same(d, b[a.fids[idd]], "title", "dtstart", "dtend", "allday", "hasalarm", "remindermin");
 
             // Moved to start soon with a shorter reminder: the new reminder is still ahead.
