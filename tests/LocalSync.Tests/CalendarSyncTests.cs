@@ -26,6 +26,7 @@ namespace BelraTix.Tests
         {
             SCalEvent e = new SCalEvent(true);
             e.title = title;
+            e.organizer = "me@example.com";
             e.dtstart = DateUtils.DateToIsoString(start);
             e.dtend = DateUtils.DateToIsoString(start.AddMinutes(minutes));
             return e;
@@ -182,7 +183,6 @@ namespace BelraTix.Tests
         {
             PhoneSync a = new PhoneSync(app, "cal-g", 6);
             SCalEvent m = ev("Planning", DateTime.Today.AddDays(12).AddHours(15), 30);
-            m.organizer = "me@example.com";
             m.attendees = "Ann|~ann@example.com|~1|~1|~0";
             SCalEvent quiet = m;
             quiet.title = "Planning quietly";
