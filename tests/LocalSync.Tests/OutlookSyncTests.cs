@@ -190,10 +190,11 @@ namespace BelraTix.Tests
         /// <summary>
         /// Sets the current user's address in the Outlook stand-in's file, as the README says.
         /// </summary>
-        private static void setUserAddress(string address)
+        private static void setUser(string name, string address)
         {
             string f = Path.Combine(AppHost.ConfigHome, "Local Sync Outlook", "outlook.xml");
             XDocument x = XDocument.Load(f);
+            x.Root.SetAttributeValue("userName", name);
             x.Root.SetAttributeValue("userAddress", address);
             x.Save(f);
         }
@@ -201,24 +202,24 @@ namespace BelraTix.Tests
         [Fact]
         public void theOutlookUserAddressIsTheOneSetInOutlook()
         {
-            // None was set when the program started.
-            string warning = string.Format(Resources.email_address_invalid, "");
-            Assert.True(app.ui(() => ((ListView)app.Main.Controls.Find("log", true)[0]).Items.Cast<ListViewItem>().Any(i => i.SubItems[1].Text == warning)));
+            // AppHost's Outlook user, logged when the program started.
+            string logged = string.Format(Resources.email_address, "me@example.com");
+            Assert.True(app.ui(() => ((ListView)app.Main.Controls.Find("log", true)[0]).Items.Cast<ListViewItem>().Any(i => i.SubItems[1].Text == logged)));
             Pairing.pair(app, "address");
             using (Phone p = new Phone())
             {
                 long rid = Convert.ToInt64(p.callStruct("belratix.InitiateSyncRequest", new { uid = "address", type = 1, conflwin = 0 })["rid"]);
-                var r = p.callStruct("belratix.GetOutlookUserAddress", rid);
-                Assert.Equal(-1L, Convert.ToInt64(r["rid"]));
-                Assert.Equal(Resources.addressempty, r["text"]);
-                setUserAddress("jane@example.com");
+                Assert.Equal("me@example.com", p.callStruct("belratix.GetOutlookUserAddress", rid)["text"]);
+                setUser("", "");
                 try
                 {
-                    Assert.Equal("jane@example.com", p.callStruct("belratix.GetOutlookUserAddress", rid)["text"]);
+                    var r = p.callStruct("belratix.GetOutlookUserAddress", rid);
+                    Assert.Equal(-1L, Convert.ToInt64(r["rid"]));
+                    Assert.Equal(Resources.addressempty, r["text"]);
                 }
                 finally
                 {
-                    setUserAddress("");
+                    setUser("Test User", "me@example.com");
                 }
                 p.call("belratix.AbortRequest", rid, true, "");
             }

@@ -36,6 +36,8 @@ namespace BelraTix.Tests.Support
 
         private readonly List<KeyValuePair<string, bool>> lines = new List<KeyValuePair<string, bool>>();
 
+        private readonly DateTime since = DateTime.Now;
+
         public Ui()
         {
             Logger.LogEvent += onLog;
@@ -43,6 +45,8 @@ namespace BelraTix.Tests.Support
 
         private void onLog(DateTime t, Logger.Severity s, string m, bool ssl)
         {
+            // Lines logged before this listener came can still be on their way; they don't count.
+            if (t < since) return;
             lock (lines) lines.Add(new KeyValuePair<string, bool>(m, ssl));
         }
 
