@@ -182,6 +182,11 @@ namespace BelraTix.Db
             execNq("DELETE FROM SYNCLOG WHERE TYPE=@p0 AND ENTRYID=@p1 AND DEVICEID=@p2", type, entryid, deviceid);
         }
 
+        public void deleteFileLogItem(long deviceid, string path)
+        {
+            execNq("DELETE FROM FILELOG WHERE DEVICEID=@p0 AND PATH=@p1", deviceid, path);
+        }
+
         public void deleteSyncLogItems(int type, long deviceid)
         {
             execNq("DELETE FROM SYNCLOG WHERE TYPE=@p0 AND DEVICEID=@p1", type, deviceid);

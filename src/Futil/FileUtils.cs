@@ -71,7 +71,7 @@ namespace BelraTix.Futil
 
         private static String joinInBase(String basedir, String unixpath)
         {
-            var windowspath = unixpath.Replace('/', '\\');
+            var windowspath = unixpath.Replace('/', Path.DirectorySeparatorChar);
             var join = Path.Combine(basedir, windowspath);
             var sep = Path.DirectorySeparatorChar.ToString();
             // Both sides are resolved to absolute form before comparing; an empty base counts as
@@ -254,12 +254,12 @@ namespace BelraTix.Futil
             // Assumes path begins with rootpath. With root "C:\s" and path "C:\s\a\b.txt" the
             // result is "a/b.txt".
             returnString = path.Substring(rootpath.Length);
-            if (returnString.StartsWith("\\"))
+            if (returnString.StartsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 returnString = returnString.Substring(1);
             }
 
-            return returnString.Replace('\\', '/');
+            return returnString.Replace(Path.DirectorySeparatorChar, '/');
         }
 
 

@@ -31,12 +31,17 @@ namespace BelraTix.Net {
 	}
 	
 	public struct FileChangeAction {
+		public const int ADDED = 0;
+		public const int CHANGED = 1;
+		public const int DELETED = 2;
+		public const int CHANGEDTIME = 3;
+		public const int SENT = 4;
+		public const int REMOVED = 5;
+
 		public string path;
 		/// <summary>
-		/// Added(0)
-		/// Changed(1)
-		/// Deleted(2)
-		/// ChangedTime(3)
+		/// Added(0), Changed(1), Deleted(2) or ChangedTime(3) on the PC, done by the phone;
+		/// Sent(4, new or changed on the phone) or Removed(5, deleted on the phone), done by the PC
 		/// </summary>
 		public int action;
 		public string md5;

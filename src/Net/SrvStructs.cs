@@ -678,6 +678,10 @@ namespace BelraTix.Net {
 		public SCalEvent calevent;
 	}
 	
+	/// <summary>
+	/// A folder the phone syncs: its top-level name, which is also the subfolder's in the PC sync
+	/// folder.
+	/// </summary>
 	public struct DirEntry {
 		public string path;
 	}
