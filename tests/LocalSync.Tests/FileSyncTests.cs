@@ -158,7 +158,9 @@ namespace BelraTix.Tests
                     Assert.Equal("from the pc", Encoding.UTF8.GetString(data.read(11)));
                     Assert.Equal("0", data.ask("DONE", "Docs/pc.txt"));
                 }
+                int port = (int)phone.call("belratix.GetPort", rid);
                 Assert.Equal(0L, Convert.ToInt64(phone.callStruct("belratix.CommitRequest", rid)["rid"]));
+                Assert.False(AppHost.portOpen(port));
                 Assert.True(Directory.Exists(Path.Combine(dir, "Docs", "New")));
                 Assert.Equal(nw, File.ReadAllBytes(Path.Combine(dir, "Docs", "new.txt")));
                 Assert.Equal(T1, File.GetLastWriteTimeUtc(Path.Combine(dir, "Docs", "new.txt")));
