@@ -98,7 +98,7 @@ namespace BelraTix.Net
         }
 
         /// <summary>
-        /// Both indexes are inclusive, as in getChangeSubList.
+        /// Both indexes are inclusive, as in getChangeSubList; an empty range gives an empty array.
         /// </summary>
         public FileChangeAction[] getFileChangeSubList(int fromIndex, int toIndex)
         {
