@@ -297,7 +297,7 @@ namespace BelraTix.Net
                     SslStream sstr = new SslStream(s, false);
                     s = sstr;
                     sstr.AuthenticateAsServer(SslServer.Cert, false, SslProtocols.Default, false);
-                    SslServer.isSsl = true;
+                    SslServer.showNegotiatedParameters(sstr);
                 }
                 while (true)
                 {
