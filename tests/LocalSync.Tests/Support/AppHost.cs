@@ -81,8 +81,8 @@ namespace BelraTix.Tests.Support
                 ui(() => Main.Close());
             }
             catch (Exception) { }
-            // Under Mono the main loop does not always end when the main window closes after a
-            // modal dialog was shown; Exit ends it.
+            // Under Mono the main loop can lose its quit message to the Application.DoEvents of
+            // the log list (FMain) while the main window closes; Exit ends it.
             if (!main.Join(5000))
             {
                 Application.Exit();
