@@ -133,7 +133,7 @@ namespace Microsoft.Office.Interop.Outlook
     /// <summary>
     /// The items of a folder, 1-based.
     /// </summary>
-    public class Items : IEnumerable
+    public class Items
     {
         private readonly MAPIFolder folder;
 
@@ -174,17 +174,12 @@ namespace Microsoft.Office.Interop.Outlook
             it.InitNew();
             return it;
         }
-
-        public IEnumerator GetEnumerator()
-        {
-            return folder.items.ToList().GetEnumerator();
-        }
     }
 
     /// <summary>
     /// The master category list of the session, 1-based.
     /// </summary>
-    public class Categories : IEnumerable
+    public class Categories
     {
         private readonly Store store;
 
@@ -229,11 +224,6 @@ namespace Microsoft.Office.Interop.Outlook
         {
             store.Categories.Remove(find(Index));
             store.Persist();
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return store.Categories.ToList().GetEnumerator();
         }
 
         private Category find(object index)

@@ -420,7 +420,7 @@ namespace Microsoft.Office.Interop.Outlook
     /// <summary>
     /// The recipients of an appointment, 1-based.
     /// </summary>
-    public class Recipients : IEnumerable
+    public class Recipients
     {
         private readonly AppointmentItem owner;
 
@@ -464,11 +464,6 @@ namespace Microsoft.Office.Interop.Outlook
             owner.Alive();
             if (Index < 1 || Index > owner.recips.Count) throw Store.Error("Array index out of bounds.");
             owner.recips.RemoveAt(Index - 1);
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return owner.recips.ToList().GetEnumerator();
         }
     }
 

@@ -631,21 +631,6 @@ namespace Microsoft.Office.Interop.Outlook
             list = l;
         }
 
-        public int Count
-        {
-            get { return list.Count; }
-        }
-
-        public Attachment this[object Index]
-        {
-            get
-            {
-                int i = Convert.ToInt32(Index);
-                if (i < 1 || i > list.Count) throw Store.Error("Array index out of bounds.");
-                return list[i - 1];
-            }
-        }
-
         public IEnumerator GetEnumerator()
         {
             return list.GetEnumerator();

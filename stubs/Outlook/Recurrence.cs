@@ -428,7 +428,7 @@ namespace Microsoft.Office.Interop.Outlook
     /// <summary>
     /// The exceptions (changed or deleted occurrences) of a pattern, 1-based, by original date.
     /// </summary>
-    public class Exceptions : IEnumerable
+    public class Exceptions
     {
         private readonly List<Exception> list;
 
@@ -450,11 +450,6 @@ namespace Microsoft.Office.Interop.Outlook
                 if (i < 1 || i > list.Count) throw Store.Error("Array index out of bounds.");
                 return list[i - 1];
             }
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return list.GetEnumerator();
         }
     }
 
