@@ -543,7 +543,9 @@ namespace BelraTix
                     Visible = false;
             }
 
-            if (!Visible)
+            // Not while the form is being created: Mono, unlike Windows, would show the balloon of
+            // the hidden tray icon then.
+            if (!Visible && IsHandleCreated)
             {
                 notifier.ShowBalloonTip(2000, "Local Sync", Properties.Resources.lsync_running, ToolTipIcon.Info);
             }
