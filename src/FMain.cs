@@ -244,6 +244,13 @@ namespace BelraTix
 
         private void NetInit_NetEvent(IPAddress[] addresses, int port)
         {
+            // NormalServer raises this event from its own thread, so the work is handed to the UI
+            // thread.
+            if (InvokeRequired)
+            {
+                this.BeginInvoke(new NetInit.NetInitChangedHandler(NetInit_NetEvent), addresses, port);
+                return;
+            }
             // With no addresses, only the error text is shown, and the QR image and tooltip keep
             // their old values.
             if (addresses == null || addresses.Length == 0)
@@ -594,6 +601,8 @@ namespace BelraTix
         {
             // Marks the close as intended so FormClosing does not cancel it.
             explicitclose = true;
+            // The tray icon is hidden first; under Mono a shown icon can keep the process alive.
+            notifier.Visible = false;
             Close();
         }
 
