@@ -40,6 +40,7 @@ namespace BelraTix.Net
         private TcpListener listener;
         private List<TcpClient> clients = new List<TcpClient>();
         private object llock = new object();
+        private bool closed;
 
         public ProtFileSyncItem(SyncReqest sreq) : base(sreq)
         {
@@ -253,6 +254,7 @@ namespace BelraTix.Net
         {
             lock (llock)
             {
+                closed = true;
                 if (listener != null)
                 {
                     listener.Stop();
@@ -315,8 +317,12 @@ namespace BelraTix.Net
             }
             catch (Exception e)
             {
-                Logger.logMessage(Logger.Severity.ERROR, e.Message);
-                log.Error("file data connection", e);
+                // a connection that commit or abort closed is not an error
+                if (!closed)
+                {
+                    Logger.logMessage(Logger.Severity.ERROR, e.Message);
+                    log.Error("file data connection", e);
+                }
             }
             finally
             {

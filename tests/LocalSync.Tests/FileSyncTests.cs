@@ -150,17 +150,34 @@ namespace BelraTix.Tests
             {
                 long rid;
                 Assert.Equal("Docs/New:4 Docs/new.txt:4 Docs/pc.txt:0", sync(phone, "fs-job", phoneItems, out rid));
-                using (Data data = new Data(phone, rid))
+                var errors = new List<string>();
+                DateTime since = DateTime.Now;
+                // lines of earlier tests can still be on their way; they don't count
+                Logger.LogHandler onLog = (t, s, m, ssl) => { if (s == Logger.Severity.ERROR && t >= since) lock (errors) errors.Add(m); };
+                Logger.LogEvent += onLog;
+                try
                 {
-                    Assert.Equal("0", data.ask("MKDIR", "Docs/New"));
-                    Assert.Equal("0", data.put("Docs/new.txt", nw, T1));
-                    Assert.Equal("11", data.ask("GET", "Docs/pc.txt"));
-                    Assert.Equal("from the pc", Encoding.UTF8.GetString(data.read(11)));
-                    Assert.Equal("0", data.ask("DONE", "Docs/pc.txt"));
+                    using (Data data = new Data(phone, rid))
+                    {
+                        Assert.Equal("0", data.ask("MKDIR", "Docs/New"));
+                        Assert.Equal("0", data.put("Docs/new.txt", nw, T1));
+                        Assert.Equal("11", data.ask("GET", "Docs/pc.txt"));
+                        Assert.Equal("from the pc", Encoding.UTF8.GetString(data.read(11)));
+                        Assert.Equal("0", data.ask("DONE", "Docs/pc.txt"));
+                        // committed with the data connection still open: commit closes it
+                        int port = (int)phone.call("belratix.GetPort", rid);
+                        Assert.Equal(0L, Convert.ToInt64(phone.callStruct("belratix.CommitRequest", rid)["rid"]));
+                        Assert.False(AppHost.portOpen(port));
+                        Assert.ThrowsAny<Exception>(() => data.answer());
+                    }
+                    // that close is no error
+                    try { AppHost.waitFor(() => { lock (errors) return errors.Count > 0; }, 2); } catch (TimeoutException) { }
+                    Assert.Empty(errors);
                 }
-                int port = (int)phone.call("belratix.GetPort", rid);
-                Assert.Equal(0L, Convert.ToInt64(phone.callStruct("belratix.CommitRequest", rid)["rid"]));
-                Assert.False(AppHost.portOpen(port));
+                finally
+                {
+                    Logger.LogEvent -= onLog;
+                }
                 Assert.True(Directory.Exists(Path.Combine(dir, "Docs", "New")));
                 Assert.Equal(nw, File.ReadAllBytes(Path.Combine(dir, "Docs", "new.txt")));
                 Assert.Equal(T1, File.GetLastWriteTimeUtc(Path.Combine(dir, "Docs", "new.txt")));
