@@ -232,10 +232,11 @@ namespace BelraTix
         {
             try
             {
-                // Invoke blocks the logging thread until the UI thread has added the row. Any
-                // failure, such as a form without a window handle, drops the message without
+                // BeginInvoke runs the row on the UI thread even while the form's window is still
+                // being created, and EndInvoke blocks the logging thread until the row is added.
+                // Any failure, such as a form without a window handle, drops the message without
                 // logging it.
-                this.Invoke(new Logger.LogHandler(Logger_LogEventInvoked), t, severity, m, ssl);
+                this.EndInvoke(this.BeginInvoke(new Logger.LogHandler(Logger_LogEventInvoked), t, severity, m, ssl));
             }
             catch (Exception)
             {
@@ -246,11 +247,11 @@ namespace BelraTix
         {
             // NormalServer raises this event from its own thread, so the work is handed to the UI
             // thread.
-            if (InvokeRequired)
-            {
-                this.BeginInvoke(new NetInit.NetInitChangedHandler(NetInit_NetEvent), addresses, port);
-                return;
-            }
+            this.BeginInvoke(new NetInit.NetInitChangedHandler(netChangedDelegateMethod), addresses, port);
+        }
+
+        private void netChangedDelegateMethod(IPAddress[] addresses, int port)
+        {
             // With no addresses, only the error text is shown, and the QR image and tooltip keep
             // their old values.
             if (addresses == null || addresses.Length == 0)
