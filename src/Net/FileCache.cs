@@ -23,11 +23,11 @@ namespace BelraTix.Net
 			if (_instance != null)
 			{
 				Dictionary<string, FileCacheItem> tmp;
-				// Only the dictionary reference is taken under the lock; the entries are closed
+				// Only a copy of the dictionary is taken under the lock; the entries are closed
 				// outside it.
 				lock (_instance.itemslock)
 				{
-					tmp = _instance.items;
+					tmp = new Dictionary<string, FileCacheItem>(_instance.items);
 				}
 				foreach (FileCacheItem f in tmp.Values)
 				{

@@ -69,7 +69,8 @@ namespace BelraTix.Net
 					srv = null;
 				}
 
-				if (srvsocket != null) srvsocket.Close();
+				Socket s = srvsocket;
+				if (s != null) s.Close();
 
 				if (cli != null)
 				{
@@ -77,7 +78,8 @@ namespace BelraTix.Net
 					cli = null;
 				}
 
-				if (clisocket != null) clisocket.Close();
+				s = clisocket;
+				if (s != null) s.Close();
 			}
 			catch (Exception e)
 			{

@@ -104,10 +104,12 @@ namespace BelraTix.Net {
         /// <summary>
         /// Closing the control socket first unblocks the proxy thread's pending read, then the
         /// thread is aborted. Passing join as true waits for the thread to end, which is what
-        /// shutdown needs.
+        /// shutdown needs; the wait is outside forwarderlock, since the thread's finally stops the
+        /// proxy too.
         /// </summary>
         public static void stopproxy (bool join)
         {
+            Thread th;
             lock (forwarderlock) {
                 if (tcpcl != null) {
                     try {
@@ -116,14 +118,14 @@ namespace BelraTix.Net {
                     }
                 }
 
-                if (forwarderThread != null) {
-                    forwarderThread.Abort ();
-                    if (join) {
-                        forwarderThread.Join ();
-                    }
-                    forwarderThread = null;
+                th = forwarderThread;
+                forwarderThread = null;
+            }
+            if (th != null) {
+                th.Abort ();
+                if (join) {
+                    th.Join ();
                 }
-
             }
         }
 
@@ -216,6 +218,9 @@ namespace BelraTix.Net {
                     df.startthread ();
                 }
             } catch (Exception e) {
+                if (tcpc != null) {
+                    tcpc.Close ();
+                }
             }
         }
 

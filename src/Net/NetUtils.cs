@@ -31,21 +31,21 @@ namespace BelraTix.Net {
         /// <summary>
         /// Blocks until exactly len bytes have been read. A read returning 0 means the peer closed,
         /// and it raises ConnectionClosedException instead of returning a partial buffer. With len
-        /// 0 a single zero-length read still occurs.
+        /// 0 nothing is read.
         /// </summary>
         public static Boolean fillBuf (byte[] buffer, NetworkStream ns, int len)
         {
             int offs = 0;
             int rd = 0;
             int toread = len;
-            do {
+            while (toread > 0) {
                 rd = ns.Read (buffer, offs, toread);
                 if (rd == 0) {
                     throw new ConnectionClosedException ();
                 }
                 offs += rd;
                 toread -= rd;
-            } while (toread > 0);
+            }
             return true;
         }
 
@@ -54,14 +54,14 @@ namespace BelraTix.Net {
             int offs = 0;
             int rd = 0;
             int toread = len;
-            do {
+            while (toread > 0) {
                 rd = s.Read (buffer, offs, toread);
                 if (rd == 0) {
                     throw new ConnectionClosedException ();
                 }
                 offs += rd;
                 toread -= rd;
-            } while (toread > 0);
+            }
         }
         private byte[] buff = new byte[BIGBUFSIZE];
 

@@ -154,7 +154,9 @@ namespace BelraTix.Net {
             }
 
             // Streams are closed before client threads are aborted so their blocking reads fail
-            // and they can exit.
+            // and they can exit. The threads are aborted outside the lock, which their finally
+            // blocks take.
+            List<Thread> threads;
             lock (listlck) {
                 if (strlist != null) {
                     foreach (NetworkStream s in strlist) {
@@ -167,11 +169,12 @@ namespace BelraTix.Net {
                     strlist = null;
                 }
 
-                if (cllist != null) {
-                    foreach (Thread t in cllist) {
-                        t.Abort ();
-                    }
-                    cllist = null;
+                threads = cllist;
+                cllist = null;
+            }
+            if (threads != null) {
+                foreach (Thread t in threads) {
+                    t.Abort ();
                 }
             }
         }
@@ -262,9 +265,10 @@ namespace BelraTix.Net {
             }
             finally
             {
-                if (listener != null)
+                TcpListener l = listener;
+                if (l != null)
                 {
-                    listener.Stop();
+                    l.Stop();
                 }
                 
 				Port = 0;

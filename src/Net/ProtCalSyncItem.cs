@@ -348,7 +348,7 @@ namespace BelraTix.Net
                     bool isexception = false;
                     // propEv is null unless the device sent CalEvent details. In that case
                     // isexception stays false and no lookalike is searched for.
-                    if (propEv != null && propEv.scalevent.originaleventid >= 0)
+                    if (propEv != null && propEv.scalevent.originaleventid > 0)
                     {
                         isexception = true;
                     }

@@ -78,10 +78,10 @@ namespace BelraTix.Net
 					category = OController.Instance.changeCategory(cha.fid, categ);					
 					var l = from icateg in categlist where icateg.entryid.Equals(cha.fid) select icateg;
 					Category category0 = l.Count()==0 ? null : l.First();
-					if (category0!=null) category0.lastModificationTime = category.lastModificationTime;
+					if (category0!=null && category!=null) category0.lastModificationTime = category.lastModificationTime;
 					// Changing a category can give it a new entry id. The old entry and its sync
 					// log row are then dropped and the new one is tracked in their place.
-					if (!cha.fid.Equals(category.entryid)){
+					if (category!=null && !cha.fid.Equals(category.entryid)){
 						categlist.Remove(category0);
 						deleteCategory(cha);
 						categlist.Add(category);

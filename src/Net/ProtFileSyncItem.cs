@@ -298,7 +298,7 @@ namespace BelraTix.Net
                 {
                     SslStream sstr = new SslStream(s, false);
                     s = sstr;
-                    sstr.AuthenticateAsServer(SslServer.Cert, false, SslProtocols.Default, false);
+                    sstr.AuthenticateAsServer(SslServer.Cert, false, SslProtocols.Tls12, false);
                     SslServer.showNegotiatedParameters(sstr);
                 }
                 while (true)

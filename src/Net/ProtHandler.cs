@@ -6,16 +6,20 @@ namespace BelraTix.Net
     class ProtHandler
     {
         private static ProtHandler instance = null;
+        private static Object ilock = new object();
 
         public static ProtHandler Instance
         {
             get
             {
-                if (instance == null)
+                lock (ilock)
                 {
-                    instance = new ProtHandler();
+                    if (instance == null)
+                    {
+                        instance = new ProtHandler();
+                    }
+                    return instance;
                 }
-                return instance;
             }
         }
 
@@ -48,7 +52,7 @@ namespace BelraTix.Net
                     }
                 }
 
-                protItems = new Dictionary<long, ProtItem>();
+                protItems.Clear();
             }
         }
 

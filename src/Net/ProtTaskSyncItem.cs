@@ -495,7 +495,10 @@ namespace BelraTix.Net {
             SQLiteCommand cmd = new SQLiteCommand ("SELECT * FROM SYNCLOG WHERE TYPE=@type AND DEVICEID=@deviceid", con);
             cmd.Parameters.AddWithValue ("@type", sreq.type);
             cmd.Parameters.AddWithValue ("@deviceid", deviceid);
-            return cmd.ExecuteReader ();
+            SQLiteDataReader r = cmd.ExecuteReader ();
+            // With its reader open, the command is released when the reader is closed.
+            cmd.Dispose ();
+            return r;
         }
 
         /**

@@ -153,6 +153,7 @@ namespace BelraTix.Net {
 					serverThread = null;
 				}
 			}
+			List<Thread> threads;
 			lock(listlck) {
 				if (strlist!=null) {
 					foreach (SslStream sstr in strlist) {
@@ -163,11 +164,13 @@ namespace BelraTix.Net {
 					}
 					strlist = null;
 				}
-				if (cllist!=null) {
-					foreach (Thread clt in cllist) {
-						clt.Abort();
-					}
-					cllist = null;
+				threads = cllist;
+				cllist = null;
+			}
+			// Aborted outside the lock, which the client threads' finally blocks take.
+			if (threads!=null) {
+				foreach (Thread clt in threads) {
+					clt.Abort();
 				}
 			}
 		}
@@ -265,7 +268,7 @@ namespace BelraTix.Net {
 				
 				sstr.ReadTimeout = 1800000;
 				sstr.WriteTimeout = 15000;
-				sstr.AuthenticateAsServer(Cert,false,SslProtocols.Default,false);
+				sstr.AuthenticateAsServer(Cert,false,SslProtocols.Tls12,false);
 				showNegotiatedParameters(sstr);
 				while(true) {
 					string rd = NetUtils.receiveString(sstr);

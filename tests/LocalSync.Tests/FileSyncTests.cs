@@ -95,7 +95,7 @@ namespace BelraTix.Tests
                 if (ssl)
                 {
                     SslStream ss = new SslStream(s, false, (a, b, c, d) => true);
-                    ss.AuthenticateAsClient("localsync", null, SslProtocols.Tls, false);
+                    ss.AuthenticateAsClient("localsync", null, SslProtocols.Tls12, false);
                     s = ss;
                 }
             }

@@ -158,6 +158,23 @@ namespace BelraTix.Tests
             pa.Remove(1);
             Assert.Equal(new[] { "4:1" }, sync("categ-a", 2, 0, pa, 1));
             Assert.DoesNotContain(OController.Instance.getCategories(), c => c.text == "Garden");
+
+            // Changed on the phone, and removed in Outlook while the phone works through the list:
+            // no category is left, which the answer "" says.
+            pa[2] = new SCateg { text = "Pond", colorid = 3 };
+            sync("categ-a", 2, 0, pa, 2);
+            using (Phone p = new Phone())
+            {
+                long rid = Convert.ToInt64(p.callStruct("belratix.InitiateSyncRequest", new { uid = "categ-a", type = 2, conflwin = 0 })["rid"]);
+                p.call("belratix.InsertChangeItems", rid, new[] { new { id = 2L, action = 1 } });
+                p.call("belratix.InsertCategory", rid, 2L, pa[2]);
+                p.call("belratix.CalculateChangeList", rid);
+                AppHost.waitFor(() => (int)p.call("belratix.GetRequestStatus", rid) == 1);
+                var ca = (Dictionary<string, object>)((object[])p.call("belratix.GetChangeList", rid, 0, 0)).Single();
+                OController.Instance.deleteCategory((string)ca["fid"]);
+                Assert.Equal("", p.call("belratix.SetCategory", rid, ca, pa[2]));
+                p.call("belratix.AbortRequest", rid, true, "");
+            }
         }
     
         [Fact]

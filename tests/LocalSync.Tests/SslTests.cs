@@ -23,12 +23,12 @@ namespace BelraTix.Tests
 
         private static X509Certificate served;
 
-        private static Phone tlsPhone()
+        private static Phone tlsPhone(SslProtocols protocols = SslProtocols.Tls12)
         {
             return new Phone(SslServer.Port, s =>
             {
                 var ssl = new SslStream(s, false, (a, c, ch, e) => true);
-                ssl.AuthenticateAsClient("localhost", null, SslProtocols.Tls, false);
+                ssl.AuthenticateAsClient("localhost", null, protocols, false);
                 served = ssl.RemoteCertificate;
                 return ssl;
             });
@@ -66,6 +66,10 @@ namespace BelraTix.Tests
                 Assert.Equal("go", phone.callStruct("belratix.InitiateSyncRequest", new { uid = "ssl-paired", type = 10, conflwin = 0 })["text"]);
                 Assert.True(log.logged(Resources.request_registrationverification));
             }
+            // A client that offers nothing newer than TLS 1.0 is refused.
+            Assert.ThrowsAny<Exception>(() => tlsPhone(SslProtocols.Tls));
+            // The TLS streams' frames are read as a plain Stream; one of length 0 is an empty string.
+            Assert.Equal("", NetUtils.receiveString(new MemoryStream(new byte[3])));
         }
 
         [Fact]

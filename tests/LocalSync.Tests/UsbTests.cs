@@ -82,6 +82,9 @@ namespace BelraTix.Tests
                     c.ReceiveTimeout = 20000;
                     Assert.Equal("cntrlchan", receive(s));
                     Assert.Equal("0", receive(s));
+                    // An empty command, like any without a colon, ends the round.
+                    send(s, "");
+                    Assert.Equal("0", receive(s));
                     send(s, "7:xml");
                     Assert.Equal("7", receive(s));
                     byte[] call = FileUtils.encodeString("<?xml version=\"1.0\"?><methodCall><methodName>belratix.ServerInfo</methodName><params></params></methodCall>");
@@ -102,6 +105,15 @@ namespace BelraTix.Tests
                     Assert.Throws<EndOfStreamException>((Action)(() => { while (true) receive(s); }));
                 }
                 Assert.False(NetInit.isForwarderRunning());
+
+                // With the link up, as NetInit.destroy stops it when the program ends.
+                tick(true, true);
+                using (TcpClient c = phone.AcceptTcpClient())
+                {
+                    Assert.Equal("cntrlchan", receive(c.GetStream()));
+                    Assert.True(System.Threading.Tasks.Task.Run(() => NetInit.stopproxy(true)).Wait(10000));
+                    AppHost.waitFor(() => !app.ui(() => box.Checked));
+                }
             }
             finally
             {
