@@ -745,6 +745,7 @@ namespace BelraTix.Outl
 			{
 				Logger.logMessage(Logger.Severity.ERROR, Resources.dberror);
 				log.Error("fillCalEvent called with null input argument");
+				return;
 			}
 			
 			string outlookUserAddress = getOutlookUserAddress();
@@ -1223,6 +1224,8 @@ namespace BelraTix.Outl
                    			Outlook.AppointmentItem ai = e.AppointmentItem;
                    			if (ai == null){
                    				log.Error("excp.AppointmentItem was null");
+                   				releaseComObject(e);
+                   				continue;
                    			}
                    			this.fillCalEvent(ai, ref sce2);
                   			cc2 = new CalEvent(entryid2, ai.LastModificationTime.Ticks, sce2);
@@ -1838,7 +1841,7 @@ namespace BelraTix.Outl
             List<CalEvent> s = new List<CalEvent>();
             
 			Outlook.PropertyAccessor pa = ci.PropertyAccessor;
-            this.Ns.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar);
+            releaseComObject(this.Ns.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar));
             
             try
             {
@@ -1983,7 +1986,9 @@ namespace BelraTix.Outl
 						if (!outlookUserAddress.Equals(calevent.organizer,StringComparison.InvariantCultureIgnoreCase) && 
 						    Attendee.parseString(calevent.attendees).Count > 1){
 						    
-							tempfile = Path.GetTempFileName()+".ics";
+							tempfile = Path.GetTempFileName();
+							File.Delete(tempfile);
+							tempfile += ".ics";
 							i.SaveAs(tempfile, Outlook.OlSaveAsType.olICal);
 							Futil.FileUtils.changeOrganizer(tempfile,calevent.organizer);
 							object rai2 = Ns.OpenSharedItem(tempfile);
@@ -2229,6 +2234,8 @@ namespace BelraTix.Outl
 					Task t = new Task(task);
 					t.entryid= ti.EntryID;
 					t.lastModificationTime = ti.LastModificationTime.Ticks;
+					releaseComObject(folder);
+					releaseComObject(oit);
 					return t;
 				}
 				
@@ -2484,7 +2491,7 @@ namespace BelraTix.Outl
 	                    try
 	                    {
 	                        Outlook.AppointmentItem aiex = iep.AppointmentItem;
-	                        d = iep.AppointmentItem.Start;
+	                        d = aiex.Start;
 	                        releaseComObject(aiex);
 
 	                    }
