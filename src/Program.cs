@@ -25,6 +25,7 @@ namespace BelraTix
         private static FSplash splash;
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger("Program");
         private static object spllock = new Object();
+        private static bool splashclosed = false;
 
         private static void startSplash()
         {
@@ -32,6 +33,8 @@ namespace BelraTix
             // under the lock before Application.Run blocks.
             lock (spllock)
             {
+                if (splashclosed)
+                    return;
                 splash = new FSplash();
             }
 
@@ -42,6 +45,8 @@ namespace BelraTix
         {
             lock(spllock)
             {
+                // A splash thread that has not yet created its form sees this and shows none.
+                splashclosed = true;
                 if (splash == null) 
                     return;
             }

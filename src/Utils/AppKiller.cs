@@ -17,11 +17,14 @@ namespace BelraTix.Utils
         private static FKill killw;
         private static string phase = null;
         private static object spllock = new Object();
+        private static bool killwclosed = false;
 
         private static void startKillW()
         {
             lock (spllock)
             {
+                if (killwclosed)
+                    return;
                 killw = new FKill(Resources.app_ending);
             }
 
@@ -32,6 +35,8 @@ namespace BelraTix.Utils
         {
             lock (spllock)
             {
+                // A window thread that has not yet created its window sees this and shows none.
+                killwclosed = true;
                 if (killw == null)
                     return;
             }
