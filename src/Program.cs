@@ -150,7 +150,7 @@ namespace BelraTix
                     for (int i = 1; i < 3; i++)
                     {
                         bool f = false;
-                        OController o;
+                        OController o = null;
                         try
                         {
                             o = OController.Instance;
@@ -207,6 +207,9 @@ namespace BelraTix
                             }
                             else OController.LessMode = true;
                         }
+
+                        // An instance or a decided "Outlook missing" ends the attempts.
+                        if (o != null || f) break;
                     }
                 }
                 else
