@@ -69,6 +69,7 @@ namespace BelraTix.Utils
                         fpr.Kill();
                     }
                     catch (Exception) { }
+                    fpr.Dispose();
                     Logger.logMessage(Logger.Severity.ERROR, Resources.usberror + " (adb.exe): " + Resources.timeout);
                     return -1;
                 }
@@ -76,6 +77,8 @@ namespace BelraTix.Utils
             catch (Exception e)
             {
                 Logger.logMessage(Logger.Severity.ERROR, Resources.usberror + " (adb.exe): " + e.Message);
+                if (fpr != null)
+                    fpr.Dispose();
                 return -1;
             }
 
