@@ -68,6 +68,7 @@ namespace BelraTix
             }
 
             versioncheckthr = new Thread(new ThreadStart(checkfun));
+            versioncheckthr.IsBackground = true;
             versioncheckthr.Start();
 
             // The designer sets TopMost to true; it is cleared here once the splash is closed.
