@@ -114,8 +114,9 @@ namespace BelraTix.Model
 				// row id only once execInsert has returned.
 				Db.Dao.Instance.execNq("DELETE FROM DEVICES WHERE ID="+d.Id);
 				Logger.logMessage(Logger.Severity.ERROR, Properties.Resources.dberror +" "+ e.ToString());
+				// The pairing's commit reports the failure to the phone.
+				throw;
 			}
-			// Runs after a failed insert as well.
 			FMain.Instance.notifyDeviceFunc(new FMain.NewDeviceNotifyDelegate(FMain.Instance.NewDeviceImpl), d);
 		}
 
