@@ -65,7 +65,7 @@ namespace BelraTix.Outl
 		
 		public OController()
     	{
-			Outlook.NameSpace t = Ns;
+			_ = Ns;
     	}
 		
 		protected Microsoft.Office.Interop.Outlook.MAPIFolder GetDefaultFolder(Outlook.OlDefaultFolders folder){
@@ -151,13 +151,13 @@ namespace BelraTix.Outl
         {
             string msg = Properties.Resources.reading_outldata + " - " + Properties.Resources.notes;
 			lock(olock){
-	            List<Note> s = new List<Note>();
+	            List<Note> notes = new List<Note>();
 				
 	            Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderNotes);
-	            Outlook.Items calitems = folder.Items;
+	            Outlook.Items noteitems = folder.Items;
 	
 	            int i = 1;
-	            int itemCount = calitems.Count;
+	            int itemCount = noteitems.Count;
 				try{
 		            while (i <= itemCount)
 		            {
@@ -165,7 +165,7 @@ namespace BelraTix.Outl
 		                if (psi != null) psi.checkabort();
 		
 		                // Outlook Items are 1-based.
-		                object it = calitems[i];
+		                object it = noteitems[i];
 		                if (!(it is Outlook.NoteItem))
 		                {
 		                    releaseComObject(it);
@@ -176,16 +176,16 @@ namespace BelraTix.Outl
 		
 		                // Categories are stored with semicolons in the model, so commas are
 		                // converted on read.
-		                s.Add(new Note(nt.EntryID, nt.LastModificationTime.Ticks, nt.Body, nt.Categories.commasToSemis()));
+		                notes.Add(new Note(nt.EntryID, nt.LastModificationTime.Ticks, nt.Body, nt.Categories.commasToSemis()));
 		                releaseComObject(nt);
 		                i++;
 		            }
 				} finally {
-					releaseComObject(calitems);
+					releaseComObject(noteitems);
     				releaseComObject(folder);
 				}
 				
-	            return s.ToArray();
+	            return notes.ToArray();
 			}
         }
 		
@@ -364,7 +364,7 @@ namespace BelraTix.Outl
                 while (rs.Count > 0) rs.Remove(1);
             } else if (c.attendees.Length > 0) {
 
-                List<Attendee> oattd = new List<Attendee>();
+                List<Attendee> oldattendees = new List<Attendee>();
                 List<Attendee> newattendees = Attendee.parseString(c.attendees);
                 // When we organize, any attendee list forces an invitation send. Later steps may
                 // only refine -1, so this value stays.
@@ -380,23 +380,23 @@ namespace BelraTix.Outl
                     if (r.Type != (int)Outlook.OlMeetingRecipientType.olResource &&
                         email != null)
                     {
-                        bool ro = c.organizer.Equals(email, StringComparison.CurrentCultureIgnoreCase);
+                        bool isorg = c.organizer.Equals(email, StringComparison.CurrentCultureIgnoreCase);
                         Attendee a = new Attendee();
                         a.name = nz(r.Name); a.email = nz(email);
-                        a.relationship = ro ? 2 : 1;
+                        a.relationship = isorg ? 2 : 1;
                         a.atype = CalEvent.outlToAndrMeetingType(r.Type);
-                        a.status = CalEvent.outlToAndrResponseStatus(ro ? (int)Outlook.OlResponseStatus.olResponseAccepted : (int)r.MeetingResponseStatus);
+                        a.status = CalEvent.outlToAndrResponseStatus(isorg ? (int)Outlook.OlResponseStatus.olResponseAccepted : (int)r.MeetingResponseStatus);
                         if (outlookUserAddress.Equals(a.email,StringComparison.InvariantCultureIgnoreCase)){
 	                        a.status = CalEvent.outlToAndrResponseStatus((int) i.ResponseStatus);
                         }
                         
                         releaseComObject(r);
-                        oattd.Add(a);
+                        oldattendees.Add(a);
 
                     }
                 }
 
-                foreach (Attendee a in oattd)
+                foreach (Attendee a in oldattendees)
                 {
                     // This runs only for recipients already on the item that are missing from the
                     // incoming list. They are removed only when we are the organizer, because an
@@ -434,7 +434,7 @@ namespace BelraTix.Outl
                     
                     // Email matching ignores case, and a null email on either side never matches.
                     // An incoming attendee with a null email is therefore treated as new.
-                    if ((found=oattd.Find(tfa => a.email != null && tfa.email != null && a.email.Equals(tfa.email, StringComparison.CurrentCultureIgnoreCase))) == null)
+                    if ((found=oldattendees.Find(tfa => a.email != null && tfa.email != null && a.email.Equals(tfa.email, StringComparison.CurrentCultureIgnoreCase))) == null)
                     {
                     	if (a.email.Equals(organizerEmail,StringComparison.CurrentCultureIgnoreCase)){
                             // This only applies while needsSend is still -1. Once an invitation
@@ -448,7 +448,7 @@ namespace BelraTix.Outl
                     	rs.Add(a.email);
                         Outlook.Recipient r = rs[rs.Count];
                          r.Resolve();
-                        r.Type = (int)CalEvent.andrToOutlMeetingType(a.atype);
+                        r.Type = CalEvent.andrToOutlMeetingType(a.atype);
                          
                          // Adding a recipient turns a plain save into an invitation send, but only
                          // if nothing else has been decided yet.
@@ -526,8 +526,8 @@ namespace BelraTix.Outl
 	    					// dtstart converted into that zone. For example, a UTC instant is
 	    					// expressed as the zone's wall-clock time before being written.
 	    					DateTime start = DateUtils.StringToDate(c.dtstart);
-                            TimeZoneInfo t = TimeZoneInfo.FindSystemTimeZoneById(tzid);
-                            DateTime lstart = TimeZoneInfo.ConvertTime(start, t);
+                            TimeZoneInfo tzinfo = TimeZoneInfo.FindSystemTimeZoneById(tzid);
+                            DateTime lstart = TimeZoneInfo.ConvertTime(start, tzinfo);
                             
                             DateTime onlydate = DateUtils.OnlyDateFromDT(lstart);
 	    					if (!onlydate.Equals(rp.PatternStartDate)){
@@ -797,17 +797,17 @@ namespace BelraTix.Outl
         		c.attendees = "";
         	}else {
         		c.attendees = "";
-				Outlook.Recipients r = i.Recipients;
-        		for (int j = 0; j < r.Count; j++)
+				Outlook.Recipients rs = i.Recipients;
+        		for (int j = 0; j < rs.Count; j++)
         		{
-					Outlook.Recipient o = r[j+1];
-					string email = GetSenderSMTPAddress(o);
+					Outlook.Recipient r = rs[j+1];
+					string email = GetSenderSMTPAddress(r);
 					
 					// Resource recipients, and recipients without a resolvable address, are left
 					// out of the list.
-					if (o.Type != (int)Outlook.OlMeetingRecipientType.olResource && email != null && email.Length > 0) {
+					if (r.Type != (int)Outlook.OlMeetingRecipientType.olResource && email != null && email.Length > 0) {
 						bool isorg = c.organizer.Equals(email,StringComparison.CurrentCultureIgnoreCase);
-						int respstatus = (int) o.MeetingResponseStatus;
+						int respstatus = (int) r.MeetingResponseStatus;
 
 						// Our own status comes from the item's ResponseStatus, because the
 						// recipient entry does not carry it. When we organize, the status is
@@ -823,10 +823,10 @@ namespace BelraTix.Outl
 						// Each attendee is serialized as name|~email|~relationship|~type|~status,
 						// and attendees are joined with "|~~". Relationship is 2 for the organizer
 						// and 1 otherwise. Attendee.parseString must read the same layout.
-						string att = o.Name + "|~" +
+						string att = r.Name + "|~" +
 							email  + "|~" +
 								(isorg ? 2 : 1) + 
-								"|~" + CalEvent.outlToAndrMeetingType(o.Type) +
+								"|~" + CalEvent.outlToAndrMeetingType(r.Type) +
 									"|~" + CalEvent.outlToAndrResponseStatus(respstatus);
 						
 						if (c.attendees.Length == 0) {
@@ -834,10 +834,10 @@ namespace BelraTix.Outl
 						} else {
 							c.attendees += "|~~" + att;
 						}
-						releaseComObject(o);
+						releaseComObject(r);
 					}
         		}
-				releaseComObject(r);
+				releaseComObject(rs);
         	}
         	if (i.IsRecurring)
         	{
@@ -1057,7 +1057,7 @@ namespace BelraTix.Outl
         {
             string msg = Properties.Resources.reading_outldata + " - " + Properties.Resources.tasks;
 			lock(olock){
-				List<Task> s = new List<Task>();
+				List<Task> tasks = new List<Task>();
 				Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderTasks);
 	
 	            Outlook.Items taskitems = folder.Items;
@@ -1084,7 +1084,7 @@ namespace BelraTix.Outl
 							STask ste = new STask(true);
 	                        fillTask(ti, ref ste);
 							Task st = new Task(ti.EntryID, ti.LastModificationTime.Ticks, ste);
-							s.Add(st);
+							tasks.Add(st);
 							
 							Outlook.PropertyAccessor pa = null;
 							try{
@@ -1112,7 +1112,7 @@ namespace BelraTix.Outl
 					releaseComObject(taskitems);
 	            	releaseComObject(folder);
 				}
-                return s.ToArray();
+                return tasks.ToArray();
 			}
         }
 
@@ -1125,13 +1125,13 @@ namespace BelraTix.Outl
         {
             string msg = Properties.Resources.reading_outldata + " - " + Properties.Resources.contacts;
 			lock(olock){
-	            List<Contact> s = new List<Contact>();
+	            List<Contact> contacts = new List<Contact>();
 	
 	            Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderContacts);
-	            Outlook.Items calitems = folder.Items;
+	            Outlook.Items contactitems = folder.Items;
 	
 	            int i = 1;
-	            int itemCount = calitems.Count;
+	            int itemCount = contactitems.Count;
 	
 	            try
 	            {
@@ -1140,7 +1140,7 @@ namespace BelraTix.Outl
 	                    Logger.progress(msg, i, itemCount);
 	                    if (psi != null) psi.checkabort();
 	
-	                    object it = calitems[i];
+	                    object it = contactitems[i];
 	                    if (!(it is Outlook.ContactItem))
 	                    {
 	                        releaseComObject(it);
@@ -1155,7 +1155,7 @@ namespace BelraTix.Outl
 	                        SContact ctc = new SContact();
 	                        fillContact(ci, ref ctc);
 	                        Contact tc = new Contact(ci.EntryID, ci.LastModificationTime.Ticks, ctc);
-	                        s.Add(tc);
+	                        contacts.Add(tc);
 	
 	                        var birthDateAnnivEvents = this.getSpecialEventsForContact(ci);
 	                        if (attachspecialevents)
@@ -1187,11 +1187,11 @@ namespace BelraTix.Outl
 	            }
 	            finally
 	            {
-	                releaseComObject(calitems);
+	                releaseComObject(contactitems);
 	                releaseComObject(folder);
 	            }
 	
-	            return s.ToArray();
+	            return contacts.ToArray();
 			}
         }
 
@@ -1199,13 +1199,13 @@ namespace BelraTix.Outl
     	{
 			
 			
-			List<CalEvent> s = new List<CalEvent>();
+			List<CalEvent> events = new List<CalEvent>();
 			
 			
 			SCalEvent sce = new SCalEvent(true);
 			this.fillCalEvent(i, ref sce);
     		CalEvent cc = new CalEvent(i.EntryID, i.LastModificationTime.Ticks, sce);
-			s.Add(cc);
+			events.Add(cc);
 			if (i.IsRecurring && !parentonly){
 
 				Outlook.RecurrencePattern recp = i.GetRecurrencePattern();
@@ -1263,21 +1263,21 @@ namespace BelraTix.Outl
                     
 					
 					
-					s.Add(cc2);
+					events.Add(cc2);
 
 					releaseComObject(e);
                 }
 				releaseComObject(es);
 				releaseComObject(recp);
 			}
-			return s.ToArray();
+			return events.ToArray();
 		}
 		
 		public CalEvent[] getEvents(bool onlyspecial, ProtSyncItem psi)
         {
             string msg= Properties.Resources.reading_outldata + " - " + Properties.Resources.events;
 			lock(olock){
-				List<CalEvent> s = new List<CalEvent>();
+				List<CalEvent> events = new List<CalEvent>();
 	
 	            Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar);
 	            Outlook.Items calitems = folder.Items;
@@ -1302,7 +1302,7 @@ namespace BelraTix.Outl
 	                    
 	                    try{
 							if (!onlyspecial || ai.IsRecurring){
-								s.AddRange(this.getEvent(ai, false));
+								events.AddRange(this.getEvent(ai, false));
 							}
 	                    } catch (System.Runtime.InteropServices.COMException e)
 		                {
@@ -1318,7 +1318,7 @@ namespace BelraTix.Outl
 	                releaseComObject(calitems);
 	                releaseComObject(folder);
 	            }
-	            return s.ToArray();
+	            return events.ToArray();
 			}
         }
 		
@@ -1560,7 +1560,7 @@ namespace BelraTix.Outl
 					byte[] buffer = Convert.FromBase64String(c.photo);
 					fs = System.IO.File.Create(tempfile);
 					int buflen = buffer.Length;
-					fs.Write(buffer,0,buflen);
+					fs.Write(buffer,0,buffer.Length);
 					fs.Flush();
 					fs.Close();
 					fs = null;
@@ -1592,14 +1592,14 @@ namespace BelraTix.Outl
             {
 				
 				// A new recurring task arriving already completed is not given a pattern.
-				bool newritemclosed = newitem && task.status == 2 && task.isrecurring == 1; 
+				bool newritemclosed = newitem && task.status == (int)Outlook.OlTaskStatus.olTaskComplete && task.isrecurring == 1; 
 				// An open recurring task being completed has its pattern cleared first. Otherwise
 				// Outlook would generate the next occurrence instead of closing this one.
-				bool recuritemclosed = !newitem && ti.Status != Outlook.OlTaskStatus.olTaskComplete && task.status == 2 && ti.IsRecurring;
+				bool recuritemclosed = !newitem && ti.Status != Outlook.OlTaskStatus.olTaskComplete && task.status == (int)Outlook.OlTaskStatus.olTaskComplete && ti.IsRecurring;
 				
 				// A non-zero order marks a generated instance rather than the head of the series.
 				// Only the head (order 0) ever gets a recurrence pattern.
-				bool newitemnothead = newitem && task.status != 2 && task.isrecurring == 1 && task.order != 0;
+				bool newitemnothead = newitem && task.status != (int)Outlook.OlTaskStatus.olTaskComplete && task.isrecurring == 1 && task.order != 0;
 				
                 if (recuritemclosed
                 		||
@@ -1779,11 +1779,11 @@ namespace BelraTix.Outl
 			lock(olock){
 	
 	            Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderTasks);
-	            Outlook.Items itmns = folder.Items;
-	            Outlook.TaskItem i = itmns.Add(Outlook.OlItemType.olTaskItem) as Outlook.TaskItem;
+	            Outlook.Items items = folder.Items;
+	            Outlook.TaskItem i = items.Add(Outlook.OlItemType.olTaskItem) as Outlook.TaskItem;
 			
 	            fillTaskItem(i, task, true);
-	            releaseComObject(itmns);
+	            releaseComObject(items);
 				
 				
 	            // The due date is captured before Save, because saving a recurring task can move
@@ -1804,16 +1804,16 @@ namespace BelraTix.Outl
 		            // forward occurrence by occurrence, at most 5000 times, so a bad pattern
 		            // cannot loop forever.
 		            if (task.order == 0 && task.parid > 0 &&  i.DueDate != dueDate){
-		            	int max = 0;
+		            	int skips = 0;
 		            	if (regenerate){
 		            		i.DueDate = dueDate;
 		            		i.Save();
 		            	} else
 		            	{
 			            	while (i.DueDate < dueDate) {
-			            		max++;
+			            		skips++;
 			            		i.SkipRecurrence();
-			            		if (max > 5000) {
+			            		if (skips > 5000) {
 			            			log.Error("recurrence cycle is looping, loop aborted");
 			            			break;
 			            		}
@@ -1838,60 +1838,58 @@ namespace BelraTix.Outl
 
 		public List<CalEvent> getSpecialEventsForContact(Outlook.ContactItem ci)
         {
-            List<CalEvent> s = new List<CalEvent>();
+            List<CalEvent> specialevents = new List<CalEvent>();
             
 			Outlook.PropertyAccessor pa = ci.PropertyAccessor;
             releaseComObject(this.Ns.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar));
             
             try
             {
-            	object id = pa.BinaryToString(pa.GetProperty("http://schemas.microsoft.com/mapi/id/{00062004-0000-0000-C000-000000000046}/804D0102"));
-                Outlook.AppointmentItem raa = getEvent((string) id);
-                if (raa != null)
+            	string id = pa.BinaryToString(pa.GetProperty("http://schemas.microsoft.com/mapi/id/{00062004-0000-0000-C000-000000000046}/804D0102"));
+                Outlook.AppointmentItem ai = getEvent(id);
+                if (ai != null)
                 {
-                    CalEvent[] bday = this.getEvent(raa, true);
+                    CalEvent[] bday = this.getEvent(ai, true);
                     // A birthday or anniversary link must resolve to exactly one event; otherwise
                     // it is skipped.
                     if (bday.Length != 1){
                     	log.Debug("unexpected number of birthday events " + bday.Length);
                     } else {
                     	bday[0].action = ContactSpecialEventAction.DELETE_CONTACT_UPDATE_CALENDAR;
-                        s.Add(bday[0]);
+                        specialevents.Add(bday[0]);
                     }
                     
                 }
-                releaseComObject(raa);
+                releaseComObject(ai);
             }
             catch (Exception)
             { }
 
             try
             {
-            	object id = pa.BinaryToString(pa.GetProperty("http://schemas.microsoft.com/mapi/id/{00062004-0000-0000-C000-000000000046}/804E0102"));
-            	Outlook.AppointmentItem raa = getEvent((string)id);
-                if (raa != null)
+            	string id = pa.BinaryToString(pa.GetProperty("http://schemas.microsoft.com/mapi/id/{00062004-0000-0000-C000-000000000046}/804E0102"));
+            	Outlook.AppointmentItem ai = getEvent(id);
+                if (ai != null)
                 {
-                    CalEvent[] bday = this.getEvent(raa, true);
-                    if (bday.Length != 1){
-                    	log.Debug("unexpected number of anniversary events " + bday.Length);
+                    CalEvent[] anniv = this.getEvent(ai, true);
+                    if (anniv.Length != 1){
+                    	log.Debug("unexpected number of anniversary events " + anniv.Length);
                     } else {
-                    	bday[0].action = ContactSpecialEventAction.DELETE_CONTACT_UPDATE_CALENDAR_2;
-                        s.Add(bday[0]);
+                    	anniv[0].action = ContactSpecialEventAction.DELETE_CONTACT_UPDATE_CALENDAR_2;
+                        specialevents.Add(anniv[0]);
                     }
                 }
-                releaseComObject(raa);
+                releaseComObject(ai);
             }
             catch (Exception)
             { }
 			releaseComObject(pa);
-            return s;
+            return specialevents;
         }
 		
 		public Contact createContact(SContact contact, List<CalEvent> calevents, string bdentryids)
         {
 			lock(olock){
-				DateTime t = DateTime.Now;
-				t.AddSeconds(-2);
 	            Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderContacts);
 	            Outlook.ContactItem i = folder.Items.Add(Outlook.OlItemType.olContactItem) as Outlook.ContactItem;
 	
@@ -1899,16 +1897,16 @@ namespace BelraTix.Outl
 	            i.Save();
 	            releaseComObject(folder);
 				
-				CalEvent[] eevents = this.getSpecialEventsForContact(i).ToArray();
+				CalEvent[] specialevents = this.getSpecialEventsForContact(i).ToArray();
 				StringBuilder sb = new StringBuilder();
-				List<CalEvent> odeletet = new List<CalEvent>();
-				foreach (CalEvent ccev in eevents){
+				List<CalEvent> todelete = new List<CalEvent>();
+				foreach (CalEvent ccev in specialevents){
 					// Only yearly birthday or anniversary entries matching an incoming event not
 					// already linked are relinked. The duplicate Outlook created is then deleted.
 					if (ccev.scalevent.recurrencetype == (int) Outlook.OlRecurrenceType.olRecursYearly && ccev.scalevent.interval == 12){
 						foreach(CalEvent cc in calevents){
 							if (cc.equalsTc(ccev) && !bdentryids.Contains(cc.entryid)){
-								odeletet.Add(ccev);
+								todelete.Add(ccev);
 								Outlook.PropertyAccessor pa = i.PropertyAccessor;
 								try{
 									string tag = "http://schemas.microsoft.com/mapi/id/{00062004-0000-0000-C000-000000000046}/804D0102";
@@ -1928,10 +1926,10 @@ namespace BelraTix.Outl
 					}
 				}
 				
-				if (odeletet.Count > 0){
+				if (todelete.Count > 0){
 					Outlook.MAPIFolder efolder = this.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar);
 					
-					foreach(CalEvent cc in odeletet){
+					foreach(CalEvent cc in todelete){
 						
 						object ob = Ns.GetItemFromID(cc.entryid, efolder.StoreID);
 						if (ob != null){
@@ -1991,8 +1989,7 @@ namespace BelraTix.Outl
 							tempfile += ".ics";
 							i.SaveAs(tempfile, Outlook.OlSaveAsType.olICal);
 							Futil.FileUtils.changeOrganizer(tempfile,calevent.organizer);
-							object rai2 = Ns.OpenSharedItem(tempfile);
-							Outlook.MeetingItem mi = (Outlook.MeetingItem) rai2;
+							Outlook.MeetingItem mi = (Outlook.MeetingItem) Ns.OpenSharedItem(tempfile);
 							
 							Outlook.AppointmentItem aio =  mi.GetAssociatedAppointment(true);
 							releaseComObject(mi);
@@ -2052,7 +2049,7 @@ namespace BelraTix.Outl
 			lock(olock){
 				Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderNotes);
 	
-	            Outlook.NoteItem ti = null;
+	            Outlook.NoteItem nt = null;
 	            object ob=null;
 				try{
 					ob = Ns.GetItemFromID(entryid, folder.StoreID);
@@ -2062,14 +2059,14 @@ namespace BelraTix.Outl
 				}
 				if (ob == null) return;
 				if (ob is Outlook.NoteItem){
-					Outlook.NoteItem fti = (Outlook.NoteItem) ob;
-					if (fti.EntryID.Equals(entryid)){
-						ti = fti;
+					Outlook.NoteItem fnt = (Outlook.NoteItem) ob;
+					if (fnt.EntryID.Equals(entryid)){
+						nt = fnt;
 					}
 				}
-				if (ti != null){
-					Logger.logMessage(Logger.Severity.MESSAGE,String.Format(Resources.deleting_note,ti.Subject.nz()));
-					ti.Delete();
+				if (nt != null){
+					Logger.logMessage(Logger.Severity.MESSAGE,String.Format(Resources.deleting_note,nt.Subject.nz()));
+					nt.Delete();
 				}
 				releaseComObject(folder);
 				releaseComObject(ob);
@@ -2079,21 +2076,21 @@ namespace BelraTix.Outl
 		public void deleteCategory(String entryid){
 			lock(olock){
 	            Outlook.Categories cats = Ns.Categories;
-	            int cato=-1;
+	            int catindex=-1;
 	            for (int i = 1; i <= cats.Count; i++)
 	            {
 	                Outlook.Category ca = cats[i];
 	                if (ca.Name.Equals(entryid)){
-	                	cato = i;
+	                	catindex = i;
 	                	releaseComObject(ca);
 	                	break;
 	                }
 	                releaseComObject(ca);
 	                
 	            }
-	            if (cato > -1){
+	            if (catindex > -1){
 	            	Logger.logMessage(Logger.Severity.MESSAGE, Resources.deleting_category);
-	            	cats.Remove(cato);
+	            	cats.Remove(catindex);
 	            }
 	            releaseComObject(cats);
 			}
@@ -2140,7 +2137,7 @@ namespace BelraTix.Outl
 			lock(olock){
 				Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderNotes);
 	
-	            Outlook.NoteItem ti = null;
+	            Outlook.NoteItem nt = null;
 	            object oti=null;
 				try{
 					oti = Ns.GetItemFromID(entryid, folder.StoreID);
@@ -2149,22 +2146,22 @@ namespace BelraTix.Outl
 					return null;
 				}
 				if (oti is Outlook.NoteItem){
-					Outlook.NoteItem fti = (Outlook.NoteItem) oti;
-					if (fti.EntryID.Equals(entryid)){
-						ti = fti;
+					Outlook.NoteItem fnt = (Outlook.NoteItem) oti;
+					if (fnt.EntryID.Equals(entryid)){
+						nt = fnt;
 					}
 				}
-				if (ti == null){
+				if (nt == null){
 					releaseComObject(folder);
 					releaseComObject(oti);
 					return null; 
 				}
-				ti.Body = note.text;
-				ti.Categories = note.categories;
-		        ti.Save();
+				nt.Body = note.text;
+				nt.Categories = note.categories;
+		        nt.Save();
 		        Note n = new Note(note.text, note.categories);
-		        n.entryid = ti.EntryID;
-				n.lastModificationTime = ti.LastModificationTime.Ticks;
+		        n.entryid = nt.EntryID;
+				n.lastModificationTime = nt.LastModificationTime.Ticks;
 		        releaseComObject(folder);
 		        releaseComObject(oti);
 				return n;
@@ -2230,7 +2227,7 @@ namespace BelraTix.Outl
 				}
 				
 				//this item was recalled on the other side. Outlook may open tasks that no longer are in the root path. Disregard those
-				if (ti.Status == Outlook.OlTaskStatus.olTaskComplete && task.status == 2 && task.isrecurring == 1) {
+				if (ti.Status == Outlook.OlTaskStatus.olTaskComplete && task.status == (int)Outlook.OlTaskStatus.olTaskComplete && task.isrecurring == 1) {
 					Task t = new Task(task);
 					t.entryid= ti.EntryID;
 					t.lastModificationTime = ti.LastModificationTime.Ticks;
@@ -2255,7 +2252,7 @@ namespace BelraTix.Outl
 				
 				if (!duedate.Equals(ti.DueDate) && ti.IsRecurring && ti.Status != Outlook.OlTaskStatus.olTaskComplete) {
 					log.Debug("Modify event " + task.subject + " new due date = " + duedate + " existing = " + ti.DueDate);
-	            	int max = 0;
+	            	int skips = 0;
 	            	// Same realignment as in createTask, but driven by the incoming regenerate
 	            	// flag.
 	            	if (task.rregenerate == 1){
@@ -2263,9 +2260,9 @@ namespace BelraTix.Outl
 	            		ti.Save();
 	            	} else {
 		            	while (ti.DueDate < duedate) {
-		            		max++;
+		            		skips++;
 		            		ti.SkipRecurrence();
-		            		if (max > 5000) {
+		            		if (skips > 5000) {
 		            			log.Error("recurrence cycle is looping, loop aborted");
 		            			break;
 		            		}
@@ -2283,7 +2280,7 @@ namespace BelraTix.Outl
 			lock(olock){
 				Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderContacts);
 	
-	            Outlook.ContactItem ti = null;
+	            Outlook.ContactItem ci = null;
 	            object oi=null;
 				try{
 					oi = Ns.GetItemFromID(entryid, folder.StoreID);
@@ -2292,21 +2289,21 @@ namespace BelraTix.Outl
 					return null;
 				}
 				if (oi is Outlook.ContactItem){
-					Outlook.ContactItem fti = (Outlook.ContactItem) oi;
-					if (fti.EntryID.Equals(entryid)){
-						ti = fti;
+					Outlook.ContactItem fci = (Outlook.ContactItem) oi;
+					if (fci.EntryID.Equals(entryid)){
+						ci = fci;
 					}
 				}
-					if (ti == null){
+					if (ci == null){
 						releaseComObject(oi);
 						releaseComObject(folder);
 						return null; 
 					}
-				fillContactItem(ti, contact);
-				ti.Save();
+				fillContactItem(ci, contact);
+				ci.Save();
 				BelraTix.Model.Contact c = new BelraTix.Model.Contact(contact);
-				c.entryid= ti.EntryID;
-				c.lastModificationTime = ti.LastModificationTime.Ticks;
+				c.entryid= ci.EntryID;
+				c.lastModificationTime = ci.LastModificationTime.Ticks;
 		        releaseComObject(oi);
 		        releaseComObject(folder);
 				return c;
@@ -2318,7 +2315,7 @@ namespace BelraTix.Outl
         {
         	Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar);
 
-            Outlook.AppointmentItem ti = null;
+            Outlook.AppointmentItem ai = null;
             object oi=null;
 			try{
 				oi = Ns.GetItemFromID(entryid, folder.StoreID);
@@ -2327,18 +2324,18 @@ namespace BelraTix.Outl
 				return null;
 			}
 			if (oi is Outlook.AppointmentItem){
-				Outlook.AppointmentItem fti = (Outlook.AppointmentItem) oi;
-				if (fti.EntryID.Equals(entryid)){
-					ti = fti;
+				Outlook.AppointmentItem fai = (Outlook.AppointmentItem) oi;
+				if (fai.EntryID.Equals(entryid)){
+					ai = fai;
 				}
 			}
-			if (ti == null){
+			if (ai == null){
 				releaseComObject(oi);
 				releaseComObject(folder);
 				return null; 
 			}
             releaseComObject(folder);
-            return ti;
+            return ai;
         }
 
         /// <summary>
@@ -2358,7 +2355,7 @@ namespace BelraTix.Outl
 	            Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar);
 	
 				
-				Outlook.AppointmentItem ti = null;
+				Outlook.AppointmentItem ai = null;
 				object oi=null;
 				try{
 					oi = Ns.GetItemFromID(origentryid, folder.StoreID);
@@ -2367,12 +2364,12 @@ namespace BelraTix.Outl
 					return null;
 				}
 				if (oi is Outlook.AppointmentItem){
-					Outlook.AppointmentItem fti = (Outlook.AppointmentItem) oi;
-					if (fti.EntryID.Equals(origentryid)){
-						ti = fti;
+					Outlook.AppointmentItem fai = (Outlook.AppointmentItem) oi;
+					if (fai.EntryID.Equals(origentryid)){
+						ai = fai;
 					}
 				}
-				if (ti == null){
+				if (ai == null){
 					releaseComObject(oi);
 					releaseComObject(folder);
 					return null; 
@@ -2384,14 +2381,14 @@ namespace BelraTix.Outl
 					
 					// This is captured before filling, because the fill may remove every recipient
 					// while a response or update still has to go out.
-					bool hasExisingRecipients = ti.RequiredAttendees.nz().Length > 0 || 
-	            		ti.OptionalAttendees.nz().Length > 0 || calevent.attendees.Length > 0;
-	            	int status = fillCalEventItem(ti, calevent,0);
+					bool hasExisingRecipients = ai.RequiredAttendees.nz().Length > 0 || 
+	            		ai.OptionalAttendees.nz().Length > 0 || calevent.attendees.Length > 0;
+	            	int status = fillCalEventItem(ai, calevent,0);
 	            	
 	            	if (status == -100 && SendAppointments) {
-	            		ti.Send();
+	            		ai.Send();
 	            	} else {
-	            		ti.Save();
+	            		ai.Save();
 	            	}
             		
 	            	bool fillevent = false;
@@ -2404,14 +2401,14 @@ namespace BelraTix.Outl
                             //update ai so that mi doesn't hook to do shenanigans
                             try
                             {
-		            		finalReleaseComObject(ti);
-		            		ti = (Outlook.AppointmentItem) Ns.GetItemFromID(origentryid, folder.StoreID);
+		            		finalReleaseComObject(ai);
+		            		ai = (Outlook.AppointmentItem) Ns.GetItemFromID(origentryid, folder.StoreID);
                             }
                             catch (Exception e )
                             {
                                 log.Error("could not reload ai", e);
                             }
-		            		mi = ti.Respond((Outlook.OlMeetingResponse) status , true);
+		            		mi = ai.Respond((Outlook.OlMeetingResponse) status , true);
 	            			
 	            		}
 	            		
@@ -2434,7 +2431,7 @@ namespace BelraTix.Outl
 	            	// Declining can delete the item, in which case reading it throws. A decline
 	            	// then yields the ";del;" marker instead of a stored event.
 	            	try{
-						string dummy = ti.Subject;
+						string dummy = ai.Subject;
 	            	} catch (Exception)
 					{
 						//deleted by responding to the meeting.
@@ -2450,8 +2447,8 @@ namespace BelraTix.Outl
 	            		t = new CalEvent(";del;", 0 , new SCalEvent(true));
 	            	} else {
 						t = new CalEvent(calevent);
-						t.entryid= ti.EntryID;
-						t.lastModificationTime = ti.LastModificationTime.Ticks;
+						t.entryid= ai.EntryID;
+						t.lastModificationTime = ai.LastModificationTime.Ticks;
 	            	}
 	            	
 		            releaseComObject(oi);
@@ -2460,29 +2457,28 @@ namespace BelraTix.Outl
 	            }
 				
 	            //not tested all cases
-	            long l = Convert.ToInt64(date);
 	            // Ticks were stored in UTC; GetOccurrence expects the local original start time.
-	            DateTime d = new DateTime(l, DateTimeKind.Utc).ToLocalTime();
+	            DateTime d = new DateTime(Convert.ToInt64(date), DateTimeKind.Utc).ToLocalTime();
 
 	            // An occurrence id on a non-recurring appointment cannot be resolved, so the same
 	            // deletion marker is returned.
-	            if (!ti.IsRecurring)
+	            if (!ai.IsRecurring)
 	            {
-	            	Logger.logMessage(Logger.Severity.ERROR, String.Format(Resources.unknown_event_delete,ti.Subject,d));
+	            	Logger.logMessage(Logger.Severity.ERROR, String.Format(Resources.unknown_event_delete,ai.Subject,d));
 	            	CalEvent t =  new CalEvent(";del;", 0 , new SCalEvent(true));
-		            releaseComObject(ti);
+		            releaseComObject(ai);
 		            releaseComObject(folder);
 	            	return t;
 	            }
 
-	            Outlook.RecurrencePattern rip = ti.GetRecurrencePattern();
-				Outlook.Exceptions ieps = rip.Exceptions;
-	            for (int i2 = 1; i2 <= ieps.Count; i2++)
+	            Outlook.RecurrencePattern rp = ai.GetRecurrencePattern();
+				Outlook.Exceptions es = rp.Exceptions;
+	            for (int j = 1; j <= es.Count; j++)
 	            {
-	                Outlook.Exception iep = ieps[i2];
+	                Outlook.Exception ex = es[j];
 	                // A moved occurrence is found by its original date. Its current start is what
 	                // GetOccurrence needs.
-	                if (iep.OriginalDate.Equals(d))
+	                if (ex.OriginalDate.Equals(d))
 	                {
 	                	//something is wrong with in exchange, sometimes the appointmentitem returned by exception
 	                	//is NOT the same as returned by GetOccurence
@@ -2490,7 +2486,7 @@ namespace BelraTix.Outl
 	
 	                    try
 	                    {
-	                        Outlook.AppointmentItem aiex = iep.AppointmentItem;
+	                        Outlook.AppointmentItem aiex = ex.AppointmentItem;
 	                        d = aiex.Start;
 	                        releaseComObject(aiex);
 
@@ -2502,25 +2498,25 @@ namespace BelraTix.Outl
 
 	                    }
 	                }
-	                releaseComObject(iep);
+	                releaseComObject(ex);
 	            }
-				releaseComObject(ieps);
+				releaseComObject(es);
 				
 				Outlook.AppointmentItem oc = null;
                 try{
-	                oc = rip.GetOccurrence(d);
+	                oc = rp.GetOccurrence(d);
 	            } catch (Exception e)
 	            {
                     if (calevent.deleted == 0)
                     {
-                        log.Error("Could not find occurence at :" + d + " for event: " + ti.Subject, e);
-                        Logger.logMessage(Logger.Severity.ERROR, String.Format(Resources.unknown_event, ti.Subject, d));
+                        log.Error("Could not find occurence at :" + d + " for event: " + ai.Subject, e);
+                        Logger.logMessage(Logger.Severity.ERROR, String.Format(Resources.unknown_event, ai.Subject, d));
                     }
                     else
                     {
                         //this may be because the recurring event is removed also on other side
                         //till we support removing recurring events all in one, this is a normal condition
-                        Logger.logMessage(Logger.Severity.WARNING, String.Format(Resources.unknown_event, ti.Subject, d));
+                        Logger.logMessage(Logger.Severity.WARNING, String.Format(Resources.unknown_event, ai.Subject, d));
                     }
 	            }
 				
@@ -2534,8 +2530,8 @@ namespace BelraTix.Outl
 	            }
 	            else
 	            {
-	            	bool hasExisingRecipients = ti.RequiredAttendees.nz().Length > 0 || 
-	            		ti.OptionalAttendees.nz().Length > 0 || calevent.attendees.Length > 0;
+	            	bool hasExisingRecipients = ai.RequiredAttendees.nz().Length > 0 || 
+	            		ai.OptionalAttendees.nz().Length > 0 || calevent.attendees.Length > 0;
 	            	bool myOrg = false;
 	            	int deliver = -1;
 	            	if (calevent.deleted == 1){
@@ -2569,18 +2565,18 @@ namespace BelraTix.Outl
                                     
 		            				d = oc.Start;
 		            				finalReleaseComObject (oc);
-		            				oc = rip.GetOccurrence(d);
+		            				oc = rp.GetOccurrence(d);
 		            			} catch (Exception e){
                                     if (calevent.deleted == 0)
                                     {
-                                        log.Error("Could not find occurence at :" + d + " for event: " + ti.Subject, e);
-                                        Logger.logMessage(Logger.Severity.ERROR, String.Format(Resources.unknown_event, ti.Subject, d));
+                                        log.Error("Could not find occurence at :" + d + " for event: " + ai.Subject, e);
+                                        Logger.logMessage(Logger.Severity.ERROR, String.Format(Resources.unknown_event, ai.Subject, d));
                                     }
                                     else
                                     {
                                         //this may be because the recurring event is removed also on other side
                                         //till we support removing recurring events all in one, this is a normal condition
-                                        Logger.logMessage(Logger.Severity.WARNING, String.Format(Resources.unknown_event, ti.Subject, d));
+                                        Logger.logMessage(Logger.Severity.WARNING, String.Format(Resources.unknown_event, ai.Subject, d));
                                     }
 		            			}
 								
@@ -2628,7 +2624,7 @@ namespace BelraTix.Outl
 					try{
 						// The occurrence is fetched once more for its modification time. It may be
 						// gone after a decline, and the result then keeps what it had.
-						oc = rip.GetOccurrence(d);
+						oc = rp.GetOccurrence(d);
 						result.lastModificationTime = oc.LastModificationTime.Ticks;
 
 					} catch (Exception e)
@@ -2637,15 +2633,15 @@ namespace BelraTix.Outl
 						log.Debug("could not get occurence due to error", e);
 					}
 
-					result.parentEvent = ti.EntryID;
+					result.parentEvent = ai.EntryID;
 					// The parent's modification time is reported as id, so the caller sees that
 					// the series changed too.
-					result.id = ti.LastModificationTime.Ticks;
+					result.id = ai.LastModificationTime.Ticks;
 					if (oc != null) releaseComObject(oc);
 	            }
 	            
-				releaseComObject(rip);
-	            releaseComObject(ti);
+				releaseComObject(rp);
+	            releaseComObject(ai);
 	            releaseComObject(folder);
 				return result;
 	
@@ -2656,7 +2652,7 @@ namespace BelraTix.Outl
 			lock(olock){
 				Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderContacts);
 	
-	            Outlook.ContactItem ti = null;
+	            Outlook.ContactItem ci = null;
 	            object oit=null;
 				try{
 					oit = Ns.GetItemFromID(entryid, folder.StoreID);
@@ -2667,14 +2663,14 @@ namespace BelraTix.Outl
 				if (oit == null) return;
 				
 				if (oit is Outlook.ContactItem){
-					Outlook.ContactItem fti = (Outlook.ContactItem) oit;
-					if (fti.EntryID.Equals(entryid)){
-						ti = fti;
+					Outlook.ContactItem fci = (Outlook.ContactItem) oit;
+					if (fci.EntryID.Equals(entryid)){
+						ci = fci;
 					}
 				}
-					if (ti != null){
-						Logger.logMessage(Logger.Severity.MESSAGE,String.Format(Resources.deleting_contact,ti.FirstName.nz(),ti.LastName.nz()));
-				        ti.Delete();
+					if (ci != null){
+						Logger.logMessage(Logger.Severity.MESSAGE,String.Format(Resources.deleting_contact,ci.FirstName.nz(),ci.LastName.nz()));
+				        ci.Delete();
 				    }
 				releaseComObject(folder);
 				releaseComObject(oit);
@@ -2694,51 +2690,51 @@ namespace BelraTix.Outl
 				
 				Outlook.MAPIFolder folder = GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar);
 	            
-	            Outlook.AppointmentItem ti = null;
-	            object otio=null;
+	            Outlook.AppointmentItem ai = null;
+	            object oi=null;
 				try{
-					otio = Ns.GetItemFromID(entryid, folder.StoreID);
+					oi = Ns.GetItemFromID(entryid, folder.StoreID);
 				} catch (Exception) {
 					releaseComObject(folder);
 					return;
 				}
-				if (otio == null) return;
-				if (otio is Outlook.AppointmentItem){
-					Outlook.AppointmentItem fti = (Outlook.AppointmentItem) otio;
-					if (fti.EntryID.Equals(entryid)){
-						ti = fti;
+				if (oi == null) return;
+				if (oi is Outlook.AppointmentItem){
+					Outlook.AppointmentItem fai = (Outlook.AppointmentItem) oi;
+					if (fai.EntryID.Equals(entryid)){
+						ai = fai;
 					}
 				}
-				if (ti != null) {
+				if (ai != null) {
 					// Only whole appointments are deleted; removing a single occurrence is only
 					// logged.
 					if (datestr == null)
 		            {
-		                Logger.logMessage(Logger.Severity.MESSAGE,String.Format(Resources.deleting_calevent,ti.Subject.nz()));
-		                Outlook.Recipients recs= ti.Recipients;
-		                int l = recs.Count;
+		                Logger.logMessage(Logger.Severity.MESSAGE,String.Format(Resources.deleting_calevent,ai.Subject.nz()));
+		                Outlook.Recipients recs= ai.Recipients;
+		                int reccount = recs.Count;
 		                releaseComObject(recs);
 		                try{
-			                if (l > 0 ){
+			                if (reccount > 0 ){
 			                	// A cancellation goes out only for meetings with recipients that
 			                	// have not ended yet.
-			                	if (sendifapplicable && SendAppointments && ti.End > DateTime.Now) {
-			                		ti.MeetingStatus = Outlook.OlMeetingStatus.olMeetingCanceled;
-			                		ti.Send();
+			                	if (sendifapplicable && SendAppointments && ai.End > DateTime.Now) {
+			                		ai.MeetingStatus = Outlook.OlMeetingStatus.olMeetingCanceled;
+			                		ai.Send();
 			                	}
 			                }
-			            } catch (Exception m){
-			            	log.Error("could not send deletion",m);
+			            } catch (Exception e){
+			            	log.Error("could not send deletion",e);
 			            }
-		                ti.Delete();
+		                ai.Delete();
 		            }
 		            else
 		            {
-		                Logger.logMessage(Logger.Severity.WARNING,String.Format(Resources.occurence_not_deleted,ti.Subject.nz()));
+		                Logger.logMessage(Logger.Severity.WARNING,String.Format(Resources.occurence_not_deleted,ai.Subject.nz()));
 		            }
 				}
 				releaseComObject(folder);
-				releaseComObject(otio);
+				releaseComObject(oi);
 			}
         }
 
@@ -2820,10 +2816,10 @@ namespace BelraTix.Outl
 		        	//user may be remote also even if sync is onsite, outlook doesn't care if we are connected
 		        	if (ae.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry ||
 		        	    ae.AddressEntryUserType == Outlook.OlAddressEntryUserType.olExchangeRemoteUserAddressEntry){
-			            Outlook.ExchangeUser signee = ae.GetExchangeUser();
-			            if (signee !=null){
-				            string exchangeUserAddress = signee.PrimarySmtpAddress;
-				            releaseComObject(signee);
+			            Outlook.ExchangeUser exuser = ae.GetExchangeUser();
+			            if (exuser !=null){
+				            string exchangeUserAddress = exuser.PrimarySmtpAddress;
+				            releaseComObject(exuser);
 				            return exchangeUserAddress.nz();
 			            } else {
 							log.Warn("could not resolve exchange user " + ae.Name.nz());
