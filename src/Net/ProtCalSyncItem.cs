@@ -10,6 +10,7 @@ using BelraTix.Utils;
 using BelraTix.Db;
 using BelraTix.Outl;
 using BelraTix.Net;
+using BelraTix.Forms;
 
 namespace BelraTix.Net
 {
@@ -55,9 +56,9 @@ namespace BelraTix.Net
             }
 
             IEnumerable<CalEvent> clist = eventlist.Where(calevent => calevent.entryid.Equals(entryid));
-            CalEvent clse = clist.Count()==0 ? null : clist.First();            
+            CalEvent ev = clist.Count()==0 ? null : clist.First();            
                         
-            if (clse == null) 
+            if (ev == null) 
             {
                 if (verbose)
                 {
@@ -69,22 +70,22 @@ namespace BelraTix.Net
 
             if (verbose)
             {
-                Model.Logger.logMessage( Model.Logger.Severity.MESSAGE, string.Format(Properties.Resources.sending_calevent, clse.scalevent.title, clse.scalevent.getRealDtStartAsString())) ;
+                Model.Logger.logMessage( Model.Logger.Severity.MESSAGE, string.Format(Properties.Resources.sending_calevent, ev.scalevent.title, ev.scalevent.getRealDtStartAsString())) ;
             }
 
-            if (clse.parentEvent != null && clse.scalevent.originaleventid <= 0)
+            if (ev.parentEvent != null && ev.scalevent.originaleventid <= 0)
             {
-                clist = eventlist.Where(calevent => calevent.entryid.Equals(clse.parentEvent));
-                CalEvent cparse = clist.Count()==0 ? null : clist.First();
-                if (cparse != null)
+                clist = eventlist.Where(calevent => calevent.entryid.Equals(ev.parentEvent));
+                CalEvent parent = clist.Count()==0 ? null : clist.First();
+                if (parent != null)
                 {
-                    clse.scalevent.originaleventid = cparse.iid;
+                    ev.scalevent.originaleventid = parent.iid;
                 }
                 else
                 {
                     if (verbose)
                     {
-                        log.Error("Protocol error, cannot find recurrent parent event for id " + clse.parentEvent + ", event title " + clse.scalevent.title);
+                        log.Error("Protocol error, cannot find recurrent parent event for id " + ev.parentEvent + ", event title " + ev.scalevent.title);
                     }
                     if (verbose)
                     {
@@ -93,7 +94,7 @@ namespace BelraTix.Net
                 }
             }
 
-            return new CalEventData(0, clse.scalevent);
+            return new CalEventData(0, ev.scalevent);
         }
 
         /// <summary>
@@ -107,14 +108,14 @@ namespace BelraTix.Net
             }
 
             var clist = eventlist.Where(calevent => calevent.entryid.Equals(entryid));
-            CalEvent clse = clist.Count()==0 ? null : clist.First();
+            CalEvent ev = clist.Count()==0 ? null : clist.First();
 
-            if (clse == null)
+            if (ev == null)
             {
                 return -1;
             }
 
-            return clse.lastModificationTime;
+            return ev.lastModificationTime;
         }
 
         /// <summary>
@@ -123,9 +124,9 @@ namespace BelraTix.Net
         public override void postPairAction(ChangeAction cha)
         {
             var ievents = eventlist.Where(ievent => ievent.entryid.Equals(cha.fid));
-            CalEvent ievent1 = ievents.Count()==0 ? null : ievents.First();
+            CalEvent ev = ievents.Count()==0 ? null : ievents.First();
 
-            if (ievent1 == null)
+            if (ev == null)
             {
                 log.Warn("could not find calendar event with event id " + cha.fid);
                 return;
@@ -133,13 +134,13 @@ namespace BelraTix.Net
 
             if (cha.id > 0)
             {
-                ievent1.iid = cha.id;
+                ev.iid = cha.id;
             }
         }
 
         public string setCalEvent(ChangeAction cha, SCalEvent calevent)
         {
-            CalEvent cle = null;
+            CalEvent ev = null;
 
             try
             {
@@ -148,34 +149,33 @@ namespace BelraTix.Net
                 // parent cannot be found, or creation throws, ";del;" is returned.
                 if (cha.fid == null || cha.fid.Length == 0)
                 {
-                    CalEvent pcle = null;
+                    CalEvent parent = null;
                     if (calevent.originaleventid > 0)
                     {
-                        var ple = eventlist.Where(cevent => cevent.iid == calevent.originaleventid);
-                        CalEvent tpcle = ple.Count()==0 ? null : ple.First();
-                        if (tpcle == null)
+                        var parents = eventlist.Where(cevent => cevent.iid == calevent.originaleventid);
+                        parent = parents.Count()==0 ? null : parents.First();
+                        if (parent == null)
                         {
                             log.Error("Protocol error, cannot find recurrenct parent event for id " + calevent.originaleventid + ", event title " + calevent.title);
                             Model.Logger.logMessage(Model.Logger.Severity.ERROR, Properties.Resources.proterror);
                             return ";del;";
                         }
-                        pcle = tpcle;
                     }
 
                     try
                     {
-                        cle = OController.Instance.createEvent(pcle, calevent);
+                        ev = OController.Instance.createEvent(parent, calevent);
                     }
                     catch (Exception) {
                         return ";del;";
                     }
-                    eventlist.Add(cle);
+                    eventlist.Add(ev);
 
                 }
                 else
                 {
-                    cle = OController.Instance.changeEvent(cha.fid, calevent);
-                    if (cle == null)
+                    ev = OController.Instance.changeEvent(cha.fid, calevent);
+                    if (ev == null)
                     {
                         log.Warn("could not change event, stopping calendar sync, fid: " + cha.fid);
                         // An empty return means the change failed.
@@ -184,30 +184,30 @@ namespace BelraTix.Net
 
                     // A changed entry id, or the ";del;" marker, makes the old history row
                     // invalid. A new row is written only when the event survives under a new id.
-                    if (cle.entryid.Equals(";del;") || !cha.fid.Equals(cle.entryid))
+                    if (ev.entryid.Equals(";del;") || !cha.fid.Equals(ev.entryid))
                     {
                         Dao.Instance.deleteSyncLogItem(sreq.type, cha.fid, deviceid);
                     }
 
-                    if (!cha.fid.Equals(cle.entryid) && !cle.entryid.Equals(";del;"))
+                    if (!cha.fid.Equals(ev.entryid) && !ev.entryid.Equals(";del;"))
                     {
                         Dao.Instance.execInsert("SYNCLOG", new string[] {"TYPE", "IID", "VER", "ENTRYID", "DEVICEID"}
-                        , new Object[] {sreq.type, cha.id, cle.lastModificationTime, cle.entryid, deviceid});
+                        , new Object[] {sreq.type, cha.id, ev.lastModificationTime, ev.entryid, deviceid});
                     }
 
-                    var eevents = eventlist.Where(ievent => ievent.entryid.Equals(cha.fid));
-                    CalEvent ievent1 = eevents.Count()==0 ? null : eevents.First();
+                    var matches = eventlist.Where(ievent => ievent.entryid.Equals(cha.fid));
+                    CalEvent cached = matches.Count()==0 ? null : matches.First();
 
                     // The cached copy takes on the new id and time, so later lookups by entry id
                     // and version see the current state.
-                    if (ievent1 != null && cle != null)
+                    if (cached != null && ev != null)
                     {
-                        ievent1.lastModificationTime = cle.lastModificationTime;
-                        ievent1.entryid = cle.entryid;
+                        cached.lastModificationTime = ev.lastModificationTime;
+                        cached.entryid = ev.entryid;
 
-                        if (cle.parentEvent != null)
+                        if (ev.parentEvent != null)
                         {
-                            Dao.Instance.updateSyncLogItem(cle.id, sreq.type, deviceid, cle.parentEvent);
+                            Dao.Instance.updateSyncLogItem(ev.id, sreq.type, deviceid, ev.parentEvent);
                         }
                     }
                 }
@@ -219,13 +219,13 @@ namespace BelraTix.Net
                 throw e;
             }
 
-            if (cle == null)
+            if (ev == null)
             {
                 return "";
             }
             else
             {
-                return cle.entryid;
+                return ev.entryid;
             }
         }
 
@@ -263,7 +263,7 @@ namespace BelraTix.Net
             // leaves it at 1.
             foreach (CalEvent calevent in events)
             {
-                calevent.action = 1;
+                calevent.action = ProtSyncItem.CHANGED;
             }
 
             // A count of 0 starts without history. Every stored row for this type and device is
@@ -292,36 +292,36 @@ namespace BelraTix.Net
                     long ver = reader.GetInt64(3);
                     string entryid = reader.GetString(4);
                     var cevents = events.Where(calevent => calevent.entryid.Equals(entryid));
-                    CalEvent calevent1 = cevents.Count()==0 ? null : cevents.First();
+                    CalEvent ev = cevents.Count()==0 ? null : cevents.First();
 
-                    if (calevent1 == null)
+                    if (ev == null)
                     {
                         CalEvent calevent = new CalEvent();
                         calevent.id = id;
                         calevent.iid = iid;
                         calevent.entryid = entryid;
-                        calevent.action = 2;
+                        calevent.action = ProtSyncItem.REMOVED;
                         events.Add(calevent);
                     }
                     else 
                     {
-                        if (calevent1.action == 2) // delete, do nothing because we have already prepared that for sending
+                        if (ev.action == ProtSyncItem.REMOVED) // delete, do nothing because we have already prepared that for sending
                         {
                             // skip 
                         }
                         else
                         {
-                            calevent1.id = id;
-                            calevent1.iid = iid;
+                            ev.id = id;
+                            ev.iid = iid;
                             // An event whose modification time differs from the stored version is
                             // a change. An equal time means no change since the last sync.
-                            if (ver != calevent1.lastModificationTime)
+                            if (ver != ev.lastModificationTime)
                             {
-                                calevent1.action = 1; // change
+                                ev.action = ProtSyncItem.CHANGED; // change
                             }
                             else
                             {
-                                calevent1.action = 0; // no change
+                                ev.action = ProtSyncItem.SYNCED; // no change
                             }
                         }
                     }
@@ -336,14 +336,14 @@ namespace BelraTix.Net
             // mention.
             foreach (ProtSyncItem.ChItem chitem in chitems)
             {
-                var sfe = events.Where(calevent => calevent.iid == chitem.id);
-                CalEvent ievent = sfe.Count()==0 ? null : sfe.First();
+                var matches = events.Where(calevent => calevent.iid == chitem.id);
+                CalEvent ievent = matches.Count()==0 ? null : matches.First();
 
                 if (ievent == null) // event do not exist at target device
                 {
-                    CalEvent propEv = chitem.details != null && chitem.details is CalEvent ? chitem.details as CalEvent : null;
+                    CalEvent propEv = chitem.details as CalEvent;
 
-                    CalEvent ieventp = null;
+                    CalEvent lookalike = null;
                     // find local event equal to remote event, but not on remote
                     bool isexception = false;
                     // propEv is null unless the device sent CalEvent details. In that case
@@ -357,32 +357,32 @@ namespace BelraTix.Net
                         // Only a live local event that has no history row (id still 0) may be
                         // paired with a remote one by content. This keeps one local event from
                         // being bound to two remote items.
-                        var sfep = events.Where(calevent => calevent.equalsTc(propEv) && (calevent.action != 2) && (calevent.id == 0));
-                        ieventp = sfep.Count()==0 ? null : sfep.First();                        
+                        var lookalikes = events.Where(calevent => calevent.equalsTc(propEv) && (calevent.action != ProtSyncItem.REMOVED) && (calevent.id == 0));
+                        lookalike = lookalikes.Count()==0 ? null : lookalikes.First();                        
                     }
 
-                    if (ieventp == null)
+                    if (lookalike == null)
                     {
-                        if (chitem.action == 1) // change
+                        if (chitem.action == ProtSyncItem.ChItem.CHANGE_MODIFIED) // change
                         {
-                            rvAdd(rv, new ChangeAction(chitem.id, "", 3), isexception); // create
+                            rvAdd(rv, new ChangeAction(chitem.id, "", ChangeAction.ACTION_PUT), isexception); // create
                         }
-                        else if (chitem.action == 2) // delete
+                        else if (chitem.action == ProtSyncItem.ChItem.CHANGE_REMOVED) // delete
                         {
-                            rvAdd(rv, new ChangeAction(chitem.id, "", 4), false);
+                            rvAdd(rv, new ChangeAction(chitem.id, "", ChangeAction.ACTION_DELETELOCAL), false);
                         }
 
                     }
                     else 
                     { // event do not exist at host device either, but simillar event exist
-                        if (chitem.action == 1) // change
+                        if (chitem.action == ProtSyncItem.ChItem.CHANGE_MODIFIED) // change
                         {
-                            rvAdd(rv, new ChangeAction(chitem.id, ieventp.entryid, 1), isexception); // change
-                            events.Remove(ieventp);
+                            rvAdd(rv, new ChangeAction(chitem.id, lookalike.entryid, ChangeAction.ACTION_UPDATE), isexception); // change
+                            events.Remove(lookalike);
                         }
-                        else if (chitem.action == 2) // delete
+                        else if (chitem.action == ProtSyncItem.ChItem.CHANGE_REMOVED) // delete
                         {
-                            rvAdd(rv, new ChangeAction(chitem.id, "", 4), false); // nothing to do
+                            rvAdd(rv, new ChangeAction(chitem.id, "", ChangeAction.ACTION_DELETELOCAL), false); // nothing to do
                         }
                     }
                 }
@@ -390,67 +390,67 @@ namespace BelraTix.Net
                 {
                     // A ';' in the entry id marks the local event as a recurring exception.
                     bool isexcep = ievent.entryid.Contains(';');                    
-                    if (chitem.action == 1) // change
+                    if (chitem.action == ProtSyncItem.ChItem.CHANGE_MODIFIED) // change
                     {
-                        if (ievent.action == 0) // no change
+                        if (ievent.action == ProtSyncItem.SYNCED) // no change
                         {
-                            rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, 3), isexcep); // change
+                            rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, ChangeAction.ACTION_PUT), isexcep); // change
                         }
-                        else if (ievent.action == 1) // change on the other device
+                        else if (ievent.action == ProtSyncItem.CHANGED) // change on the other device
                         {
                             // A change on both sides is settled by conflwin: 0 keeps the device
                             // version (code 3), and any other value sends the local version (code
                             // 2).
-                            if (sreq.conflwin == 0) // target
+                            if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P) // target
                             {
-                                rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, 3), isexcep); // change
+                                rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, ChangeAction.ACTION_PUT), isexcep); // change
                             }
                             else // this device                        
                             {
-                                rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, 2), isexcep); // change here 
+                                rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, ChangeAction.ACTION_GET), isexcep); // change here 
                             }
                         }
-                        else if (ievent.action == 2) // event is deleted on the other device
+                        else if (ievent.action == ProtSyncItem.REMOVED) // event is deleted on the other device
                         {
-                            if (sreq.conflwin == 0) // target device will win
+                            if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P) // target device will win
                             {
                                 // Deleted here but changed on the device, with the device winning:
                                 // the local entry's step is put first and recreation follows.
                                 // Because of front insertion, a non-exception recreate ends up
                                 // ahead of the delete in the list.
-                                rvAdd(rv, new ChangeAction(0, ievent.entryid, 4), false);
-                                rvAdd(rv, new ChangeAction(chitem.id, "", 3), isexcep); // create again here
+                                rvAdd(rv, new ChangeAction(0, ievent.entryid, ChangeAction.ACTION_DELETELOCAL), false);
+                                rvAdd(rv, new ChangeAction(chitem.id, "", ChangeAction.ACTION_PUT), isexcep); // create again here
                             }
                             else // this device - change on target device should be verified, because this event is changed on this device
                             {
-                                rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, 4), false); // deleted on target device
+                                rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, ChangeAction.ACTION_DELETELOCAL), false); // deleted on target device
                             }
                         }
                     }
-                    else if (chitem.action == 2) // delete
+                    else if (chitem.action == ProtSyncItem.ChItem.CHANGE_REMOVED) // delete
                     {
-                        if (ievent.action == 0) // no change
+                        if (ievent.action == ProtSyncItem.SYNCED) // no change
                         {
-                            rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, 4), false); // delete
+                            rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, ChangeAction.ACTION_DELETELOCAL), false); // delete
                         }
-                        else if (ievent.action == 1) // change on the other device but delete here
+                        else if (ievent.action == ProtSyncItem.CHANGED) // change on the other device but delete here
                         {
-                            if (sreq.conflwin == 0) // target device will win
+                            if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P) // target device will win
                             {
-                                rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, 4), false);
+                                rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, ChangeAction.ACTION_DELETELOCAL), false);
                             }
                             else // this device will win
                             {
                                 // Deleted on the device but changed here, with this side winning:
                                 // the device's delete is dropped and the local event is resent
                                 // under id 0.
-                                rvAdd(rv, new ChangeAction(chitem.id, "", 4), false);
-                                rvAdd(rv, new ChangeAction(0, ievent.entryid, 2), isexcep); // resend
+                                rvAdd(rv, new ChangeAction(chitem.id, "", ChangeAction.ACTION_DELETELOCAL), false);
+                                rvAdd(rv, new ChangeAction(0, ievent.entryid, ChangeAction.ACTION_GET), isexcep); // resend
                             }
                         }
-                        else if (ievent.action == 2) // already deleted
+                        else if (ievent.action == ProtSyncItem.REMOVED) // already deleted
                         {
-                            rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, 4), false); // nothing to do
+                            rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, ChangeAction.ACTION_DELETELOCAL), false); // nothing to do
                         }
                     }
 
@@ -465,18 +465,18 @@ namespace BelraTix.Net
             // front, so parents come before their exceptions.
             foreach (CalEvent ievent in events)
             {
-                if (ievent.action == 0) // ignore not changed
+                if (ievent.action == ProtSyncItem.SYNCED) // ignore not changed
                 {
                     continue;
                 }
 
                 if (ievent.entryid.Contains(';') || ievent.scalevent.originaleventid > 0)
                 {
-                    rv.Add(new ChangeAction(ievent.iid, ievent.entryid, ievent.action == 1 ? 2 : 4));
+                    rv.Add(new ChangeAction(ievent.iid, ievent.entryid, ievent.action == ProtSyncItem.CHANGED ? ChangeAction.ACTION_GET : ChangeAction.ACTION_DELETELOCAL));
                 }
                 else
                 {
-                    rv.Insert(0, new ChangeAction(ievent.iid, ievent.entryid, ievent.action == 1 ? 2 : 4));
+                    rv.Insert(0, new ChangeAction(ievent.iid, ievent.entryid, ievent.action == ProtSyncItem.CHANGED ? ChangeAction.ACTION_GET : ChangeAction.ACTION_DELETELOCAL));
                 }
             }
 
@@ -489,22 +489,22 @@ namespace BelraTix.Net
             {
                 for (int i = 0; i < rv.Count; i++)
                 {
-                    if (rv[i].action == 3) // local change
+                    if (rv[i].action == ChangeAction.ACTION_PUT) // local change
                     {
                         if (rv[i].fid.Length == 0)
                         {
                             ChangeAction cha = rv[i];
-                            cha.action = 4; // delete
+                            cha.action = ChangeAction.ACTION_DELETELOCAL; // delete
                             rv[i] = cha;
                         }
                         else
                         {
                             ChangeAction cha = rv[i];
-                            cha.action = 2; // remote change
+                            cha.action = ChangeAction.ACTION_GET; // remote change
                             rv[i] = cha;
                         }
                     }
-                    else if (rv[i].action == 4 && rv[i].fid.Length != 0) // remote delete (which never happen, but in case of)
+                    else if (rv[i].action == ChangeAction.ACTION_DELETELOCAL && rv[i].fid.Length != 0) // remote delete (which never happen, but in case of)
                     {
                         ChangeAction cha = rv[i];
                         string fid = cha.fid;
@@ -512,7 +512,7 @@ namespace BelraTix.Net
                         rv[i] = cha;
 
                         cha = new ChangeAction();
-                        cha.action = 2; // remote change
+                        cha.action = ChangeAction.ACTION_GET; // remote change
                         cha.fid = fid;
                         cha.id = 0;
                         rv.Add(cha);

@@ -31,8 +31,8 @@ namespace BelraTix.Net
 		/// </summary>
 		public override long getVerForEntryId(string entryid){
 			if (categlist==null) return -1;
-			var l = from categ in categlist where categ.entryid.Equals(entryid) select categ;
-			Category category = l.Count()==0 ? null : l.First();
+			var matches = from categ in categlist where categ.entryid.Equals(entryid) select categ;
+			Category category = matches.Count()==0 ? null : matches.First();
 			if (category==null) return -1;
 			return category.lastModificationTime;
 		}
@@ -47,8 +47,8 @@ namespace BelraTix.Net
 		{
 			if (categlist == null) return new CategoryData(-1, Resources.dberror, 0);
 			
-			var l = from categ in categlist where categ.entryid.Equals(entryid) select categ;
-			Category category = l.Count()==0 ? null : l.First();
+			var matches = from categ in categlist where categ.entryid.Equals(entryid) select categ;
+			Category category = matches.Count()==0 ? null : matches.First();
 			
 			if (category == null) return new CategoryData(-1, Resources.dberror, 0);
 			if (verbose) {
@@ -76,13 +76,13 @@ namespace BelraTix.Net
 					categlist.Add(category);
 				}else{
 					category = OController.Instance.changeCategory(cha.fid, categ);					
-					var l = from icateg in categlist where icateg.entryid.Equals(cha.fid) select icateg;
-					Category category0 = l.Count()==0 ? null : l.First();
-					if (category0!=null && category!=null) category0.lastModificationTime = category.lastModificationTime;
+					var matches = from icateg in categlist where icateg.entryid.Equals(cha.fid) select icateg;
+					Category old = matches.Count()==0 ? null : matches.First();
+					if (old!=null && category!=null) old.lastModificationTime = category.lastModificationTime;
 					// Changing a category can give it a new entry id. The old entry and its sync
 					// log row are then dropped and the new one is tracked in their place.
 					if (category!=null && !cha.fid.Equals(category.entryid)){
-						categlist.Remove(category0);
+						categlist.Remove(old);
 						deleteCategory(cha);
 						categlist.Add(category);
 					}
@@ -101,8 +101,8 @@ namespace BelraTix.Net
 		/// not reported again as deleted.
 		/// </summary>
 		public void deleteCategory(ChangeAction cha){
-			var l = from categ in categlist where categ.entryid.Equals(cha.fid) select categ;
-			Category category = l.Count()==0 ? null : l.First();
+			var matches = from categ in categlist where categ.entryid.Equals(cha.fid) select categ;
+			Category category = matches.Count()==0 ? null : matches.First();
 			if (category!=null) OController.Instance.deleteCategory(cha.fid);
 			
 			Dao.Instance.deleteSyncLogItem(sreq.type, cha.fid, deviceid);
@@ -136,8 +136,8 @@ namespace BelraTix.Net
 					var lastmodiftime = reader.GetInt64(3);
 					var entryid = reader.GetString(4);
 					
-					var l = from categ in list where categ.entryid.Equals(entryid) select categ;
-					Category category = l.Count()==0 ? null : l.First();
+					var matches = from categ in list where categ.entryid.Equals(entryid) select categ;
+					Category category = matches.Count()==0 ? null : matches.First();
 					
 					// A sync log row with no local category means it was deleted locally since the
 					// last sync. It is marked ACTION_ADDTOPOCKET and, if nothing on the device
@@ -171,54 +171,54 @@ namespace BelraTix.Net
 				if (conn!=null) conn.Close();
 			}
 			
-			foreach (ProtSyncItem.ChItem i in chitems)
+			foreach (ProtSyncItem.ChItem chitem in chitems)
 			{
-				var l = from categ in list where categ.iid == i.id select categ;
-				Category category = l.Count()==0 ? null : l.First();
+				var matches = from categ in list where categ.iid == chitem.id select categ;
+				Category category = matches.Count()==0 ? null : matches.First();
 				
 				if (category==null)
 				{
 					// The device item is unknown by id, so fall back to a content match against
 					// local categories that were never logged (id==0). This pairs items that
 					// already exist on both sides instead of duplicating them.
-					var l2 = from categ in list where i.details!=null && i.details is Category && 
-						categ.equalsTc(i.details as Category) && categ.action!=Category.ACTION_ADDTOPOCKET && categ.id==0 
+					var lookalikes = from categ in list where chitem.details!=null && chitem.details is Category && 
+						categ.equalsTc(chitem.details as Category) && categ.action!=Category.ACTION_ADDTOPOCKET && categ.id==0 
 						select categ;
-					Category category2 = l2.Count()==0 ? null : l2.First();
-					if (category2==null){
-						if (i.action == ProtSyncItem.ChItem.MODIFY){
-							returnlist.Add(new ChangeAction(i.id,"",ChangeAction.ADD)); //pocket doesn't have => ADD
-						}else if (i.action == ProtSyncItem.ChItem.DELETE){
-							returnlist.Add(new ChangeAction(i.id,"",ChangeAction.DEL)); //pocket that hasn't...
+					Category lookalike = lookalikes.Count()==0 ? null : lookalikes.First();
+					if (lookalike==null){
+						if (chitem.action == ProtSyncItem.ChItem.MODIFY){
+							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.ADD)); //pocket doesn't have => ADD
+						}else if (chitem.action == ProtSyncItem.ChItem.DELETE){
+							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.DEL)); //pocket that hasn't...
 						}
 					}else{
-						if (i.action == ProtSyncItem.ChItem.MODIFY){
-							returnlist.Add(new ChangeAction(i.id,category2.entryid,ChangeAction.UPDATE));
+						if (chitem.action == ProtSyncItem.ChItem.MODIFY){
+							returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.UPDATE));
 							// For a content match, UPDATE links the two and is always sent first;
 							// the second action says which side's data wins the conflict.
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
-								returnlist.Add(new ChangeAction(i.id,category2.entryid,ChangeAction.ADD));
+								returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.ADD));
 							}else{
-								returnlist.Add(new ChangeAction(i.id,category2.entryid,ChangeAction.MODIFY));
+								returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.MODIFY));
 							}
 							// Removing the matched category keeps the final loop from also sending
 							// it as a new item.
-							list.Remove(category2);
-						}else if (i.action == ProtSyncItem.ChItem.DELETE){
-							returnlist.Add(new ChangeAction(i.id,"",ChangeAction.DEL));
+							list.Remove(lookalike);
+						}else if (chitem.action == ProtSyncItem.ChItem.DELETE){
+							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.DEL));
 						}
 					}
 				}else{
 					//The pocket has this category
 					
-					if (i.action == ProtSyncItem.ChItem.MODIFY){
+					if (chitem.action == ProtSyncItem.ChItem.MODIFY){
 						if (category.action == Category.ACTION_NOTHING){
-							returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.ADD));
+							returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ADD));
 						}else if (category.action == Category.ACTION_MODIFIED){
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
-								returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.ADD));
+								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ADD));
 							}else{
-								returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.MODIFY));
+								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.MODIFY));
 							}
 						}else if (category.action == Category.ACTION_ADDTOPOCKET){
 							// Deleted locally but changed on the device: with the device winning,
@@ -226,27 +226,27 @@ namespace BelraTix.Net
 							// re-added as new; otherwise the device copy is deleted.
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
 								returnlist.Add(new ChangeAction(0,category.entryid, ChangeAction.DEL));
-								returnlist.Add(new ChangeAction(i.id,"", ChangeAction.ADD));
+								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.ADD));
 							}else{
 								//option: conflictwin - outlook
-								returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.DEL));
 							}
 						}
-					}else if (i.action == ProtSyncItem.ChItem.DELETE){
+					}else if (chitem.action == ProtSyncItem.ChItem.DELETE){
 						if (category.action == Category.ACTION_NOTHING){
-							returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.DEL));
+							returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.DEL));
 						}else if (category.action == Category.ACTION_MODIFIED){
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
-								returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.DEL));
 							}else{
 								// Deleted on the device but changed locally: with the local side
 								// winning, the device deletion is confirmed and the local copy is
 								// pushed back with id 0, i.e. as a new item.
-								returnlist.Add(new ChangeAction(i.id,"", ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.DEL));
 								returnlist.Add(new ChangeAction(0,category.entryid, ChangeAction.MODIFY));
 							}
 						}else if (category.action == Category.ACTION_ADDTOPOCKET){
-							returnlist.Add(new ChangeAction(i.id,category.entryid, ChangeAction.DEL));
+							returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.DEL));
 						}
 					}
 					list.Remove(category);

@@ -42,8 +42,8 @@ namespace BelraTix.Net
 		{
 			if (contactlist == null) return new ContactData(-1, new SContact(true));
 			
-			var l = from icont in contactlist where icont.entryid.Equals(entryid) select icont;
-			Contact contact = l.Count()==0 ? null : l.First();
+			var matches = from icont in contactlist where icont.entryid.Equals(entryid) select icont;
+			Contact contact = matches.Count()==0 ? null : matches.First();
 			
 			if (contact == null) return new ContactData(-1, new SContact(true));
 			if (verbose) {
@@ -75,17 +75,17 @@ namespace BelraTix.Net
 			}else{
 				ncontact = OController.Instance.changeContact(cha.fid, contact);
 				
-				var l = from icont in contactlist where icont.entryid.Equals(cha.fid) select icont;
-				Contact contact0 = l.Count()==0 ? null : l.First();
-				if (contact0!=null) contact0.lastModificationTime = ncontact.lastModificationTime;
+				var matches = from icont in contactlist where icont.entryid.Equals(cha.fid) select icont;
+				Contact old = matches.Count()==0 ? null : matches.First();
+				if (old!=null) old.lastModificationTime = ncontact.lastModificationTime;
 				// A new entry id after the change means the item was replaced. The fresh object is
 				// reread from the mail client, and the old entry and its log row are dropped.
 				if (!cha.fid.Equals(ncontact.entryid)){
-					contactlist.Remove(contact0);
-					Contact oldcontact = OController.Instance.getContact(ncontact.entryid);
-					oldcontact.entryid = ncontact.entryid;
+					contactlist.Remove(old);
+					Contact fresh = OController.Instance.getContact(ncontact.entryid);
+					fresh.entryid = ncontact.entryid;
 					deleteContact(cha);
-					contactlist.Add(oldcontact);
+					contactlist.Add(fresh);
 				}
 			}
 			if (ncontact==null) return "";
@@ -94,8 +94,8 @@ namespace BelraTix.Net
 		
 		public override long getVerForEntryId(string entryid){
 			if (contactlist==null) return -1;
-			var connect = from icont in contactlist where icont.entryid.Equals(entryid) select icont;
-			Contact contact = connect.Count()==0 ? null : connect.First();
+			var matches = from icont in contactlist where icont.entryid.Equals(entryid) select icont;
+			Contact contact = matches.Count()==0 ? null : matches.First();
 			if (contact==null) return -1;
 			return contact.lastModificationTime;
 		}
@@ -104,8 +104,8 @@ namespace BelraTix.Net
 		/// The sync log row is removed even if the local contact no longer exists.
 		/// </summary>
 		public void deleteContact(ChangeAction cha){
-			var l = from icont in contactlist where icont.entryid.Equals(cha.fid) select icont;
-			Contact contact = l.Count()==0 ? null : l.First();
+			var matches = from icont in contactlist where icont.entryid.Equals(cha.fid) select icont;
+			Contact contact = matches.Count()==0 ? null : matches.First();
 			if (contact!=null) OController.Instance.deleteContact(cha.fid);
 			
 			Dao.Instance.deleteSyncLogItem(sreq.type, cha.fid, deviceid);
@@ -126,11 +126,11 @@ namespace BelraTix.Net
 
 			// Concatenated event ids of all current contacts; setContact passes and extends this
 			// string.
-			var sbbd = new StringBuilder () ;
+			var allEventIds = new StringBuilder () ;
 			foreach (Contact contact in contactlist) {
-				sbbd.Append (Ut.nz (contact.eventids)) ;
+				allEventIds.Append (Ut.nz (contact.eventids)) ;
 			}
-			bdentryids = sbbd.ToString ();
+			bdentryids = allEventIds.ToString ();
 			
 
 			foreach(Contact contact in list){
@@ -151,8 +151,8 @@ namespace BelraTix.Net
 					var lastmodiftime = reader.GetInt64(3);
 					var entryid = reader.GetString(4);
 					
-					var l = from icont in list where icont.entryid.Equals(entryid) select icont;
-					Contact contact = l.Count()==0 ? null : l.First();
+					var matches = from icont in list where icont.entryid.Equals(entryid) select icont;
+					Contact contact = matches.Count()==0 ? null : matches.First();
 					
 					// A logged contact that is missing locally was deleted here; unless the device
 					// claims it, it becomes a DEL in the final loop.
@@ -185,46 +185,46 @@ namespace BelraTix.Net
 				if (conn!=null) conn.Close();
 			}
 			
-			foreach (ProtSyncItem.ChItem i in chitems)
+			foreach (ProtSyncItem.ChItem chitem in chitems)
 			{
-				var l = from icont in list where icont.iid == i.id select icont;
-				Contact contact = l.Count()==0 ? null : l.First();
+				var matches = from icont in list where icont.iid == chitem.id select icont;
+				Contact contact = matches.Count()==0 ? null : matches.First();
 				
 				if (contact==null)
 				{
 					// An unknown device id falls back to a content match with never-logged local
 					// contacts (id==0), so duplicates are avoided on the first sync.
-					var l2 = from icont in list where i.details!=null && i.details is Contact && 
-						icont.equalsTc(i.details as Contact) && icont.action!=Contact.ACTION_ADDTOPOCKET && icont.id==0 
+					var lookalikes = from icont in list where chitem.details!=null && chitem.details is Contact && 
+						icont.equalsTc(chitem.details as Contact) && icont.action!=Contact.ACTION_ADDTOPOCKET && icont.id==0 
 						select icont;
-					Contact contact2 = l2.Count()==0 ? null : l2.First();
-					if (contact2==null){
-						if (i.action == ProtSyncItem.ChItem.MODIFY){
-							returnlist.Add(new ChangeAction(i.id,"",ChangeAction.ADD)); //pocket doesn't have => ADD
-						}else if (i.action == ProtSyncItem.ChItem.DELETE){
-							returnlist.Add(new ChangeAction(i.id,"",ChangeAction.DEL)); //pocket that hasn't...
+					Contact lookalike = lookalikes.Count()==0 ? null : lookalikes.First();
+					if (lookalike==null){
+						if (chitem.action == ProtSyncItem.ChItem.MODIFY){
+							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.ADD)); //pocket doesn't have => ADD
+						}else if (chitem.action == ProtSyncItem.ChItem.DELETE){
+							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.DEL)); //pocket that hasn't...
 						}
 					}else{
 						// Unlike categories, a content match sends only UPDATE, with no follow-up
 						// action chosen by the conflict winner.
-						if (i.action == ProtSyncItem.ChItem.MODIFY){
-							returnlist.Add(new ChangeAction(i.id,contact2.entryid,ChangeAction.UPDATE));
-							list.Remove(contact2);
-						}else if (i.action == ProtSyncItem.ChItem.DELETE){
-							returnlist.Add(new ChangeAction(i.id,"",ChangeAction.DEL));
+						if (chitem.action == ProtSyncItem.ChItem.MODIFY){
+							returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.UPDATE));
+							list.Remove(lookalike);
+						}else if (chitem.action == ProtSyncItem.ChItem.DELETE){
+							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.DEL));
 						}
 					}
 				}else{
 					//The pocket has this contact
 					
-					if (i.action == ProtSyncItem.ChItem.MODIFY){
+					if (chitem.action == ProtSyncItem.ChItem.MODIFY){
 						if (contact.action == Contact.ACTION_NOTHING){
-							returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.ADD));
+							returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ADD));
 						}else if (contact.action == Contact.ACTION_MODIFIED){
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
-								returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.ADD));
+								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ADD));
 							}else{
-								returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.MODIFY));
+								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.MODIFY));
 							}
 						}else if (contact.action == Contact.ACTION_ADDTOPOCKET){
 							// Deleted locally but changed on the device: with the device winning,
@@ -232,27 +232,27 @@ namespace BelraTix.Net
 							// the device copy is deleted.
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
 								returnlist.Add(new ChangeAction(0,contact.entryid, ChangeAction.DEL));
-								returnlist.Add(new ChangeAction(i.id,"", ChangeAction.ADD));
+								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.ADD));
 							}else{
 								//option: conflictwin - outlook
-								returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.DEL));
 							}
 						}
-					}else if (i.action == ProtSyncItem.ChItem.DELETE){
+					}else if (chitem.action == ProtSyncItem.ChItem.DELETE){
 						if (contact.action == Contact.ACTION_NOTHING){
-							returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.DEL));
+							returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.DEL));
 						}else if (contact.action == Contact.ACTION_MODIFIED){
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
-								returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.DEL));
 							}else{
 								// Deleted on the device but changed locally: with the local side
 								// winning, the deletion is confirmed and the local copy is resent
 								// as new (id 0).
-								returnlist.Add(new ChangeAction(i.id,"", ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.DEL));
 								returnlist.Add(new ChangeAction(0,contact.entryid, ChangeAction.MODIFY));
 							}
 						}else if (contact.action == Contact.ACTION_ADDTOPOCKET){
-							returnlist.Add(new ChangeAction(i.id,contact.entryid, ChangeAction.DEL));
+							returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.DEL));
 						}
 					}
 					list.Remove(contact);

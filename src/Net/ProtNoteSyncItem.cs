@@ -6,6 +6,7 @@ using BelraTix.Model;
 using BelraTix.Outl;
 using BelraTix.Db;
 using BelraTix.Properties;
+using BelraTix.Forms;
 
 namespace BelraTix.Net
 {
@@ -42,55 +43,55 @@ namespace BelraTix.Net
                 return new NoteData(-1, Resources.dberror, "");
             }
 
-            IEnumerable<Note> notes = noteslist.Where(note => note.entryid.Equals(entryid));
-            Note o = notes.Count() == 0 ? null : notes.First();
+            IEnumerable<Note> notes = noteslist.Where(inote => inote.entryid.Equals(entryid));
+            Note note = notes.Count() == 0 ? null : notes.First();
 
-            if (o == null) {
+            if (note == null) {
                 return new NoteData(-1, Resources.dberror, "");
             }
             if (verbose) {
-                Logger.logMessage(Logger.Severity.MESSAGE, string.Format(Resources.sending_note, o.getTitle()));
+                Logger.logMessage(Logger.Severity.MESSAGE, string.Format(Resources.sending_note, note.getTitle()));
             }
-            return new NoteData(0, o.text, o.categories);
+            return new NoteData(0, note.text, note.categories);
         }
 
         public string setNote(ChangeAction cha, SNote note)
         {
-            Note o = null;
+            Note saved = null;
 
             // An empty fid means there is no local counterpart, so a new note is created and
             // cached.
             if (cha.fid.Length == 0) {
-                o = OController.Instance.createNote(note);
-                noteslist.Add(o);
+                saved = OController.Instance.createNote(note);
+                noteslist.Add(saved);
             } else {
-                o = OController.Instance.changeNote(cha.fid, note);
+                saved = OController.Instance.changeNote(cha.fid, note);
 
                 IEnumerable<Note> notes = noteslist.Where(inote => inote.entryid.Equals(cha.fid));
-                Note oold = notes.Count() == 0 ? null : notes.First();
+                Note old = notes.Count() == 0 ? null : notes.First();
 
-                if (oold != null) {
+                if (old != null) {
                     // The cached time is refreshed so getVerForEntryId reports the version just
                     // written.
-                    oold.lastModificationTime = o.lastModificationTime;
+                    old.lastModificationTime = saved.lastModificationTime;
                 }
                 // The store may return a different entryid after a change. The cached note is
-                // replaced. Since oold is already out of the list, deleteNote finds no match and
+                // replaced. Since old is already out of the list, deleteNote finds no match and
                 // only drops the sync log row for the old entryid.
-                if (!cha.fid.Equals(o.entryid)) {
-                    noteslist.Remove(oold);
+                if (!cha.fid.Equals(saved.entryid)) {
+                    noteslist.Remove(old);
                     deleteNote(cha);
-                    noteslist.Add(o);
+                    noteslist.Add(saved);
                 }
             }
-            return (o == null) ? "" : o.entryid;
+            return (saved == null) ? "" : saved.entryid;
         }
 
         public void deleteNote(ChangeAction cha)
         {
-            IEnumerable<Note> notes = noteslist.Where(note => note.entryid.Equals(cha.fid));
-            Note c = notes.Count() == 0 ? null : notes.First();
-            if (c != null) {
+            IEnumerable<Note> notes = noteslist.Where(inote => inote.entryid.Equals(cha.fid));
+            Note note = notes.Count() == 0 ? null : notes.First();
+            if (note != null) {
                 OController.Instance.deleteNote(cha.fid);
             }
             // The log row is removed even when no cached note matched.
@@ -106,18 +107,18 @@ namespace BelraTix.Net
                  return -1;
             }
 
-            IEnumerable<Note> notes = noteslist.Where(note => note.entryid.Equals(entryid));
-            Note o = notes.Count() == 0 ? null : notes.First();
+            IEnumerable<Note> notes = noteslist.Where(inote => inote.entryid.Equals(entryid));
+            Note note = notes.Count() == 0 ? null : notes.First();
 
-            if (o == null) {
+            if (note == null) {
                  return -1;
             }
-            return o.lastModificationTime;
+            return note.lastModificationTime;
         }
 
         public override ChangeAction[] calculateChangeList()
         {
-            List<ChangeAction> cha = new List<ChangeAction>();
+            List<ChangeAction> actions = new List<ChangeAction>();
             List<Note> notes = new List<Note>(OController.Instance.getNotes(this));
 
             // This is a separate copy, so removals from notes below never drop entries that
@@ -126,14 +127,14 @@ namespace BelraTix.Net
 
             // Every local note starts as changed. Only a matching sync log row with the same
             // modification time lowers it to ACTION_NONE.
-            foreach (Note o in notes) {
-                o.action = Note.ACTION_UPDATE;
+            foreach (Note note in notes) {
+                note.action = Note.ACTION_UPDATE;
             }
 
-            SQLiteConnection cn = null;
+            SQLiteConnection conn = null;
             try {
-                cn = Dao.Instance.getConn();
-                SQLiteDataReader r = Dao.Instance.getReader(cn, 
+                conn = Dao.Instance.getConn();
+                SQLiteDataReader r = Dao.Instance.getReader(conn, 
                     "SELECT * FROM SYNCLOG WHERE TYPE=" + sreq.type + " AND DEVICEID=" + deviceid);
                 while (r.Read()) {
                     long id = r.GetInt64(0);
@@ -141,125 +142,125 @@ namespace BelraTix.Net
                     long lastmodificationtime = r.GetInt64(3);
                     string entryid = r.GetString(4);
 
-                    IEnumerable<Note> candidates = notes.Where(note => note.entryid.Equals(entryid));
-                    Note o = candidates.Count() == 0 ? null : candidates.First();
+                    IEnumerable<Note> candidates = notes.Where(inote => inote.entryid.Equals(entryid));
+                    Note note = candidates.Count() == 0 ? null : candidates.First();
 
                     // A log row with no local note means the note was deleted locally. A
                     // placeholder keeps the log's id and iid so the device side can be matched.
-                    if (o == null) {
-                        Note orec = new Note(null, null);
-                        orec.id = id;
-                        orec.iid = iid;
-                        orec.entryid = entryid;
-                        orec.action = Note.ACTION_DELETE;
-                        notes.Add(orec);
+                    if (note == null) {
+                        Note placeholder = new Note(null, null);
+                        placeholder.id = id;
+                        placeholder.iid = iid;
+                        placeholder.entryid = entryid;
+                        placeholder.action = Note.ACTION_DELETE;
+                        notes.Add(placeholder);
                         continue;
                     }
 
                     // This is reached only when an earlier row for the same entryid already added
                     // a placeholder, so repeated log rows leave it as a delete.
-                    if (o.action == Note.ACTION_DELETE) {
+                    if (note.action == Note.ACTION_DELETE) {
                         continue;
                     }
 
-                    o.id = id;
-                    o.iid = iid;
-                    o.action = (lastmodificationtime == o.lastModificationTime) ? Note.ACTION_NONE : Note.ACTION_UPDATE;
+                    note.id = id;
+                    note.iid = iid;
+                    note.action = (lastmodificationtime == note.lastModificationTime) ? Note.ACTION_NONE : Note.ACTION_UPDATE;
                 }
                 r.Close();
             } finally {
-                if (cn != null) {
-                    cn.Close();
+                if (conn != null) {
+                    conn.Close();
                 }
             }
 
-            foreach (ProtSyncItem.ChItem i in chitems) {
+            foreach (ProtSyncItem.ChItem chitem in chitems) {
                 // Device changes are matched by iid, which only notes tied to a sync log row
                 // carry.
-                IEnumerable<Note> candidates = notes.Where(note => note.iid == i.id);
-                Note o = candidates.Count() == 0 ? null : candidates.First();
+                IEnumerable<Note> candidates = notes.Where(inote => inote.iid == chitem.id);
+                Note note = candidates.Count() == 0 ? null : candidates.First();
 
-                if (o == null) {
-                    Note tfn = (i.details != null && i.details is Note) ? (i.details as Note) : null;
-                    Note oldn = null;
+                if (note == null) {
+                    Note deviceNote = chitem.details as Note;
+                    Note lookalike = null;
 
-                    if (tfn != null) {
+                    if (deviceNote != null) {
                         // With no iid match, a content match is tried, but only among live notes
                         // with id 0, which are local notes never recorded in the sync log.
-                        IEnumerable<Note> fnotes = notes.Where(note => note.equalsTc(tfn) && note.action != Note.ACTION_DELETE && note.id == 0);
-                        oldn = fnotes.Count() == 0 ? null : fnotes.First();
+                        IEnumerable<Note> lookalikes = notes.Where(inote => inote.equalsTc(deviceNote) && inote.action != Note.ACTION_DELETE && inote.id == 0);
+                        lookalike = lookalikes.Count() == 0 ? null : lookalikes.First();
                     }
 
-                    if (oldn == null) {
-                        if (i.action == ProtSyncItem.ChItem.CHANGE_MODIFIED) {
-                            cha.Add(new ChangeAction(i.id, "", ChangeAction.ACTION_PUT));
-                        } else if (i.action == ProtSyncItem.ChItem.CHANGE_REMOVED) {
-                            cha.Add(new ChangeAction(i.id, "", ChangeAction.ACTION_DELETELOCAL));
+                    if (lookalike == null) {
+                        if (chitem.action == ProtSyncItem.ChItem.CHANGE_MODIFIED) {
+                            actions.Add(new ChangeAction(chitem.id, "", ChangeAction.ACTION_PUT));
+                        } else if (chitem.action == ProtSyncItem.ChItem.CHANGE_REMOVED) {
+                            actions.Add(new ChangeAction(chitem.id, "", ChangeAction.ACTION_DELETELOCAL));
                         }
                     } else {
                         // those matched to be similar and they likely be the same,
                         // but cannot be sure (could be some changes in one another),
                         // add a modified locally and remove in syncdb
-                        if (i.action == ProtSyncItem.ChItem.CHANGE_MODIFIED) {
-                            cha.Add(new ChangeAction(i.id, oldn.entryid, ChangeAction.ACTION_UPDATE));
+                        if (chitem.action == ProtSyncItem.ChItem.CHANGE_MODIFIED) {
+                            actions.Add(new ChangeAction(chitem.id, lookalike.entryid, ChangeAction.ACTION_UPDATE));
                             // The matched note is removed so the final loop does not also queue
                             // it.
-                            notes.Remove(oldn);
-                        } else if (i.action == ProtSyncItem.ChItem.CHANGE_REMOVED) {
-                            cha.Add(new ChangeAction(i.id, "", ChangeAction.ACTION_DELETELOCAL));
+                            notes.Remove(lookalike);
+                        } else if (chitem.action == ProtSyncItem.ChItem.CHANGE_REMOVED) {
+                            actions.Add(new ChangeAction(chitem.id, "", ChangeAction.ACTION_DELETELOCAL));
                         }
                     }
                     continue;
                 }
 
-                if (i.action == ProtSyncItem.ChItem.CHANGE_MODIFIED) {
-                    if (o.action == Note.ACTION_NONE) {
-                        cha.Add(new ChangeAction(i.id, o.entryid, ChangeAction.ACTION_PUT));
-                    } else if (o.action == Note.ACTION_UPDATE) {
+                if (chitem.action == ProtSyncItem.ChItem.CHANGE_MODIFIED) {
+                    if (note.action == Note.ACTION_NONE) {
+                        actions.Add(new ChangeAction(chitem.id, note.entryid, ChangeAction.ACTION_PUT));
+                    } else if (note.action == Note.ACTION_UPDATE) {
                         // A conflwin of 0 lets the device change win. Any other value keeps the
                         // local side.
-                        if (this.sreq.conflwin == 0) {
-                            cha.Add(new ChangeAction(i.id, o.entryid, ChangeAction.ACTION_PUT));
+                        if (this.sreq.conflwin == ProtSyncRequest1.CONFLICT_P) {
+                            actions.Add(new ChangeAction(chitem.id, note.entryid, ChangeAction.ACTION_PUT));
                         } else {
-                            cha.Add(new ChangeAction(i.id, o.entryid, ChangeAction.ACTION_GET));
+                            actions.Add(new ChangeAction(chitem.id, note.entryid, ChangeAction.ACTION_GET));
                         }
-                    } else if (o.action == Note.ACTION_DELETE) {
-                        if (this.sreq.conflwin == 0) {
+                    } else if (note.action == Note.ACTION_DELETE) {
+                        if (this.sreq.conflwin == ProtSyncRequest1.CONFLICT_P) {
                             // The local record is dropped, and the device note is then put with an
                             // empty fid, so setNote creates it anew.
-                            cha.Add(new ChangeAction(0, o.entryid, ChangeAction.ACTION_DELETELOCAL));
-                            cha.Add(new ChangeAction(i.id, "", ChangeAction.ACTION_PUT));
+                            actions.Add(new ChangeAction(0, note.entryid, ChangeAction.ACTION_DELETELOCAL));
+                            actions.Add(new ChangeAction(chitem.id, "", ChangeAction.ACTION_PUT));
                         } else {
-                            cha.Add(new ChangeAction(i.id, o.entryid, ChangeAction.ACTION_DELETELOCAL));
+                            actions.Add(new ChangeAction(chitem.id, note.entryid, ChangeAction.ACTION_DELETELOCAL));
                         }
                     }
-                } else if (i.action == ProtSyncItem.ChItem.CHANGE_REMOVED) {
-                    if (o.action == Note.ACTION_NONE) {
-                        cha.Add(new ChangeAction(i.id, o.entryid, ChangeAction.ACTION_DELETELOCAL));
-                    } else if (o.action == Note.ACTION_UPDATE) {
-                        if (this.sreq.conflwin == 0) {
-                            cha.Add(new ChangeAction(i.id, o.entryid, ChangeAction.ACTION_DELETELOCAL));
+                } else if (chitem.action == ProtSyncItem.ChItem.CHANGE_REMOVED) {
+                    if (note.action == Note.ACTION_NONE) {
+                        actions.Add(new ChangeAction(chitem.id, note.entryid, ChangeAction.ACTION_DELETELOCAL));
+                    } else if (note.action == Note.ACTION_UPDATE) {
+                        if (this.sreq.conflwin == ProtSyncRequest1.CONFLICT_P) {
+                            actions.Add(new ChangeAction(chitem.id, note.entryid, ChangeAction.ACTION_DELETELOCAL));
                         } else {
-                            cha.Add(new ChangeAction(i.id, "", ChangeAction.ACTION_DELETELOCAL));
-                            cha.Add(new ChangeAction(0, o.entryid, ChangeAction.ACTION_GET));
+                            actions.Add(new ChangeAction(chitem.id, "", ChangeAction.ACTION_DELETELOCAL));
+                            actions.Add(new ChangeAction(0, note.entryid, ChangeAction.ACTION_GET));
                         }
-                    } else if (o.action == Note.ACTION_DELETE) {
-                        cha.Add(new ChangeAction(i.id, o.entryid, ChangeAction.ACTION_DELETELOCAL));
+                    } else if (note.action == Note.ACTION_DELETE) {
+                        actions.Add(new ChangeAction(chitem.id, note.entryid, ChangeAction.ACTION_DELETELOCAL));
                     }
                 }
                 // Each note handled against a device change is removed, so the final loop sees
                 // only notes the device did not report.
-                notes.Remove(o);
+                notes.Remove(note);
             }
 
             // Of the remaining notes, changed ones are sent and deleted ones become local deletes.
             // ACTION_NONE notes need nothing.
-            foreach (Note o in notes) {
-                if (o.action != Note.ACTION_NONE) {
-                    cha.Add(new ChangeAction(o.iid, o.entryid, (o.action == Note.ACTION_UPDATE) ? ChangeAction.ACTION_GET : ChangeAction.ACTION_DELETELOCAL));
+            foreach (Note note in notes) {
+                if (note.action != Note.ACTION_NONE) {
+                    actions.Add(new ChangeAction(note.iid, note.entryid, (note.action == Note.ACTION_UPDATE) ? ChangeAction.ACTION_GET : ChangeAction.ACTION_DELETELOCAL));
                 }
             }
-            return cha.ToArray();
+            return actions.ToArray();
         }
     }
 }

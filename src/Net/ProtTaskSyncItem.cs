@@ -14,7 +14,9 @@ using BelraTix.Db;
 using BelraTix.Outl;
 
 using BelraTix.Utils;
+using BelraTix.Forms;
 using log4net;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace BelraTix.Net {
     /**
@@ -53,7 +55,7 @@ namespace BelraTix.Net {
          * */
         public bool isHead (Task t) {
             // Occurrences sharing a conversation index are treated as one series.
-            IEnumerable<Task> li = from task in tasklist where task.taskdata.conversationIndex.Equals (t.taskdata.conversationIndex) select task;
+            IEnumerable<Task> series = from task in tasklist where task.taskdata.conversationIndex.Equals (t.taskdata.conversationIndex) select task;
 			
             // For regenerating tasks the head is decided by the deadocur flag alone, not by due
             // dates.
@@ -63,11 +65,11 @@ namespace BelraTix.Net {
             DateTime taskDate = DateUtils.StringToDate(t.taskdata.duedate);
             // A recurring open task is the head only when no task in its series has a later due
             // date; completed or non-recurring tasks are never heads.
-            if (t.taskdata.isrecurring == 1 && t.taskdata.status != (int) OlTaskStatus.olTaskComplete) {
+            if (t.taskdata.isrecurring == 1 && t.taskdata.status != (int) Outlook.OlTaskStatus.olTaskComplete) {
                 bool ret = true;
-                foreach (Task t1 in li) {
-                    DateTime t1Date = DateUtils.StringToDate(t1.taskdata.duedate);
-                    if (t1Date > taskDate) {
+                foreach (Task other in series) {
+                    DateTime otherDate = DateUtils.StringToDate(other.taskdata.duedate);
+                    if (otherDate > taskDate) {
                         ret = false;
                         break;
                     }
@@ -82,9 +84,9 @@ namespace BelraTix.Net {
          * gets item description
          * */
         public override String getItemDescr (String entryid) {
-            TaskData t = getTask (entryid, false);
-            if (t.opresult >= 0) {
-                return Ut.nz (t.task.subject);
+            TaskData data = getTask (entryid, false);
+            if (data.opresult >= 0) {
+                return Ut.nz (data.task.subject);
             } else {
                 return "";
             }
@@ -165,18 +167,18 @@ namespace BelraTix.Net {
                 {
                     //creating a new task on the server if the entryid changed
                     tasklist.Remove (old);
-                    Task ot = null;
+                    Task fresh = null;
                     try {
-                        ot = OController.Instance.getTask (t.entryid);                    
+                        fresh = OController.Instance.getTask (t.entryid);                    
                     } catch (Exception e) {
                         log.Error ("could not getTask, returning null", e);
                         return null;
                     }
-                    ot.entryid = t.entryid;
+                    fresh.entryid = t.entryid;
                     // Deleting uses cha.fid, the old entry id, so the stale synclog row is
                     // removed.
                     deleteTask (cha);
-                    tasklist.Add (ot);
+                    tasklist.Add (fresh);
                 }
             }
             if (t == null || t.changed) {
@@ -209,16 +211,16 @@ namespace BelraTix.Net {
 
          public override ChangeAction[] calculateChangeList ()
         {
-            List<ChangeAction> acs = new List<ChangeAction> ();
+            List<ChangeAction> actions = new List<ChangeAction> ();
 
             //initialize server instance of entries to sync with!
-            List<Task> ntl = new List<Task>(OController.Instance.getTasks(this));
-            // The copy lets ntl shrink as matches are consumed below while tasklist keeps every
+            List<Task> tasks = new List<Task>(OController.Instance.getTasks(this));
+            // The copy lets tasks shrink as matches are consumed below while tasklist keeps every
             // local task for later lookups by entry id.
-            tasklist = new List<Task>(ntl);
+            tasklist = new List<Task>(tasks);
 
             //all items are to be synced at the beginning
-            foreach (Task task in ntl)
+            foreach (Task task in tasks)
             { 
                 // Every local task starts as changed; only a synclog row with a matching version
                 // downgrades it to synced, so tasks never synced before are sent as new.
@@ -226,10 +228,10 @@ namespace BelraTix.Net {
             }
 
             //map to store series of occured activities
-            HashSet<Int64> chset = new HashSet<Int64>();
-            Dictionary<Int64, DateTime> afmap = new Dictionary<Int64,DateTime>();
+            HashSet<Int64> replacedSeries = new HashSet<Int64>();
+            Dictionary<Int64, DateTime> latestClientDue = new Dictionary<Int64,DateTime>();
 
-            //for each task in the syncitems database, compare with the local instance (to set up entries in tasklist for comparison)
+            //for each task in the syncitems database, compare with the local instance (to set up entries in tasks for comparison)
             using (SQLiteConnection con = Dao.Instance.getConn())
             {
                 using (SQLiteDataReader r = getSyncLogReader(con))
@@ -245,7 +247,7 @@ namespace BelraTix.Net {
                         string entryid = r.GetString(4);
 
                         //now search the local version of data for that entry
-                        IEnumerable<Task> li = from itask in ntl where itask.entryid.Equals (entryid) select itask;
+                        IEnumerable<Task> li = from itask in tasks where itask.entryid.Equals (entryid) select itask;
                         Task t = li.Count() == 0 ? null : li.First ();
                         // A logged entry with no local task was deleted here since the last sync;
                         // a placeholder carrying the logged ids stands in so the client side can
@@ -253,13 +255,13 @@ namespace BelraTix.Net {
                         if (t == null)
                         {
                             //the task doesnt exist
-                            Task t1 = new Task(new STask (true));
-                            t1.id = id;
-                            t1.iid = iid;
-                            t1.entryid = entryid;
+                            Task placeholder = new Task(new STask (true));
+                            placeholder.id = id;
+                            placeholder.iid = iid;
+                            placeholder.entryid = entryid;
 
-                            t1.action = ProtSyncItem.REMOVED;
-                            ntl.Add(t1);
+                            placeholder.action = ProtSyncItem.REMOVED;
+                            tasks.Add(placeholder);
                             continue;
                         }
 
@@ -285,25 +287,25 @@ namespace BelraTix.Net {
             }
 
             //update the list with instances from client
-            foreach (ProtSyncItem.ChItem ciq in chitems)
+            foreach (ProtSyncItem.ChItem chitem in chitems)
             {
-                Task cit = (ciq.details != null && ciq.details is Task) ? (ciq.details as Task) : null;
-                if (cit != null && cit.taskdata.isrecurring == 1)
+                Task clientTask = chitem.details as Task;
+                if (clientTask != null && clientTask.taskdata.isrecurring == 1)
                 {
                     // For each recurring series, keep the latest due date the client reported, so
                     // a local occurrence can be checked against the newest one on the client.
-                    if (afmap.ContainsKey (cit.taskdata.parid))
+                    if (latestClientDue.ContainsKey (clientTask.taskdata.parid))
                     {
                         //if exists, take the later of them
-                        DateTime ad = DateUtils.StringToDate(cit.taskdata.duedate);
-                        if (afmap[cit.taskdata.parid] < ad)
+                        DateTime dueDate = DateUtils.StringToDate(clientTask.taskdata.duedate);
+                        if (latestClientDue[clientTask.taskdata.parid] < dueDate)
                         {
-                            afmap[cit.taskdata.parid] = ad ;
+                            latestClientDue[clientTask.taskdata.parid] = dueDate ;
                         }
                     }
                     else
                     {
-                        afmap[cit.taskdata.parid] = DateUtils.StringToDate(cit.taskdata.duedate);
+                        latestClientDue[clientTask.taskdata.parid] = DateUtils.StringToDate(clientTask.taskdata.duedate);
                     }
                     
                 }
@@ -313,11 +315,11 @@ namespace BelraTix.Net {
             //now iterate over all client instances in the idset
             //and remote instances
             //we will generate the change action list
-            foreach (ChItem i in chitems)
+            foreach (ChItem chitem in chitems)
             {
                 
                 //get corresponding task from the list
-                IEnumerable<Task> li = from task in ntl where task.iid == i.id select task;
+                IEnumerable<Task> li = from task in tasks where task.iid == chitem.id select task;
                 // Client items are matched to local tasks through the client id recorded in the
                 // synclog, not by entry id.
                 Task t = li.Count () == 0 ? null : li.First ();
@@ -326,70 +328,70 @@ namespace BelraTix.Net {
                 //if we've sent a task, there it exists
                 if (t == null)
                 {             
-                    Task tstemp = (i.details != null && i.details is Task) ? (i.details as Task) : null;
+                    Task clientTask = chitem.details as Task;
                     //find a suitable item - similar with the task from client supplied 
                     //(sent while this is running, previously deleted task, whatever)
-                    Task t2 = null;
-                    if (tstemp != null)
+                    Task lookalike = null;
+                    if (clientTask != null)
                     {
                         // With no synclog match, look for an unlogged, not removed local task with
                         // equal content, so a task created on both sides is paired instead of
                         // duplicated.
-                        IEnumerable<Task> li1 = from task in ntl where (task.equalsTc (tstemp)) && task.action != ProtSyncItem.REMOVED && task.id == 0  select task;
-                        t2 = li1.Count () == 0 ? null : li1.First ();
+                        IEnumerable<Task> lookalikes = from task in tasks where (task.equalsTc (clientTask)) && task.action != ProtSyncItem.REMOVED && task.id == 0  select task;
+                        lookalike = lookalikes.Count () == 0 ? null : lookalikes.First ();
                     }
-                    //if the parid is in chset - it means that another series of the same condition-recurring occurred, but has it's head on the client
+                    //if the parid is in replacedSeries - it means that another series of the same condition-recurring occurred, but has it's head on the client
                     //hence delete it here
-                    if (tstemp != null && chset.Contains (tstemp.taskdata.parid))
+                    if (clientTask != null && replacedSeries.Contains (clientTask.taskdata.parid))
                     {
-                        //remove the t2 task, because we know that our client already has an entry for similar task
+                        //remove the lookalike task, because we know that our client already has an entry for similar task
 
-                        t2 = null;
-						i.action = ProtSyncItem.REMOVED;
+                        lookalike = null;
+						chitem.action = ProtSyncItem.REMOVED;
                     }
 
-                    if (t2 == null)
+                    if (lookalike == null)
                     {
                         //if there is no task - send an add request
-                        if (i.action == ProtSyncItem.CHANGED)
+                        if (chitem.action == ProtSyncItem.CHANGED)
                         {
-                            acs.Add (new ChangeAction (i.id, "", 3));
+                            actions.Add (new ChangeAction (chitem.id, "", ChangeAction.ACTION_PUT));
                         } 
-                        else if (i.action == ProtSyncItem.REMOVED)
+                        else if (chitem.action == ProtSyncItem.REMOVED)
                         {
-                            acs.Add (new ChangeAction (i.id, "", 4));
+                            actions.Add (new ChangeAction (chitem.id, "", ChangeAction.ACTION_DELETELOCAL));
                         }
                     }                    
                     else 
                     {
-                        if (i.action == ProtSyncItem.CHANGED)
+                        if (chitem.action == ProtSyncItem.CHANGED)
                         {
-                            acs.Add (new ChangeAction (i.id, t2.entryid, 1));
+                            actions.Add (new ChangeAction (chitem.id, lookalike.entryid, ChangeAction.ACTION_UPDATE));
                             
                             // Removing the paired task keeps it from being matched again and from
                             // being sent again as new in the final loop.
-                            ntl.Remove (t2);
+                            tasks.Remove (lookalike);
                         }
-                        else if (i.action == ProtSyncItem.REMOVED)
+                        else if (chitem.action == ProtSyncItem.REMOVED)
                         {
-                            acs.Add (new ChangeAction (i.id, "", 4));
+                            actions.Add (new ChangeAction (chitem.id, "", ChangeAction.ACTION_DELETELOCAL));
                         }
                     }
                 }
                 else 
                 {
                     //if the tasks exist, only make a change request
-                    Task tsc = i.details != null && i.details is Task ? i.details as Task : null;
+                    Task clientTask = chitem.details as Task;
 
                     //is this a new instance occurrence that has a head on the client?
                     bool newSerieFound = false;
-                    // afmap holds only parid values of recurring client items, so tsc must be
-                    // recurring before its parid is looked up.
-                    if (tsc != null && tsc.taskdata.order < 0 && tsc.taskdata.isrecurring == 1 &&
-                        isHead (t) && DateUtils.StringToDate (t.taskdata.duedate) >= afmap[tsc.taskdata.parid])
+                    // latestClientDue holds only parid values of recurring client items, so
+                    // clientTask must be recurring before its parid is looked up.
+                    if (clientTask != null && clientTask.taskdata.order < 0 && clientTask.taskdata.isrecurring == 1 &&
+                        isHead (t) && DateUtils.StringToDate (t.taskdata.duedate) >= latestClientDue[clientTask.taskdata.parid])
                     {
                         newSerieFound = true;
-                        chset.Add (tsc.taskdata.parid);                        
+                        replacedSeries.Add (clientTask.taskdata.parid);                        
                     }
 
                     // A newer local occurrence replaces the client's one: the client copy is
@@ -397,92 +399,92 @@ namespace BelraTix.Net {
                     if (newSerieFound)
                     {
                         //newSerieFound - delete the client instance
-                        acs.Add (new ChangeAction (i.id, "", 4));
+                        actions.Add (new ChangeAction (chitem.id, "", ChangeAction.ACTION_DELETELOCAL));
                         //and create a new one
-                        acs.Add (new ChangeAction (0, t.entryid, 2));
+                        actions.Add (new ChangeAction (0, t.entryid, ChangeAction.ACTION_GET));
                     }
-                    else if (i.action == ProtSyncItem.CHANGED)
+                    else if (chitem.action == ProtSyncItem.CHANGED)
                     {
                         if (t.action == ProtSyncItem.SYNCED)
                         {
                             //add only
-                            acs.Add (new ChangeAction (i.id, t.entryid, 3));
+                            actions.Add (new ChangeAction (chitem.id, t.entryid, ChangeAction.ACTION_PUT));
                         }
                         else if (t.action == ProtSyncItem.CHANGED)
                         {
                             //one made a change, the other - too
-                            if (sreq.conflwin == 0)
+                            if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P)
                             {
-                                acs.Add (new ChangeAction (i.id, t.entryid, 3));
+                                actions.Add (new ChangeAction (chitem.id, t.entryid, ChangeAction.ACTION_PUT));
                             }
                             else
                             {
-                                acs.Add (new ChangeAction (i.id, t.entryid, 2));
+                                actions.Add (new ChangeAction (chitem.id, t.entryid, ChangeAction.ACTION_GET));
                             }
                         }
                         else if (t.action == ProtSyncItem.REMOVED)
                         {
-                            if (sreq.conflwin == 0)
+                            if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P)
                             {
                                 // Client wins over a local delete: the local entry is dropped and
                                 // the client item is brought in again.
-                                acs.Add (new ChangeAction (0, t.entryid, 4));
-                                acs.Add (new ChangeAction (i.id, "", 3));
+                                actions.Add (new ChangeAction (0, t.entryid, ChangeAction.ACTION_DELETELOCAL));
+                                actions.Add (new ChangeAction (chitem.id, "", ChangeAction.ACTION_PUT));
                             }
                             else
                             {
-                                acs.Add (new ChangeAction (i.id, t.entryid, 4));
+                                actions.Add (new ChangeAction (chitem.id, t.entryid, ChangeAction.ACTION_DELETELOCAL));
                             }
                         }
                     }
-                    else if (i.action == ProtSyncItem.REMOVED)
+                    else if (chitem.action == ProtSyncItem.REMOVED)
                     {
                         if (t.action == ProtSyncItem.SYNCED)
                         {
                             //remove only
-                            acs.Add (new ChangeAction (i.id, t.entryid, 4));
+                            actions.Add (new ChangeAction (chitem.id, t.entryid, ChangeAction.ACTION_DELETELOCAL));
                             
                         }
                         else if (t.action == ProtSyncItem.CHANGED)
                         {
                             //one made a change, the other removed
-                            if (sreq.conflwin == 0)
+                            if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P)
                             {
-                                acs.Add (new ChangeAction (i.id, t.entryid, 4));
+                                actions.Add (new ChangeAction (chitem.id, t.entryid, ChangeAction.ACTION_DELETELOCAL));
                             }
                             else
                             {
                                 // Local wins over a client delete: the client entry is dropped and
                                 // the local task is sent again as new.
-                                acs.Add (new ChangeAction (i.id, "", 4));
-                                acs.Add (new ChangeAction (0, t.entryid, 2));
+                                actions.Add (new ChangeAction (chitem.id, "", ChangeAction.ACTION_DELETELOCAL));
+                                actions.Add (new ChangeAction (0, t.entryid, ChangeAction.ACTION_GET));
                             }
                         }
                         else if (t.action == ProtSyncItem.REMOVED)
                         {
-                            acs.Add(new ChangeAction(i.id, t.entryid, 4));
+                            actions.Add(new ChangeAction(chitem.id, t.entryid, ChangeAction.ACTION_DELETELOCAL));
                         }
                     }
 
-                    // Consumed tasks leave ntl so the final loop sees only tasks the client did
+                    // Consumed tasks leave the list so the final loop sees only tasks the client did
                     // not mention.
-                    ntl.Remove (t);
+                    tasks.Remove (t);
                 }
             }
 
-            //in the tasklist are the
+            //in tasks are the
             //tasks that didnt exist in the sent list
-            foreach (Task t in ntl)
+            foreach (Task t in tasks)
             {
                 // Remaining tasks are local only: changed ones are sent to the client, removed
                 // placeholders produce deletions using the logged client id.
                 if (t.action != ProtSyncItem.SYNCED)
                 {
-                    acs.Add (new ChangeAction (t.iid, t.entryid, t.action == ProtSyncItem.CHANGED ? 2 : 4));
+                    actions.Add (new ChangeAction (t.iid, t.entryid, t.action == ProtSyncItem.CHANGED ? ChangeAction.ACTION_GET : ChangeAction.ACTION_DELETELOCAL));
                 }
             }
 
-            return acs.ToArray ();
+            return actions.ToArray ();
         }
 
         /**
