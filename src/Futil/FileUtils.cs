@@ -44,9 +44,9 @@ namespace BelraTix.Futil
             }
         }
 
-        public static void createFilePath(String _filepath)
+        public static void createFilePath(String filepath)
         {
-            checkPath(_filepath);
+            checkPath(filepath);
         }
 
         protected static void checkPath(String filepath)
@@ -57,12 +57,12 @@ namespace BelraTix.Futil
             // down. Reaching a path with no parent (a missing root) throws.
             if (!Directory.Exists(filepath))
             {
-                String parent_dir_path = Path.GetDirectoryName(filepath);
-                if (String.IsNullOrEmpty(parent_dir_path))
+                String parentdir = Path.GetDirectoryName(filepath);
+                if (String.IsNullOrEmpty(parentdir))
                 {
                     throw new DirectoryNotFoundException(Properties.Resources.directoryerror);
                 }
-                checkPath(parent_dir_path);
+                checkPath(parentdir);
                 Directory.CreateDirectory(filepath);
             }
         }
@@ -71,8 +71,8 @@ namespace BelraTix.Futil
 
         private static String joinInBase(String basedir, String unixpath)
         {
-            var windowspath = unixpath.Replace('/', Path.DirectorySeparatorChar);
-            var join = Path.Combine(basedir, windowspath);
+            var localpath = unixpath.Replace('/', Path.DirectorySeparatorChar);
+            var join = Path.Combine(basedir, localpath);
             var sep = Path.DirectorySeparatorChar.ToString();
             // Both sides are resolved to absolute form before comparing; an empty base counts as
             // the current directory, and the trailing separator is trimmed so the prefix test
@@ -124,14 +124,12 @@ namespace BelraTix.Futil
 
         public static String calculateMd5(String basedir, String unixpath)
         {
-            var join = joinInBase(basedir, unixpath);
-            return calculateMd5(join);
+            return calculateMd5(joinInBase(basedir, unixpath));
         }
 
         public static String getFilePath(String basedir, String unixpath)
         {
-            var join = joinInBase(basedir, unixpath);
-            return join;
+            return joinInBase(basedir, unixpath);
         }
 
 
@@ -153,15 +151,12 @@ namespace BelraTix.Futil
             FileStream s = null;
             try
             {
-                Int64 filelen = (new FileInfo(rpath)).Length;
-
                 s = new FileStream(rpath, FileMode.Open, FileAccess.Read);
 
                 MD5 md5 = MD5.Create();
 
                 byte[] data = md5.ComputeHash(s);
-                string base64string = Convert.ToBase64String(data);
-                return base64string;
+                return Convert.ToBase64String(data);
 
             }
             finally
@@ -273,12 +268,12 @@ namespace BelraTix.Futil
             int len = b.Length;
             int mod256 = len % 256;
             int div256 = (len >> 8) % 256;
-            int div65636 = (len >> 16) % 256;
+            int div65536 = (len >> 16) % 256;
             byte[] encod = new byte[len + 3];
             Array.Copy(b, 0, encod, 3, len);
             encod[0] = Convert.ToByte(mod256);
             encod[1] = Convert.ToByte(div256);
-            encod[2] = Convert.ToByte(div65636);
+            encod[2] = Convert.ToByte(div65536);
             return encod;
         }
 
@@ -291,14 +286,14 @@ namespace BelraTix.Futil
             if (len < 3) return "";
             int mod256 = b[0];
             int div256 = b[1];
-            int div65636 = b[2];
-            div256 = (div65636) << 16 | (div256 << 8) | mod256;
-            if (div256 != len - 3)
+            int div65536 = b[2];
+            int declaredlen = div65536 << 16 | (div256 << 8) | mod256;
+            if (declaredlen != len - 3)
             {
-                log.Error("could not decode string, len = " + len + " encod = " + div256);
+                log.Error("could not decode string, len = " + len + " encod = " + declaredlen);
                 return "";
             }
-            return Encoding.UTF8.GetString(b, 3, div256);
+            return Encoding.UTF8.GetString(b, 3, declaredlen);
 
 
         }
@@ -312,7 +307,6 @@ namespace BelraTix.Futil
         {
 
             String absolute = Path.Combine(directory, path);
-            int absolutelen = absolute.Length;
             String absolutedir = Path.GetDirectoryName(absolute);
             int directorylen = absolutedir.Replace(Path.DirectorySeparatorChar.ToString(), "").Length - 2;
             int fullpathlen = absolute.Replace(Path.DirectorySeparatorChar.ToString(), "").Length - 2;

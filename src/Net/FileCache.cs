@@ -60,8 +60,7 @@ namespace BelraTix.Net
 			FileCacheItem fi;
 			// Relative paths may use '/', so converting to '\\' and lower-casing gives the same
 			// key form as the lower-cased full paths stored elsewhere.
-			string p = path.Replace('/', '\\');
-			string tofind = Path.Combine(basedir, p).ToLower();
+			string tofind = Path.Combine(basedir, path.Replace('/', '\\')).ToLower();
 			lock (itemslock)
 			{
 				if (items.ContainsKey(tofind))

@@ -18,7 +18,7 @@ namespace BelraTix.Net
     /// </summary>
     class FileCacheItem
     {
-        private String filename;
+        private String tempfile;
         public String fullpath;
         public String path;
         public long desiredsize;
@@ -56,8 +56,8 @@ namespace BelraTix.Net
                     fs.Close();
                     fs = null;
                 }
-                if (delete && filename != null)
-                    if (File.Exists(filename)) File.Delete(filename);
+                if (delete && tempfile != null)
+                    if (File.Exists(tempfile)) File.Delete(tempfile);
             }
         }
 
@@ -99,9 +99,9 @@ namespace BelraTix.Net
                 abandoned = false;
                 written = 0;
                 
-                filename = System.IO.Path.GetTempFileName();
+                tempfile = System.IO.Path.GetTempFileName();
 
-                fs = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+                fs = new FileStream(tempfile, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
             }
         }
 
@@ -114,25 +114,25 @@ namespace BelraTix.Net
         {
             SslServer.isSsl = isSsl;
 
-            CopThrStr s = (CopThrStr)o;
+            CopyArgs args = (CopyArgs)o;
             // With no expected hash the check is skipped; a mismatch leaves the existing file
             // untouched.
-            if ( s.md5 != null )
+            if ( args.md5 != null )
             {
-                String md5 = FileUtils.calculateMd5(filename);
-                if (md5 == null || !md5.Equals(s.md5))
+                String md5 = FileUtils.calculateMd5(tempfile);
+                if (md5 == null || !md5.Equals(args.md5))
                 {
                     Model.Logger.logMessage(Model.Logger.Severity.WARNING, Properties.Resources.md5_notconfirmed + " " +path);
                     copyResult = 1;
                     return;
                 }
             }
-            String tempdir = null;
+            String partfile = null;
             try
             {
                 // The ".part" file is in the target's folder, so the final move is a rename on the
                 // same volume.
-                tempdir = FileUtils.crateTempFileByFile(fullpath, ".part");
+                partfile = FileUtils.crateTempFileByFile(fullpath, ".part");
             }
             catch (Exception e)
             {
@@ -142,7 +142,7 @@ namespace BelraTix.Net
             }
             try
             {
-               File.Move(filename, tempdir);
+               File.Move(tempfile, partfile);
             }
             catch (Exception e)
             {
@@ -155,7 +155,7 @@ namespace BelraTix.Net
                 try
                 {
                     // Removes the temp file if the move left it behind, on success or failure.
-                    if (File.Exists(filename))  File.Delete(filename);
+                    if (File.Exists(tempfile))  File.Delete(tempfile);
                 }
                 catch (Exception e) { }
             }
@@ -166,27 +166,27 @@ namespace BelraTix.Net
                 {
                     // Action 1 sends the old file to the Recycle Bin; any other value keeps it
                     // under a ".pcorig" name.
-                    if (s.action == 1)
+                    if (args.action == 1)
                     {
                         Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(fullpath, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin, Microsoft.VisualBasic.FileIO.UICancelOption.ThrowException);
                     }
                     else
                     {
-                        String newname = "";
+                        String origsuffix = "";
                         try
                         {
-                            newname =System.IO.Path.GetExtension(fullpath);
+                            origsuffix =System.IO.Path.GetExtension(fullpath);
                         }
                         catch (Exception e) { }
                         // For "a.txt" this gives ".pcorig.txt".
-                        newname = ".pcorig" + newname;
+                        origsuffix = ".pcorig" + origsuffix;
 
 
                         String orgdir = Path.GetDirectoryName(fullpath);
                         String orgBaseName = Path.GetFileNameWithoutExtension(fullpath);
                         String orgExt = Path.GetExtension(fullpath);
 
-                        String ftn = null;
+                        String keptpath = null;
 
                         // When the old file is itself a kept copy, the base name is stripped back
                         // so names do not pile up: "a.pcorig_3" becomes "a" before a fresh name is
@@ -201,25 +201,25 @@ namespace BelraTix.Net
                                 orgBaseName = orgBaseName.Substring(0,orgBaseName.Length - ".pcorig".Length);
 
                                 // handle [_n]
-                                int us = orgBaseName.LastIndexOf('_');
+                                int underscore = orgBaseName.LastIndexOf('_');
                                 // The "_n" suffix is removed only when it is all digits and '_' is
                                 // not the first character.
-                                if ( us > 0 && us+1 < orgBaseName.Length ) {
-                                    String os = orgBaseName.Substring(us+1);
-                                    int ino;
-                                    if ( Int32.TryParse(os, out ino) ) { 
-                                        orgBaseName = orgBaseName.Substring(0,us);
+                                if ( underscore > 0 && underscore+1 < orgBaseName.Length ) {
+                                    String digits = orgBaseName.Substring(underscore+1);
+                                    int number;
+                                    if ( Int32.TryParse(digits, out number) ) { 
+                                        orgBaseName = orgBaseName.Substring(0,underscore);
                                     }
                                 }
                             }
 
-                            ftn = FileUtils.crateTempFileByFile(Path.Combine(orgdir, orgBaseName + orgExt),newname);
+                            keptpath = FileUtils.crateTempFileByFile(Path.Combine(orgdir, orgBaseName + orgExt),origsuffix);
                         } else {
                             // simple, just add the extension as usual
-                            ftn = FileUtils.crateTempFileByFile(fullpath, newname);
+                            keptpath = FileUtils.crateTempFileByFile(fullpath, origsuffix);
                         }
 
-                        File.Move(fullpath, ftn);
+                        File.Move(fullpath, keptpath);
                     }
                 }
             }
@@ -233,10 +233,10 @@ namespace BelraTix.Net
 
             try
             {
-                File.Move(tempdir, fullpath);
+                File.Move(partfile, fullpath);
                 // Sets the file time to the sender's time so the next comparison does not see a
                 // change.
-                File.SetLastWriteTimeUtc(fullpath, s.time.ToUniversalTime());
+                File.SetLastWriteTimeUtc(fullpath, args.time.ToUniversalTime());
             }
             catch (Exception e)
             {
@@ -258,16 +258,15 @@ namespace BelraTix.Net
         {
             copyResult = 2;
             this.isSsl = isSsl;
-            Thread t = null;
-            t = new Thread(copyInPlaceFunc);
-            t.Start(new CopThrStr(desiredMd5,dt,action));
+            Thread t = new Thread(copyInPlaceFunc);
+            t.Start(new CopyArgs(desiredMd5,dt,action));
             return t;
         }
-        class CopThrStr{
+        class CopyArgs{
             public String md5;
             public DateTime time;
             public int action;
-            public CopThrStr(String md5, DateTime dt,int action){
+            public CopyArgs(String md5, DateTime dt,int action){
                 this.md5 = md5;
                 this.time = dt;
                 this.action = action;

@@ -10,6 +10,7 @@ using System.Security.Authentication;
 using System.Threading;
 
 using BelraTix.Db;
+using BelraTix.Forms;
 using BelraTix.Futil;
 using BelraTix.Model;
 using BelraTix.Properties;
@@ -165,7 +166,7 @@ namespace BelraTix.Net
                     {
                         logFile(path, pc.IsDirectory() ? "" : FileUtils.calculateMd5(syncdir, path), pc.time, pc.sizepc, pc.directory);
                     }
-                    else if (sreq.conflwin == 0)
+                    else if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P)
                     {
                         conflicts.Add(path);
                         list.Add(item(dev, FileChangeAction.SENT));
@@ -357,8 +358,8 @@ namespace BelraTix.Net
                 case "PUT":
                     return receiveFile(fca, cmd, s, sock);
                 case "MKDIR":
-                    long t = FileUtils.createPath(syncdir, path);
-                    logFile(path, "", DateUtils.DateToIsoString(new DateTime(t, DateTimeKind.Utc)), 0, 1);
+                    long ticks = FileUtils.createPath(syncdir, path);
+                    logFile(path, "", DateUtils.DateToIsoString(new DateTime(ticks, DateTimeKind.Utc)), 0, 1);
                     Logger.logMessage(Logger.Severity.MESSAGE, Resources.pc_directory_created + " " + path);
                     return "0";
                 case "DEL":

@@ -69,33 +69,33 @@ namespace BelraTix.Net
                     ProtSyncItem item = protItem as ProtSyncItem;
 
                     // only ONE ProtSyncItem per device and task allowed
-                    foreach (long idx in protItems.Keys)
+                    foreach (long otherId in protItems.Keys)
                     {
                         // Only exactly equal runtime types count as the same task.
-                        if (item.GetType().Equals(protItems[idx].GetType()))
+                        if (item.GetType().Equals(protItems[otherId].GetType()))
                         {
-                            if (item.DeviceId == (protItems[idx] as ProtSyncItem).DeviceId)
+                            if (item.DeviceId == (protItems[otherId] as ProtSyncItem).DeviceId)
                             {
-                                (protItems[idx] as ProtSyncItem).abort();
-                                protItems.Remove(idx);
+                                protItems[otherId].abort();
+                                protItems.Remove(otherId);
                                 // The loop stops right after Remove, so the Keys enumerator is
                                 // never advanced after the dictionary has changed.
                                 break;
                             }
 
-                            if (protItems[idx].isTimeouted())
+                            if (protItems[otherId].isTimeouted())
                             {
-                                (protItems[idx] as ProtSyncItem).abort();
-                                protItems.Remove(idx);
+                                protItems[otherId].abort();
+                                protItems.Remove(otherId);
                                 break;
                             }
                             else
                             {
                                 // A running item of the same type for another device that has not
-                                // timed out blocks the new one, which is aborted and gets -5
+                                // timed out blocks the new one, which is aborted and gets STATUS_BUSY
                                 // instead of an id.
                                 protItem.abort();
-                                return -5;                                
+                                return SyncMain.STATUS_BUSY;                                
                             }
                         }
                     }

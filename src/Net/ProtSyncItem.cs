@@ -79,9 +79,9 @@ namespace BelraTix.Net {
         }
 
         public ChItem getItemById (long id) {
-            var cc = chitems.Where (chitem => chitem.id == id);
-            if (cc.Count () != 0) {
-                return cc.First ();
+            var matches = chitems.Where (chitem => chitem.id == id);
+            if (matches.Count () != 0) {
+                return matches.First ();
             } else {
                 return null;
             }
@@ -99,18 +99,17 @@ namespace BelraTix.Net {
                 incProgress();
                 log.Info ("change list calculated for " + GetType2 ());
             } catch (AbortedException aex) {
-                Progression = -1;
+                Progression = SyncMain.STATUS_ERROR;
             } catch (Exception e) {
                 Logger.logMessage (Logger.Severity.ERROR, e.Message);
                 log.Error ("error calculateChangeList", e);
-                Progression = -1;
+                Progression = SyncMain.STATUS_ERROR;
 
             }
         }
 
         public void initCalcChangeList () {
-            Thread t = new Thread (new ParameterizedThreadStart (_initCalcChangeList));
-            t.Start (SslServer.isSsl);
+            new Thread (new ParameterizedThreadStart (_initCalcChangeList)).Start (SslServer.isSsl);
 
         }
 
@@ -133,16 +132,16 @@ namespace BelraTix.Net {
         /// gives one action -1. Calling it before the list exists is not guarded.
         /// </summary>
         public ChangeAction[] getChangeSubList (int fromIndex, int toIndex) {
-            int fromn = Math.Min (Math.Max (0, fromIndex), chactions.Length - 1);
-            int ton = Math.Min (Math.Max (0, toIndex), chactions.Length - 1);
-            int lent = ton - fromn + 1;
-            if (lent <= 0 || chactions.Length == 0) {
+            int first = Math.Min (Math.Max (0, fromIndex), chactions.Length - 1);
+            int last = Math.Min (Math.Max (0, toIndex), chactions.Length - 1);
+            int count = last - first + 1;
+            if (count <= 0 || chactions.Length == 0) {
                 ChangeAction[] ret = new ChangeAction[1];
                 ret [0].action = -1;
                 return ret;
             }
-            ChangeAction[] sub = new ChangeAction[lent];
-            Array.Copy (chactions, fromn, sub, 0, lent);
+            ChangeAction[] sub = new ChangeAction[count];
+            Array.Copy (chactions, first, sub, 0, count);
             if (Logger.shouldlogsomething ()) {
                 Logger.logMessage (Logger.Severity.MESSAGE, String.Format (Resources.process_changes, fromIndex, toIndex, chactions.Length));
             }
@@ -161,7 +160,7 @@ namespace BelraTix.Net {
                     Dao.Instance.execNq ("DELETE FROM SYNCLOG WHERE TYPE=" + sreq.type + " AND IID='" + cha.id + "' AND DEVICEID=" + deviceid);
                 } else {
                     if (ver < 0) {
-                        return new OpResult (-1, Resources.proterror);
+                        return new OpResult (SyncMain.STATUS_ERROR, Resources.proterror);
                     }
                     // remove the synclog table entry containing it:
                     Dao.Instance.execNq ("DELETE FROM SYNCLOG WHERE IID=" + cha.id + " AND DEVICEID=" + deviceid + " AND TYPE=" + sreq.type);
@@ -183,7 +182,7 @@ namespace BelraTix.Net {
             } else {
                 // With no phone id, only the stored version of the existing entry is updated.
                 if (ver < 0) {
-                    return new OpResult (-1, Resources.proterror);
+                    return new OpResult (SyncMain.STATUS_ERROR, Resources.proterror);
                 }
                 Dao.Instance.updateSyncLogItem (ver, sreq.type, deviceid, cha.fid);
             }
