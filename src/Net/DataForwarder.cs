@@ -6,17 +6,17 @@ namespace BelraTix.Net
 {
     /// <summary>
     /// Relays one local TCP client over the shared channel, tagged by rid. All socket access goes
-    /// through lock l so send, stop and the read loop's cleanup never overlap.
+    /// through socketLock so send, stop and the read loop's cleanup never overlap.
     /// </summary>
     class DataForwarder
     {
         private NetworkStream stream;
         private TcpClient client;
-        private Thread t;
+        private Thread thread;
 
 
         private long rid;
-        private object l = new object();
+        private object socketLock = new object();
 
         public DataForwarder(long rid, TcpClient client)
         {
@@ -27,10 +27,10 @@ namespace BelraTix.Net
 
         public void startthread()
         {
-            lock (l)
+            lock (socketLock)
             {
-                t = new Thread(run);
-                t.Start();
+                thread = new Thread(run);
+                thread.Start();
             }
         }
 
@@ -40,7 +40,7 @@ namespace BelraTix.Net
         /// </summary>
         public void stopthread()
         {
-            lock (l)
+            lock (socketLock)
             {
                 try
                 {
@@ -55,7 +55,7 @@ namespace BelraTix.Net
         /// </summary>
         public void send(int len, byte[] buffer)
         {
-            lock (l)
+            lock (socketLock)
             {
                 if (this.stream != null)
                 {
@@ -84,19 +84,19 @@ namespace BelraTix.Net
         /// </summary>
         public void run()
         {
-            byte[] buffer = new byte[32768];
-            int r;
+            byte[] buffer = new byte[NetUtils.BIGBUFSIZE];
+            int count;
             try
             {
                 NetInit.sendData(rid.ToString(), 0, null);
                 do
                 {
-                    r = stream.Read(buffer, 0, 32768);
-                    if (r > 0)
+                    count = stream.Read(buffer, 0, NetUtils.BIGBUFSIZE);
+                    if (count > 0)
                     {
-                        NetInit.sendData("D:" + rid + ":" + r, r, buffer);
+                        NetInit.sendData("D:" + rid + ":" + count, count, buffer);
                     }
-                } while (r > 0);
+                } while (count > 0);
             }
             catch (Exception e)
             {
@@ -105,7 +105,7 @@ namespace BelraTix.Net
             {
                 // Always unregisters, on normal end or error, so the channel holds no forwarder
                 // for a dead socket.
-                lock (l)
+                lock (socketLock)
                 {
                     try
                     {

@@ -37,11 +37,11 @@ namespace BelraTix.Net
 
 		// synchronization
 
-		private object o = new object();
+		private object wakeLock = new object();
 		/// <summary>
 		/// Auto-reset, so requests arriving during a send round collapse into one pending wake-up.
 		/// </summary>
-		private AutoResetEvent are = new AutoResetEvent(false);
+		private AutoResetEvent wakeEvent = new AutoResetEvent(false);
 
 		protected MulticastServer()
 		{
@@ -90,7 +90,7 @@ namespace BelraTix.Net
 
 		public void server()
 		{
-			byte[] b = new byte[1024];
+			byte[] buffer = new byte[1024];
 			log.Debug("starting server");
 			try
 			{
@@ -108,9 +108,9 @@ namespace BelraTix.Net
 				while (true)
 				{
 					// read forever
-					int count = srvsocket.Receive(b);
+					int count = srvsocket.Receive(buffer);
 
-					string cmd = BelraTix.Futil.FileUtils.decodeString(b, count);
+					string cmd = BelraTix.Futil.FileUtils.decodeString(buffer, count);
 
 					// Only an exact match triggers an answer; any other datagram is ignored.
 					if (cmd == "LOCALSYNMUCASTREQUEST")
@@ -139,9 +139,9 @@ namespace BelraTix.Net
 
 		public void peekClient()
 		{
-			lock (o)
+			lock (wakeLock)
 			{
-				are.Set();
+				wakeEvent.Set();
 			}
 		}
 
@@ -165,7 +165,7 @@ namespace BelraTix.Net
 
 				while (true)
 				{
-					are.WaitOne();
+					wakeEvent.WaitOne();
 					StringBuilder msg = new StringBuilder();
 
 					msg.Append(BelraTix.Db.Dao.Instance.getDbUid());
@@ -181,13 +181,13 @@ namespace BelraTix.Net
 						msg.Append(ip.ToString());
 					}
 
-					string ms = msg.ToString();
+					string message = msg.ToString();
 
 					// Each wake-up sends 100 copies 500 ms apart, about 50 seconds of
 					// announcements.
 					for (int j = 0; j < 100; j++)
 					{
-						clisocket.Send(BelraTix.Futil.FileUtils.encodeString(ms));
+						clisocket.Send(BelraTix.Futil.FileUtils.encodeString(message));
 						Thread.Sleep(500);
 					}
 

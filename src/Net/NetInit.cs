@@ -176,13 +176,13 @@ namespace BelraTix.Net {
         private class IdPort {
             public long id;
             public int dport;
-            public bool shortto;
+            public bool shortTimeout;
 
-            public IdPort (long id, int dport, bool shortto)
+            public IdPort (long id, int dport, bool shortTimeout)
             {
                 this.id = id;
                 this.dport = dport;
-                this.shortto = shortto;
+                this.shortTimeout = shortTimeout;
             }
         }
 
@@ -203,7 +203,7 @@ namespace BelraTix.Net {
                 tcpc.Connect (new IPEndPoint (IPAddress.Parse ("127.0.0.1"), idp.dport));
                 // The "xml" channel uses the 20 second timeout. Numeric ports use the 30 minute
                 // timeout so that long transfers are not cut off.
-                if (idp.shortto) {
+                if (idp.shortTimeout) {
                     NetUtils.setShortTimeOut2 (tcpc.GetStream ());
                 } else {
                     NetUtils.setLongTimeOut (tcpc.GetStream ());
@@ -256,7 +256,7 @@ namespace BelraTix.Net {
         public static void startproxyimpl ()
         {
             byte[] buffer = new byte[NetUtils.BIGBUFSIZE];
-            bool hint = false;
+            bool commandReceived = false;
             // here we connect to android logic socket
             try {
                 tcpcl = new TcpClient (AddressFamily.InterNetwork);
@@ -269,24 +269,24 @@ namespace BelraTix.Net {
                 NetUtils.sendString (ns, "cntrlchan");
                 while (true) {
                     sendData ("0", 0, null);
-                    String cm = "";
+                    String command = "";
                     do {
-                        cm = NetUtils.receiveString (ns);
+                        command = NetUtils.receiveString (ns);
                         // Once any command has been received the link has worked, so later errors
                         // do not show the USB setup hint.
-                        hint = true;
+                        commandReceived = true;
                         lock (listlock) {
                         }
-                        if (cm.Contains (":")) {
-                            String[] cmp = cm.Split (':');
-                            if (cmp.Length > 2 && cmp [0] == "D") { // protocol message for a forwarder port
+                        if (command.Contains (":")) {
+                            String[] parts = command.Split (':');
+                            if (parts.Length > 2 && parts [0] == "D") { // protocol message for a forwarder port
                                 long rid = 0;
                                 int len = 0;
                                 try {
                                     // If the id or length cannot be parsed, they stay 0. The
                                     // payload is then read and dropped unless a channel 0 exists.
-                                    rid = Convert.ToInt64 (cmp [1]);
-                                    len = Convert.ToInt32 (cmp [2]);
+                                    rid = Convert.ToInt64 (parts [1]);
+                                    len = Convert.ToInt32 (parts [2]);
                                 } catch (Exception e) {
                                 }
                                 // The length is checked before reading so a bad header cannot
@@ -297,40 +297,40 @@ namespace BelraTix.Net {
                                 }
                                 NetUtils.fillBuf (buffer, ns, len);
 
-                                DataForwarder watchdog = getForwarder (rid);
+                                DataForwarder forwarder = getForwarder (rid);
                                 // The payload has already been consumed at this point, so data for
                                 // an unknown channel is dropped without breaking the framing.
-                                if (watchdog != null) {
-                                    watchdog.send (len, buffer);
+                                if (forwarder != null) {
+                                    forwarder.send (len, buffer);
                                 }
-                            } else if (cmp.Length > 1) {
+                            } else if (parts.Length > 1) {
                                 long id = -1;
                                 try {
-                                    id = Convert.ToInt64 (cmp [0]);
+                                    id = Convert.ToInt64 (parts [0]);
                                 } catch (Exception e) {
 
                                 }
                                 if (id > -1) {
-                                    String xpr = cmp [1];
-                                    bool shortt = false;
+                                    String target = parts [1];
+                                    bool shortTimeout = false;
                                     int dport = -1;
-                                    if ("xml" == xpr) {
+                                    if ("xml" == target) {
                                         dport = Port;
-                                        shortt = true;
-                                    } else if (xpr == "STOP") {
+                                        shortTimeout = true;
+                                    } else if (target == "STOP") {
                                         removeForwarder (id);
-                                    } else if (!int.TryParse (xpr, out dport)) {
+                                    } else if (!int.TryParse (target, out dport)) {
                                         dport = -1;
                                     }
                                     if (dport != -1) {
                                         Thread t = new Thread (new ParameterizedThreadStart (createForwarder));
-                                        t.Start (new IdPort (id, dport, shortt));
+                                        t.Start (new IdPort (id, dport, shortTimeout));
 
                                     }
                                 }
                             }
                         }
-                    } while (cm.Contains (":"));
+                    } while (command.Contains (":"));
                     // end of messaging protocol over android USB communication socket
                 }
                 // end of the loop
@@ -341,7 +341,7 @@ namespace BelraTix.Net {
                 log.Warn (cce);
             } catch (Exception e) {
                 Logger.logMessage (Logger.Severity.ERROR, Resources.usberror + ": " + e.Message);
-                if (!hint) {
+                if (!commandReceived) {
                     Logger.logMessage (Logger.Severity.ERROR, Resources.usbhint);
                 }
                 log.Error (e);

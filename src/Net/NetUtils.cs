@@ -104,10 +104,10 @@ namespace BelraTix.Net {
             ns.Write (barr, 0, barr.Length);
         }
 
-        public static void sendString (Stream sr, String s)
+        public static void sendString (Stream stream, String s)
         {
             byte[] barr = FileUtils.encodeString (s);
-            sr.Write (barr, 0, barr.Length);
+            stream.Write (barr, 0, barr.Length);
         }
 
         public static void setLongTimeOut (NetworkStream ns)
@@ -167,14 +167,14 @@ namespace BelraTix.Net {
             ns.WriteTimeout = SENDTIMEOUT;
         }
 
-        public static String constructAddress (IPAddress i, int port)
+        public static String constructAddress (IPAddress address, int port)
         {
-            return i.ToString () + ":" + port;
+            return address.ToString () + ":" + port;
         }
 
-        public static String constructAddressHttp (IPAddress i, int port)
+        public static String constructAddressHttp (IPAddress address, int port)
         {
-            return "http://" + i.ToString () + ":" + port;
+            return "http://" + address.ToString () + ":" + port;
         }
 
         /// <summary>
@@ -183,11 +183,9 @@ namespace BelraTix.Net {
         /// </summary>
         public static IPAddress[] GetAllUnicastAddresses ()
         {
-            IPHostEntry host;
-            host = Dns.GetHostEntry ("");
-            IPAddress[] ipadd = host.AddressList;
+            IPHostEntry host = Dns.GetHostEntry ("");
             List<IPAddress> ret = new List<IPAddress> ();
-            foreach (IPAddress add in ipadd) {
+            foreach (IPAddress add in host.AddressList) {
                 if (add.AddressFamily != AddressFamily.InterNetworkV6) {
                     ret.Add (add);
                 }

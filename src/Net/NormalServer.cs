@@ -72,9 +72,9 @@ namespace BelraTix.Net {
         /**
          * initializes the server
          * */
-        public static void initServer(NetInit.NetInitChangedHandler NetEvent, int initialPort)
+        public static void initServer(NetInit.NetInitChangedHandler netEvent, int initialPort)
         {
-			NormalServer.NetEvent = NetEvent;
+			NormalServer.NetEvent = netEvent;
 			NormalServer._port = initialPort;
             lock (listlck)
             {
@@ -94,7 +94,7 @@ namespace BelraTix.Net {
         {
 			Logger.logMessage(Logger.Severity.MESSAGE, Resources.ssl_stopped);
 
-			int lp = Port;
+			int lastPort = Port;
             Port = 0;
 
             if (serverThread != null)
@@ -124,13 +124,13 @@ namespace BelraTix.Net {
                     if (!serverThread.Join(2000))
 					{
 						//kick the busy TcpListener.AcceptTcpClient() with a request connection. Dummy!
-						if (lp > 0) {
+						if (lastPort > 0) {
 							try {
-								TcpClient tcp1 = new TcpClient(AddressFamily.InterNetwork);
+								TcpClient dummyClient = new TcpClient(AddressFamily.InterNetwork);
 								// A dummy local connection wakes an accept that is still blocked;
-								// lp keeps the port since Port was zeroed above.
-								tcp1.Connect(new IPEndPoint(IPAddress.Parse("127.0.0.1"), lp));
-								tcp1.Close();
+								// lastPort keeps the port since Port was zeroed above.
+								dummyClient.Connect(new IPEndPoint(IPAddress.Parse("127.0.0.1"), lastPort));
+								dummyClient.Close();
 							} catch (Exception e) {
 								log.Debug("could not connect", e);
 							}
@@ -233,9 +233,9 @@ namespace BelraTix.Net {
                 while (true) {
                     try {
                         tcp = listener.AcceptTcpClient ();
-                        tcp.SendTimeout = 15000;
-                        tcp.ReceiveTimeout = 10000;
-                        tcp.LingerState = new LingerOption (true, 15);
+                        tcp.SendTimeout = NetUtils.SENDTIMEOUT;
+                        tcp.ReceiveTimeout = NetUtils.RECVTIMEOUT;
+                        tcp.LingerState = new LingerOption (true, NetUtils.LINGER);
 
                         Thread thr = new Thread (new ParameterizedThreadStart (clientFunc));
 
@@ -279,7 +279,7 @@ namespace BelraTix.Net {
             TcpClient tcp = o as TcpClient;
 
             NetworkStream ns = null;
-            Stream s1 = null;
+            Stream responseStream = null;
             StreamReader sr = null;
 			MemoryStream mstr = null;
 			
@@ -292,8 +292,8 @@ namespace BelraTix.Net {
 
                 // The long read timeout of 30 minutes keeps an idle phone connection open between
                 // requests.
-                ns.ReadTimeout = 1800000;
-                ns.WriteTimeout = 15000;
+                ns.ReadTimeout = NetUtils.LONGRECVTIMEOUT;
+                ns.WriteTimeout = NetUtils.SENDTIMEOUT;
 
                 while (true)
                 {
@@ -305,14 +305,14 @@ namespace BelraTix.Net {
                     Byte[] buffer = System.Text.Encoding.UTF8.GetBytes  (s);
                     mstr = new MemoryStream(buffer);
 
-                    s1 = prot.Invoke (mstr);
+                    responseStream = prot.Invoke (mstr);
 					mstr.Close();
 					mstr = null;
 					
-                    sr = new StreamReader(s1, System.Text.Encoding.UTF8);
+                    sr = new StreamReader(responseStream, System.Text.Encoding.UTF8);
                     String result = sr.ReadToEnd();
-                    s1.Close();
-                    s1 = null;
+                    responseStream.Close();
+                    responseStream = null;
                     sr.Close();
                     sr = null;
 
@@ -339,9 +339,9 @@ namespace BelraTix.Net {
                     sr.Close();
                 }
 
-                if (s1 != null)
+                if (responseStream != null)
                 {
-                    s1.Close();
+                    responseStream.Close();
                 }
 
                 if (ns != null)

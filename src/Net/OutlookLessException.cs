@@ -5,7 +5,7 @@ namespace BelraTix.Net{
     /// Raised when a sync type needs Outlook but the app runs without it.
     /// </summary>
     class OutlookLessException : Exception {
-        public OutlookLessException (String p) : base (p) { }
+        public OutlookLessException (String message) : base (message) { }
         
     }
 }

@@ -119,7 +119,7 @@ namespace BelraTix.Net {
 		
 		public static void destroy(bool join) {
 			Model.Logger.logMessage(Model.Logger.Severity.MESSAGE, Properties.Resources.ssl_stopped);
-			int p = Port;
+			int lastPort = Port;
 			Port = 0;
 			if(serverThread!=null) {
 				try {
@@ -131,10 +131,10 @@ namespace BelraTix.Net {
 					AppKiller.setPhase("Destroying SSL server - aborting");
 					serverThread.Abort();
 					if(!serverThread.Join(2000)) {
-						if (p > 0) {
+						if (lastPort > 0) {
 							try {
 								TcpClient cl = new TcpClient(AddressFamily.InterNetwork);
-								cl.Connect(new IPEndPoint(IPAddress.Parse("127.0.0.1"), p));
+								cl.Connect(new IPEndPoint(IPAddress.Parse("127.0.0.1"), lastPort));
 								cl.Close();
 							} catch (Exception ex) {
 								log.Debug("could not connect",ex);
@@ -176,8 +176,7 @@ namespace BelraTix.Net {
 		}
 		
 		public static void serverFunc() {
-			IPEndPoint hep = new IPEndPoint(IPAddress.Any,0);
-			listener = new TcpListener(hep);
+			listener = new TcpListener(new IPEndPoint(IPAddress.Any,0));
 			listener.Start();
 			Port = (listener.LocalEndpoint as IPEndPoint).Port;
 			TcpClient client = null;
@@ -190,9 +189,9 @@ namespace BelraTix.Net {
 				while(true) {
 					try {
 						client = listener.AcceptTcpClient();
-						client.SendTimeout = 15000;
-						client.ReceiveTimeout = 10000;
-						client.LingerState = new LingerOption(true,15);
+						client.SendTimeout = NetUtils.SENDTIMEOUT;
+						client.ReceiveTimeout = NetUtils.RECVTIMEOUT;
+						client.LingerState = new LingerOption(true,NetUtils.LINGER);
 						Thread th = new Thread(new ParameterizedThreadStart(clientFunc));
 						lock(listlck) {
 							if (cllist==null) {
@@ -218,24 +217,24 @@ namespace BelraTix.Net {
 			}
 		}
 		
-		private static int cipherStrenght=0;
+		private static int cipherStrength=0;
 		private static CipherAlgorithmType cipherType;
-		private static object datl = new object();
+		private static object cipherLock = new object();
 		
 		[ThreadStatic]
 		public static bool isSsl = false;
 		
 		public static void showNegotiatedParameters(SslStream sstr) {
 			isSsl = sstr.IsEncrypted;
-			bool dp = false;
-			lock (datl) {
-				if (sstr.CipherAlgorithm != cipherType || sstr.CipherStrength != cipherStrenght) {
-					cipherStrenght = sstr.CipherStrength;
+			bool changed = false;
+			lock (cipherLock) {
+				if (sstr.CipherAlgorithm != cipherType || sstr.CipherStrength != cipherStrength) {
+					cipherStrength = sstr.CipherStrength;
 					cipherType = sstr.CipherAlgorithm;
-					dp = true;
+					changed = true;
 				}
 			}
-			if (dp) {
+			if (changed) {
 				try {
 					Model.Logger.logMessage(Model.Logger.Severity.MESSAGE, string.Format(Properties.Resources.ssl_info,
 					                                                               sstr.CipherAlgorithm,sstr.CipherStrength,sstr.SslProtocol,
@@ -248,39 +247,39 @@ namespace BelraTix.Net {
 			}
 		}
 		
-		private static RemoteCertificateValidationCallback ce = (sender, certificate, chain, policyErrors) => {
+		private static RemoteCertificateValidationCallback acceptAnyCertificate = (sender, certificate, chain, policyErrors) => {
                          return true;
                   };
 
 		private static void clientFunc(object o) {
 			TcpClient client = o as TcpClient;
 			SslStream sstr = null;
-			Stream prstr = null;
+			Stream responseStream = null;
 			StreamReader rdr = null;
 			MemoryStream mstr = null;
 			isSsl = true;
 			try {
-				sstr = new SslStream(client.GetStream(),false,ce);
+				sstr = new SslStream(client.GetStream(),false,acceptAnyCertificate);
 				
 				lock(listlck) {
 					strlist.Add(sstr);
 				}
 				
-				sstr.ReadTimeout = 1800000;
-				sstr.WriteTimeout = 15000;
+				sstr.ReadTimeout = NetUtils.LONGRECVTIMEOUT;
+				sstr.WriteTimeout = NetUtils.SENDTIMEOUT;
 				sstr.AuthenticateAsServer(Cert,false,SslProtocols.Tls12,false);
 				showNegotiatedParameters(sstr);
 				while(true) {
-					string rd = NetUtils.receiveString(sstr);
-					byte[] buff = Encoding.UTF8.GetBytes(rd);
+					string request = NetUtils.receiveString(sstr);
+					byte[] buff = Encoding.UTF8.GetBytes(request);
 					mstr = new MemoryStream(buff);
-					prstr = prot.Invoke(mstr);
+					responseStream = prot.Invoke(mstr);
 					mstr.Close();
 					mstr = null;
-					rdr = new StreamReader(prstr,Encoding.UTF8);
+					rdr = new StreamReader(responseStream,Encoding.UTF8);
 					string ret = rdr.ReadToEnd();
-					prstr.Close();
-					prstr = null;
+					responseStream.Close();
+					responseStream = null;
 					rdr.Close();
 					rdr = null;
 					NetUtils.sendString(sstr,ret);
@@ -296,8 +295,8 @@ namespace BelraTix.Net {
 				if (rdr != null) {
 					rdr.Close();
 				}
-				if (prstr != null) {
-					prstr.Close();
+				if (responseStream != null) {
+					responseStream.Close();
 				}
 				if (sstr != null) {
 					sstr.Close();

@@ -233,15 +233,15 @@ namespace BelraTix.Net
         }
 
         [XmlRpcMethod("belratix.InsertNote")]
-        public int insertNote(long rid, long id, SNote n)
+        public int insertNote(long rid, long id, SNote note)
         {
             ProtItem item = ProtHandler.Instance.getItem(rid);
             if (item == null || !(item is ProtSyncItem))
                 return STATUS_ERROR;
-            (item as ProtSyncItem).insertDetails(id, new Note(n.text, n.categories));
+            (item as ProtSyncItem).insertDetails(id, new Note(note.text, note.categories));
             // The log line comes after insertDetails, so it is only written when the request was
             // accepted.
-            Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Properties.Resources.comparing_note, n.getTitle()));
+            Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Properties.Resources.comparing_note, note.getTitle()));
             return 0;
         }
 
@@ -260,23 +260,23 @@ namespace BelraTix.Net
         }
 
         [XmlRpcMethod("belratix.InsertCategory")]
-        public int insertCategory(long rid, long id, SCateg n)
+        public int insertCategory(long rid, long id, SCateg categ)
         {
             ProtItem item = ProtHandler.Instance.getItem(rid);
             if (item == null || !(item is ProtSyncItem))
                 return STATUS_ERROR;
-            (item as ProtSyncItem).insertDetails(id, new Category(n.text, n.colorid));
+            (item as ProtSyncItem).insertDetails(id, new Category(categ.text, categ.colorid));
             return 0;
         }
 
         [XmlRpcMethod("belratix.InsertTask")]
-        public int insertTask(long rid, long id, STask t)
+        public int insertTask(long rid, long id, STask task)
         {
             ProtItem item = ProtHandler.Instance.getItem(rid);
             if (item == null || !(item is ProtSyncItem))
                 return STATUS_ERROR;
-            (item as ProtSyncItem).insertDetails(id, new Task(t));
-            Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Properties.Resources.comparing_task, t.subject));
+            (item as ProtSyncItem).insertDetails(id, new Task(task));
+            Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Properties.Resources.comparing_task, task.subject));
             return 0;
         }
 
@@ -293,13 +293,13 @@ namespace BelraTix.Net
         }
 
         [XmlRpcMethod("belratix.InsertContact")]
-        public int insertContact(long rid, long id, SContact c)
+        public int insertContact(long rid, long id, SContact contact)
         {
             ProtItem item = ProtHandler.Instance.getItem(rid);
             if (item == null || !(item is ProtSyncItem))
                 return STATUS_ERROR;
-            (item as ProtSyncItem).insertDetails(id, new Contact(c));
-            Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Properties.Resources.comparing_contact, c.firstname, c.lastname));
+            (item as ProtSyncItem).insertDetails(id, new Contact(contact));
+            Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Properties.Resources.comparing_contact, contact.firstname, contact.lastname));
             return 0;
         }
 
@@ -636,7 +636,7 @@ namespace BelraTix.Net
             ProtItem item = ProtHandler.Instance.getItem(rid);
             if (item == null || !(item is ProtFileSyncItem))
                 return;
-            (item as ProtFileSyncItem).UseSSL = useSsl != 0 ? true : false;
+            (item as ProtFileSyncItem).UseSSL = useSsl != 0;
         }
     }
 }
