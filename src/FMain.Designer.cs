@@ -344,7 +344,7 @@ namespace BelraTix
             resources.ApplyResources(this.ch_usb, "ch_usb");
             this.ch_usb.Name = "ch_usb";
             this.ch_usb.UseVisualStyleBackColor = true;
-            this.ch_usb.CheckedChanged += new System.EventHandler(this.checkBox1_CheckedChanged);
+            this.ch_usb.CheckedChanged += new System.EventHandler(this.ch_usb_CheckedChanged);
             // 
             // notifier
             // 

@@ -34,7 +34,7 @@ namespace BelraTix
             Instance = this;
             InitializeComponent();
         }
-        private bool doevents = true;
+        private bool forwardUsbCheck = true;
 
         private Thread versioncheckthr;
 
@@ -114,8 +114,7 @@ namespace BelraTix
         {
             WebRequest webreq = null;
             HttpWebResponse webresp = null;
-            Stream weberstream = null;
-            Encoding infoEnc = Encoding.GetEncoding("utf-8");
+            Stream webstream = null;
             try
             {
                 webreq = WebRequest.Create("http://updates.example/data/localsyncinfo.xml");
@@ -123,27 +122,27 @@ namespace BelraTix
                 // as VERBOSE.
                 webreq.Timeout = 10000;
                 webresp = (HttpWebResponse)webreq.GetResponse();
-                weberstream = webresp.GetResponseStream();
+                webstream = webresp.GetResponseStream();
                 
-                XmlDocument xmllog = new XmlDocument();
+                XmlDocument infoDoc = new XmlDocument();
                 // With no resolver, external DTDs and entities in the downloaded XML are not
                 // fetched.
-                xmllog.XmlResolver = null;
-                xmllog.Load(weberstream);
+                infoDoc.XmlResolver = null;
+                infoDoc.Load(webstream);
 
-                string name = xmllog.DocumentElement.GetAttribute("name");
-                string version = xmllog.DocumentElement.GetAttribute("version");
+                string name = infoDoc.DocumentElement.GetAttribute("name");
+                string version = infoDoc.DocumentElement.GetAttribute("version");
                 string lang = Application.CurrentCulture.TwoLetterISOLanguageName;
                 string text = null;
 
-                foreach (XmlNode node in xmllog.DocumentElement.ChildNodes)
+                foreach (XmlNode node in infoDoc.DocumentElement.ChildNodes)
                 {
                     // The first attribute of each child node is read as its language. An "en" node
                     // counts only while nothing has been found yet, and a node for the current UI
                     // language always overrides. So an "en" node after the matching one does not
                     // replace it.
                     if ((node.Attributes[0].Value == "en" && text == null) || node.Attributes[0].Value == lang)
-                        text = (((XmlCDataSection)node.FirstChild).Value);
+                        text = ((XmlCDataSection)node.FirstChild).Value;
                 }
 
 
@@ -162,8 +161,8 @@ namespace BelraTix
             }
             finally
             {
-                if (weberstream != null)
-                    weberstream.Close();
+                if (webstream != null)
+                    webstream.Close();
                 if (webresp != null)
                     webresp.Close();
             }
@@ -190,28 +189,28 @@ namespace BelraTix
         public delegate void UsbChangedDelegate(bool useusb);
 
         private const int MAXLOGLINES = 5000;
-        private int aresiz = 0;
+        private int addedLogRows = 0;
         static readonly ILog log4 = LogManager.GetLogger("OController");
 
-        private void Logger_LogEventInvoked(DateTime t, Logger.Severity severity, string m, bool ssl)
+        private void Logger_LogEventInvoked(DateTime time, Logger.Severity severity, string message, bool ssl)
         {
             // DIAGNOSTIC and every higher severity are never shown in the list.
             if (severity >= Logger.Severity.DIAGNOSTIC)
                 return;
 
             
-            aresiz++;
+            addedLogRows++;
             log.BeginUpdate();
             // The severity's numeric value is used as the index into the images list, which holds
             // four entries. SSL errors get the VERBOSE icon instead of the error icon.
-            ListViewItem lvi = new ListViewItem(t.ToShortDateString() + " " + t.ToLongTimeString(), (int)((ssl && severity == Logger.Severity.ERROR) ? Logger.Severity.VERBOSE : severity));
-            lvi.SubItems.Add(m);
+            ListViewItem lvi = new ListViewItem(time.ToShortDateString() + " " + time.ToLongTimeString(), (int)((ssl && severity == Logger.Severity.ERROR) ? Logger.Severity.VERBOSE : severity));
+            lvi.SubItems.Add(message);
 
             log.Items.Add(lvi);
 
             // Column autosizing is costly, so it runs for each of the first 19 entries and then
             // only on every 30th.
-            if (aresiz % 30 == 0 || aresiz < 20) log.AutoResizeColumns(ColumnHeaderAutoResizeStyle.ColumnContent);
+            if (addedLogRows % 30 == 0 || addedLogRows < 20) log.AutoResizeColumns(ColumnHeaderAutoResizeStyle.ColumnContent);
             // Once the list passes 5000 rows, the 500 oldest are dropped. The list then holds 4501
             // rows and grows again.
             if (log.Items.Count > MAXLOGLINES)
@@ -229,7 +228,7 @@ namespace BelraTix
             Application.DoEvents();
         }
 
-        private void Logger_LogEvent(DateTime t, Logger.Severity severity, string m, bool ssl)
+        private void Logger_LogEvent(DateTime time, Logger.Severity severity, string message, bool ssl)
         {
             try
             {
@@ -237,7 +236,7 @@ namespace BelraTix
                 // being created, and EndInvoke blocks the logging thread until the row is added.
                 // Any failure, such as a form without a window handle, drops the message without
                 // logging it.
-                this.EndInvoke(this.BeginInvoke(new Logger.LogHandler(Logger_LogEventInvoked), t, severity, m, ssl));
+                this.EndInvoke(this.BeginInvoke(new Logger.LogHandler(Logger_LogEventInvoked), time, severity, message, ssl));
             }
             catch (Exception)
             {
@@ -262,31 +261,31 @@ namespace BelraTix
             }
             try
             {
-                string s = "";
+                string tooltip = "";
                 l_netinit.Text = NetUtils.constructAddress(addresses[0], port);
                 if (addresses.Length > 1)
                 {
                     l_netinit.Text += " (" + Properties.Resources.multiple_addresses + ")";
                 }
 
-                string uid = Dao.Instance.getDbUid();
-                string netstring;
-                foreach (IPAddress add in addresses)
+                string payload = Dao.Instance.getDbUid();
+                string entry;
+                foreach (IPAddress address in addresses)
                 {
-                    netstring = ";" + NetUtils.constructAddress(add, port);
-                    if (s.Length > 0) s += "\n";
-                    s += NetUtils.constructAddress(add, port);
+                    entry = ";" + NetUtils.constructAddress(address, port);
+                    if (tooltip.Length > 0) tooltip += "\n";
+                    tooltip += NetUtils.constructAddress(address, port);
                     // The QR payload is the db uid followed by ";address" entries, cut off before
                     // it would reach 500 characters. For example, a 480-character payload and a
                     // 25-character entry give 505, so that entry and all later ones are left out.
-                    // The tooltip text in s already holds the address that did not fit.
-                    if (uid.Length + netstring.Length >= 500) break;
-                    uid += netstring;
+                    // The tooltip text already holds the address that did not fit.
+                    if (payload.Length + entry.Length >= 500) break;
+                    payload += entry;
                 }
 
                 if (addresses.Length > 1)
                 {
-                    this.l_netinit.ToolTipText = s;
+                    this.l_netinit.ToolTipText = tooltip;
                     statusStrip1.ShowItemToolTips = true;
                 }
                 else
@@ -307,7 +306,7 @@ namespace BelraTix
                     try
                     {
                         qrCodeEncoder.QRCodeVersion = i;
-                        this.qrcodepic.Image = qrCodeEncoder.Encode(uid);
+                        this.qrcodepic.Image = qrCodeEncoder.Encode(payload);
                         break;
                     }
                     catch (Exception)
@@ -419,8 +418,7 @@ namespace BelraTix
 
         private void aboutToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            AboutBox1 abt = new AboutBox1();
-            abt.ShowDialog();
+            new AboutBox1().ShowDialog();
         }
 
         private void l_devices_DoubleClick(object sender, EventArgs e)
@@ -478,8 +476,7 @@ namespace BelraTix
         private void settingsToolStripMenuItem_Click(object sender, EventArgs e)
         {
             string oldcustCertPath = AppSettings.Instance.getString("custcertpath", "");
-            FSettings fs = new FSettings();
-            fs.ShowDialog();
+            new FSettings().ShowDialog();
             if (!AppSettings.Instance.getBool("usbauto", false))
             {
                 UsbWatcher.destroyInstance();
@@ -506,27 +503,26 @@ namespace BelraTix
         }
 
 
-        private void checkBox1_CheckedChanged(object sender, EventArgs e)
+        private void ch_usb_CheckedChanged(object sender, EventArgs e)
         {
-            // doevents is false while the checkbox is being set from a NetInit event. This stops
-            // the change from being written back to NetInit.UseUsb.
-            if (doevents) NetInit.UseUsb = ch_usb.Checked;
+            // forwardUsbCheck is false while the checkbox is being set from a NetInit event. This
+            // stops the change from being written back to NetInit.UseUsb.
+            if (forwardUsbCheck) NetInit.UseUsb = ch_usb.Checked;
         }
 
         public void usbChangedDelegateMethod(bool useusb)
         {
             // The flag is cleared around the assignment because setting Checked raises
             // CheckedChanged.
-            this.doevents = false;
+            this.forwardUsbCheck = false;
             this.ch_usb.Checked = useusb;
-            this.doevents = true;
+            this.forwardUsbCheck = true;
         }
 
 
         private void birthdayAnniversaryIntegrityToolToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            FBIntegrity fbi = new FBIntegrity();
-            fbi.ShowDialog();
+            new FBIntegrity().ShowDialog();
         }
 
 
@@ -539,8 +535,7 @@ namespace BelraTix
             else
             {
                 // Without minimizeonclose, the tray icon is shown only while the form is hidden.
-                bool newVal = !((Form)sender).Visible;
-                notifier.Visible = newVal;
+                notifier.Visible = !((Form)sender).Visible;
             }
         }
 
