@@ -24,14 +24,14 @@ namespace BelraTix
     {
         private static FSplash splash;
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger("Program");
-        private static object spllock = new Object();
+        private static object splashLock = new Object();
         private static bool splashclosed = false;
 
         private static void startSplash()
         {
             // The splash runs its own message loop on a separate thread, so the field is published
             // under the lock before Application.Run blocks.
-            lock (spllock)
+            lock (splashLock)
             {
                 if (splashclosed)
                     return;
@@ -43,7 +43,7 @@ namespace BelraTix
 
         public static void closeSplash()
         {
-            lock(spllock)
+            lock(splashLock)
             {
                 // A splash thread that has not yet created its form sees this and shows none.
                 splashclosed = true;
@@ -60,7 +60,7 @@ namespace BelraTix
                     // KillMe must run on the splash thread, which owns the form.
                     splash.Invoke(new EventHandler(splash.KillMe));
 
-                    lock (spllock)
+                    lock (splashLock)
                     {
                         splash.Dispose();
                         splash = null;
@@ -85,12 +85,12 @@ namespace BelraTix
         [STAThread]
         static void Main()
         {
-            Thread t = null;
+            Thread splashThread = null;
             FileStream flock = null;
 
             try
             {
-                bool goon = true;
+                bool goOn = true;
                 try
                 {
                     flock = FileUtils.getLockFile();
@@ -99,12 +99,12 @@ namespace BelraTix
                 {
                     // The lock file is already held, so another instance is running. Answering No
                     // ends startup, and any other failure is ignored.
-                    if (MessageBox.Show(Properties.Resources.lsan_running, "Local Sync - " + Properties.Resources.warning, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1) == DialogResult.No) goon = false;
+                    if (MessageBox.Show(Properties.Resources.lsan_running, "Local Sync - " + Properties.Resources.warning, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1) == DialogResult.No) goOn = false;
                 }
                 catch (Exception)
                 {
                 }
-                if (!goon) return;
+                if (!goOn) return;
 
                 // Logging
                 var appender = new log4net.Appender.RollingFileAppender()
@@ -133,15 +133,15 @@ namespace BelraTix
                 if (AppSettings.Instance.getBool("showsplash", true))
                 {
                     // *** Splash screeen
-                    t = new Thread(startSplash);
-                    t.Start();
+                    splashThread = new Thread(startSplash);
+                    splashThread.Start();
                     // ***
                 }
 
                 // Started before the first Logger.logMessage call below.
                 Logger.initializeThread();
 
-                lock (spllock) { Logger.logMessage(Logger.Severity.VERBOSE, "Outlook start"); }
+                lock (splashLock) { Logger.logMessage(Logger.Severity.VERBOSE, "Outlook start"); }
 
                 if (!AppSettings.Instance.getBool("nooutlstart", false))
                 {
@@ -149,11 +149,11 @@ namespace BelraTix
                     // is rethrown to the outer handler.
                     for (int i = 1; i < 3; i++)
                     {
-                        bool f = false;
-                        OController o = null;
+                        bool outlookMissing = false;
+                        OController outlook = null;
                         try
                         {
-                            o = OController.Instance;
+                            outlook = OController.Instance;
                         }
                         catch (FileNotFoundException e)
                         {
@@ -161,7 +161,7 @@ namespace BelraTix
                             // available" rather than a fatal error.
                             if (e != null && e.Message.Contains("Outlook"))
                             {
-                                f = true;
+                                outlookMissing = true;
                             }
                             else throw e;
                         }
@@ -170,7 +170,7 @@ namespace BelraTix
                             // Class-not-registered COM error, also treated as Outlook missing.
                             // Other COM errors are swallowed and the loop retries.
                             if(e.Message.Contains("80040154")) {
-                                f = true;
+                                outlookMissing = true;
                             }
                         }
                         catch (Exception e)
@@ -182,13 +182,13 @@ namespace BelraTix
 
                         // The splash is closed before any message box so the dialog is not hidden
                         // behind it.
-                        if (t != null)
+                        if (splashThread != null)
                         {
                             closeSplash();
-                            t = null;
+                            splashThread = null;
                         }
 
-                        if (f)
+                        if (outlookMissing)
                         {
                             if (MessageBox.Show(Properties.Resources.nooutl, Properties.Resources.error, MessageBoxButtons.YesNo, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1) == DialogResult.Yes)
                             {
@@ -209,7 +209,7 @@ namespace BelraTix
                         }
 
                         // An instance or a decided "Outlook missing" ends the attempts.
-                        if (o != null || f) break;
+                        if (outlook != null || outlookMissing) break;
                     }
                 }
                 else
@@ -246,10 +246,10 @@ namespace BelraTix
             catch (Exception e)
             {
                 log.Error("could not initialize application", e);
-                if (t != null)
+                if (splashThread != null)
                 {
                     closeSplash();
-                    t = null;
+                    splashThread = null;
                 }
                 // The same resource is used for the title with an empty message.
                 MessageBox.Show(string.Format(Properties.Resources.appiniterror, e.Message), String.Format(Properties.Resources.appiniterror, ""), MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -265,11 +265,11 @@ namespace BelraTix
                         flock.Close();
                     }
                     catch (Exception) { }
-                if (t != null)
+                if (splashThread != null)
                 {
                     AppKiller.setPhase("Closing splash");
                     closeSplash();
-                    t = null;
+                    splashThread = null;
                 }
 
                 AppKiller.setPhase("Save settings");

@@ -167,9 +167,9 @@ namespace BelraTix.Db
             return list;
         }
 
-        public void updateDeviceTimeStamp(long id, DateTime t)
+        public void updateDeviceTimeStamp(long id, DateTime time)
         {
-            execNq("UPDATE DEVICES SET MTIME=@p0 WHERE ID=@p1", t.Ticks, id);
+            execNq("UPDATE DEVICES SET MTIME=@p0 WHERE ID=@p1", time.Ticks, id);
         }
 
         public void updateDeviceSyncDir(long id, string dir)
@@ -197,8 +197,4 @@ namespace BelraTix.Db
             execNq("UPDATE SYNCLOG SET VER=@p0 WHERE TYPE=@p1 AND DEVICEID=@p2 AND ENTRYID=@p3", ver, type, deviceid, entryid);
         }
     }
-}
-
-namespace BelraTix.DataAccess
-{
 }

@@ -26,32 +26,32 @@ namespace BelraTix.Model
 
         public static List<Attendee> parseString(string s)
         {
-            List<Attendee> rs = new List<Attendee>();
-            if (s == null || s.Length == 0) return rs;
-            string[] sa = s.Split(new string[] { "|~~" }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string s1 in sa)
+            List<Attendee> attendees = new List<Attendee>();
+            if (s == null || s.Length == 0) return attendees;
+            string[] records = s.Split(new string[] { "|~~" }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (string record in records)
             {
                 // Each record must have exactly five "|~"-separated fields, in the order name,
                 // email, relationship, atype, status. Records with any other count are skipped,
                 // and so is any whose numeric fields fail to parse. An empty or null input gives
                 // an empty list.
-                string[] sb = s1.Split(new string[] { "|~" }, StringSplitOptions.None);
-                if (sb.Length == 5)
+                string[] fields = record.Split(new string[] { "|~" }, StringSplitOptions.None);
+                if (fields.Length == 5)
                 {
                     try
                     {
-                        Attendee at = new Attendee();
-                        at.name = sb[0];
-                        at.email = sb[1];
-                        at.relationship = int.Parse(sb[2]);
-                        at.atype = int.Parse(sb[3]);
-                        at.status = int.Parse(sb[4]);
-                        rs.Add(at);
+                        Attendee attendee = new Attendee();
+                        attendee.name = fields[0];
+                        attendee.email = fields[1];
+                        attendee.relationship = int.Parse(fields[2]);
+                        attendee.atype = int.Parse(fields[3]);
+                        attendee.status = int.Parse(fields[4]);
+                        attendees.Add(attendee);
                     }
                     catch (Exception) { }               
                 }
             }
-            return rs;
+            return attendees;
         }
     }
     

@@ -1,6 +1,5 @@
 using System;
 using BelraTix.Net;
-using BelraTix.DataAccess;
 
 namespace BelraTix.Model
 {
@@ -55,8 +54,7 @@ namespace BelraTix.Model
             if (!nz(scalevent.title).Equals(nz(cev.scalevent.title))) return false;
             if (!nz(scalevent.description).Replace("\r","").Trim().Equals(nz(cev.scalevent.description).Replace("\r","").Trim())) return false;
 
-            DateTime st = DateUtils.StringToDate(scalevent.dtstart);
-            if (!st.Equals(DateUtils.StringToDate(cev.scalevent.dtstart))) { return false; }
+            if (!DateUtils.StringToDate(scalevent.dtstart).Equals(DateUtils.StringToDate(cev.scalevent.dtstart))) { return false; }
             if (scalevent.allday != cev.scalevent.allday) return false;
             // A negative recurrencetype means the event does not repeat. Single events compare end
             // times, while recurring ones compare duration instead.
@@ -115,31 +113,31 @@ namespace BelraTix.Model
 //                    2 = olPrivate
 //                    1 = olPersonal
         
-            int[] at= new int[] {0, 2, 2, 1};
+            int[] andrVisibility= new int[] {0, 2, 2, 1};
             if (sensitivity<0 || sensitivity>3)
             {
-                return at[0];
+                return andrVisibility[0];
             }
-            return at[sensitivity];
+            return andrVisibility[sensitivity];
         }
 
         /// <summary>
         /// Phone values 0 and 3 both map back to 0, so a round trip does not always restore the
         /// original value.
         /// </summary>
-        public static int andrToOutlVisibility(int sensitivity)
+        public static int andrToOutlVisibility(int visibility)
         {
 //                    0 = olNormal
 //                    3 = olConfidential
 //                    2 = olPrivate
 //                    1 = olPersonal
         
-            int[] at = new int[] { 0, 3, 2, 0 };
-            if (sensitivity < 0 || sensitivity > 3)
+            int[] outlSensitivity = new int[] { 0, 3, 2, 0 };
+            if (visibility < 0 || visibility > 3)
             {
-                return at[0];
+                return outlSensitivity[0];
             }
-            return at[sensitivity];
+            return outlSensitivity[visibility];
         }
  
 

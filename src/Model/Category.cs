@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BelraTix.DataAccess;
 
 namespace BelraTix.Model
 {
@@ -59,18 +58,18 @@ namespace BelraTix.Model
         /// Entries are trimmed, and ones that end up empty are dropped, so "a; ;b" yields the two
         /// items "a" and "b".
         /// </summary>
-        static string[] removeEmptyItems(string[] l)
+        static string[] removeEmptyItems(string[] items)
         {
-            List<string> nl = new List<string>();
-            foreach (string s in l)
+            List<string> nonEmpty = new List<string>();
+            foreach (string s in items)
             {
-                string ns = s.Trim();
-                if (ns.Length > 0)
+                string trimmed = s.Trim();
+                if (trimmed.Length > 0)
                 {
-                    nl.Add(ns);
+                    nonEmpty.Add(trimmed);
                 }
             }
-            return nl.ToArray();
+            return nonEmpty.ToArray();
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BelraTix.Net;
 using BelraTix.Utils;
-using BelraTix.DataAccess;
 
 namespace BelraTix.Model
 {

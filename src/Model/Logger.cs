@@ -27,7 +27,7 @@ namespace BelraTix.Model
             DIAGNOSTIC = 4
         }
 
-        public delegate void LogHandler(DateTime t, Severity severity, string m, bool ssl);
+        public delegate void LogHandler(DateTime time, Severity severity, string message, bool ssl);
 
         public static event LogHandler LogEvent;
 
@@ -39,9 +39,9 @@ namespace BelraTix.Model
 
         private struct LogItem
         {
-            public DateTime t;
+            public DateTime time;
             public Severity severity;
-            public string m;
+            public string message;
             public bool ssl;
         }
 
@@ -67,14 +67,14 @@ namespace BelraTix.Model
         /// </summary>
         public static void stopThread()
         {
-            Thread t;
+            Thread dispatchThread;
             lock (queue)
             {
-                t = thread;
+                dispatchThread = thread;
                 stopping = true;
                 Monitor.PulseAll(queue);
             }
-            if (t != null) t.Join(2000);
+            if (dispatchThread != null) dispatchThread.Join(2000);
             lock (queue)
             {
                 thread = null;
@@ -85,18 +85,18 @@ namespace BelraTix.Model
         /// The ssl flag is taken from the calling thread (SslServer.isSsl is thread static), so a
         /// message is marked when the request that caused it came over TLS.
         /// </summary>
-        public static void logMessage(Severity severity, string m)
+        public static void logMessage(Severity severity, string message)
         {
             switch (severity)
             {
-                case Severity.ERROR: log.Error(m); break;
-                case Severity.WARNING: log.Warn(m); break;
-                case Severity.MESSAGE: log.Info(m); break;
-                default: log.Debug(m); break;
+                case Severity.ERROR: log.Error(message); break;
+                case Severity.WARNING: log.Warn(message); break;
+                case Severity.MESSAGE: log.Info(message); break;
+                default: log.Debug(message); break;
             }
             lock (queue)
             {
-                queue.Enqueue(new LogItem { t = DateTime.Now, severity = severity, m = m, ssl = SslServer.isSsl });
+                queue.Enqueue(new LogItem { time = DateTime.Now, severity = severity, message = message, ssl = SslServer.isSsl });
                 Monitor.PulseAll(queue);
             }
         }
@@ -130,8 +130,8 @@ namespace BelraTix.Model
                 }
                 try
                 {
-                    LogHandler h = LogEvent;
-                    if (h != null) h(item.t, item.severity, item.m, item.ssl);
+                    LogHandler handler = LogEvent;
+                    if (handler != null) handler(item.time, item.severity, item.message, item.ssl);
                 }
                 catch (Exception e)
                 {

@@ -101,10 +101,9 @@ namespace BelraTix.Model
 		public void newDevice(Device d)
 		{
 			try {
-				long id = Db.Dao.Instance.execInsert("DEVICES",
+				d.Id = Db.Dao.Instance.execInsert("DEVICES",
 				                                     new String[] {"UID","BRAND","DEVICE","MODEL"},
 				                                     new object[] { d.Uid,d.Brand,d.SDevice,d.Model } );
-				d.Id = id;
 				lock (dlock) {
 					devices.Add(d);
 				}

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace BelraTix.Model
 {
@@ -19,9 +20,9 @@ namespace BelraTix.Model
 
         public bool changed;
 
-        public Task(BelraTix.Net.STask t)
+        public Task(BelraTix.Net.STask stask)
         {
-            taskdata = t;
+            taskdata = stask;
         }
 
         /// <summary>
@@ -33,11 +34,11 @@ namespace BelraTix.Model
             return s == null ? "" : s;
         }
 
-        public Task(String entryid, long lastmt, BelraTix.Net.STask t)
+        public Task(String entryid, long lastmt, BelraTix.Net.STask stask)
         {
             this.entryid = entryid;
             this.lastModificationTime = lastmt;
-            this.taskdata = t;
+            this.taskdata = stask;
         }
 
         public void debugPrint()
@@ -59,46 +60,44 @@ namespace BelraTix.Model
         /// Compares content only, never ids or modification times. Line breaks are normalised by
         /// dropping '\r', so "a\r\nb" equals "a\nb"; surrounding whitespace is ignored.
         /// </summary>
-        public bool equalsTc(Task tfn)
+        public bool equalsTc(Task other)
         {
-            if (!nz(taskdata.body).Replace("\r", "").Trim().Equals(nz(tfn.taskdata.body).Replace("\r", "").Trim()))
+            if (!nz(taskdata.body).Replace("\r", "").Trim().Equals(nz(other.taskdata.body).Replace("\r", "").Trim()))
             {
                 return false;
             }
 
-            if (!nz(taskdata.subject).Replace("\r", "").Trim().Equals(nz(tfn.taskdata.subject).Replace("\r", "").Trim()))
+            if (!nz(taskdata.subject).Replace("\r", "").Trim().Equals(nz(other.taskdata.subject).Replace("\r", "").Trim()))
             {
                 return false;
             }
 
-            if (!Model.Category.listIsEqual(taskdata.categories, tfn.taskdata.categories)) return false;
+            if (!Model.Category.listIsEqual(taskdata.categories, other.taskdata.categories)) return false;
 
             // Dates are compared as parsed values, not as strings, so two spellings of the same
             // date still match.
-            DateTime ddu = DateUtils.StringToDate(taskdata.duedate);
-            if (!ddu.Equals(DateUtils.StringToDate(tfn.taskdata.duedate))) return false;
+            if (!DateUtils.StringToDate(taskdata.duedate).Equals(DateUtils.StringToDate(other.taskdata.duedate))) return false;
 
-            DateTime ddud = DateUtils.StringToDate(taskdata.startdate);
-            if (!ddud.Equals(DateUtils.StringToDate(tfn.taskdata.startdate))) return false;
+            if (!DateUtils.StringToDate(taskdata.startdate).Equals(DateUtils.StringToDate(other.taskdata.startdate))) return false;
 
-            if (taskdata.status != tfn.taskdata.status) return false;
+            if (taskdata.status != other.taskdata.status) return false;
 
-            // When either side has status 2, the recurrence fields are skipped; status itself was
+            // When either side is complete, the recurrence fields are skipped; status itself was
             // already required to match above.
-            if ((taskdata.status != 2) && (tfn.taskdata.status != 2))
+            if ((taskdata.status != (int)Outlook.OlTaskStatus.olTaskComplete) && (other.taskdata.status != (int)Outlook.OlTaskStatus.olTaskComplete))
             {
 
                 // Recurrence is checked only when both sides are heads; other occurrences match on
                 // the common fields alone.
-                if (isHead() && tfn.isHead())
+                if (isHead() && other.isHead())
                 {
-                    if (taskdata.isrecurring != tfn.taskdata.isrecurring) return false;
+                    if (taskdata.isrecurring != other.taskdata.isrecurring) return false;
                     if (taskdata.isrecurring == 1)
                     {
-                        if (taskdata.rrecurrencetype != tfn.taskdata.rrecurrencetype) return false;
-                        if (taskdata.rregenerate != tfn.taskdata.rregenerate) return false;
-                        if (taskdata.rinterval != tfn.taskdata.rinterval) return false;
-                        if (!DateUtils.StringToDate(taskdata.rstartdate).Equals(DateUtils.StringToDate(tfn.taskdata.rstartdate))) return false;
+                        if (taskdata.rrecurrencetype != other.taskdata.rrecurrencetype) return false;
+                        if (taskdata.rregenerate != other.taskdata.rregenerate) return false;
+                        if (taskdata.rinterval != other.taskdata.rinterval) return false;
+                        if (!DateUtils.StringToDate(taskdata.rstartdate).Equals(DateUtils.StringToDate(other.taskdata.rstartdate))) return false;
                     }
                 }
             }

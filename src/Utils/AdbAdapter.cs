@@ -32,16 +32,16 @@ namespace BelraTix.Utils
         public int start()
         {
             ProcessStartInfo info;
-            string inPath = null;
+            string adbPath = null;
 
             string testPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "adb");
             if (testPath == null || testPath.Trim().Length == 0 || !File.Exists(Path.Combine(testPath, "adb.exe"))) {
-                inPath = "adb.exe";
+                adbPath = "adb.exe";
             } else {
-                inPath = Path.Combine(testPath, "adb.exe");
+                adbPath = Path.Combine(testPath, "adb.exe");
             }
 
-            info = new ProcessStartInfo(inPath);
+            info = new ProcessStartInfo(adbPath);
             info.Arguments = arguments;
             // Output redirection requires UseShellExecute to be false.
             info.UseShellExecute = false;
@@ -49,27 +49,27 @@ namespace BelraTix.Utils
             info.WindowStyle = ProcessWindowStyle.Hidden;
             info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
-            Process fpr = null;
+            Process process = null;
             try {
-                fpr = new Process();
-                fpr.ErrorDataReceived += new DataReceivedEventHandler(fpr_ErrorDataReceived);
-                fpr.OutputDataReceived += new DataReceivedEventHandler(fpr_OutputDataReceived);
-                fpr.StartInfo = info;
-                fpr.Start();
+                process = new Process();
+                process.ErrorDataReceived += new DataReceivedEventHandler(process_ErrorDataReceived);
+                process.OutputDataReceived += new DataReceivedEventHandler(process_OutputDataReceived);
+                process.StartInfo = info;
+                process.Start();
                 // Output is read asynchronously so a full pipe buffer cannot block adb before the
                 // timeout below.
-                fpr.BeginOutputReadLine();
-                fpr.BeginErrorReadLine();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
 
                 // adb gets 10 seconds. After that it is killed and the call reports -1.
-                if (!fpr.WaitForExit(1000 * 10))
+                if (!process.WaitForExit(1000 * 10))
                 {
                     try
                     {
-                        fpr.Kill();
+                        process.Kill();
                     }
                     catch (Exception) { }
-                    fpr.Dispose();
+                    process.Dispose();
                     Logger.logMessage(Logger.Severity.ERROR, Resources.usberror + " (adb.exe): " + Resources.timeout);
                     return -1;
                 }
@@ -77,13 +77,13 @@ namespace BelraTix.Utils
             catch (Exception e)
             {
                 Logger.logMessage(Logger.Severity.ERROR, Resources.usberror + " (adb.exe): " + e.Message);
-                if (fpr != null)
-                    fpr.Dispose();
+                if (process != null)
+                    process.Dispose();
                 return -1;
             }
 
-            int exitCode = fpr.ExitCode;
-            fpr.Dispose();
+            int exitCode = process.ExitCode;
+            process.Dispose();
             return exitCode;
         }
 
@@ -91,30 +91,30 @@ namespace BelraTix.Utils
         /// Called on a thread-pool thread once per line. e.Data is null at end of stream, which nz
         /// turns into an empty, skipped line.
         /// </summary>
-        void fpr_OutputDataReceived(object sender, DataReceivedEventArgs e)
+        void process_OutputDataReceived(object sender, DataReceivedEventArgs e)
         {
-            string t = Ut.nz(e.Data).Trim();
+            string line = Ut.nz(e.Data).Trim();
             
-            if (t.Length > 0)
+            if (line.Length > 0)
             {
                 if(logOutput) {
-                    Logger.logMessage(Logger.Severity.MESSAGE, t);
+                    Logger.logMessage(Logger.Severity.MESSAGE, line);
                 } else {
-                    log.Info(t);
+                    log.Info(line);
                 }
             }
         }
 
-        void fpr_ErrorDataReceived(object sender, DataReceivedEventArgs e)
+        void process_ErrorDataReceived(object sender, DataReceivedEventArgs e)
         {
-            string t = Ut.nz(e.Data).Trim();
-            if (t.Length > 0)
+            string line = Ut.nz(e.Data).Trim();
+            if (line.Length > 0)
             {
                 if(logOutput) {
                     // The user-visible message keeps the untrimmed line.
                     Logger.logMessage(Logger.Severity.ERROR, e.Data);
                 } else {
-                    log.Error(t);
+                    log.Error(line);
                 }
             }
         }

@@ -12,16 +12,16 @@ namespace BelraTix.Utils
     {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger("AppKiller");
 
-        private static Thread kt = null;
+        private static Thread killThread = null;
         private static object lck = new Object();
         private static FKill killw;
         private static string phase = null;
-        private static object spllock = new Object();
+        private static object windowLock = new Object();
         private static bool killwclosed = false;
 
         private static void startKillW()
         {
-            lock (spllock)
+            lock (windowLock)
             {
                 if (killwclosed)
                     return;
@@ -33,7 +33,7 @@ namespace BelraTix.Utils
 
         public static void closeKillW()
         {
-            lock (spllock)
+            lock (windowLock)
             {
                 // A window thread that has not yet created its window sees this and shows none.
                 killwclosed = true;
@@ -49,7 +49,7 @@ namespace BelraTix.Utils
                 {
                     killw.Invoke(new EventHandler(killw.KillMe));
 
-                    lock (spllock)
+                    lock (windowLock)
                     {
                         killw.Dispose();
                         killw = null;
@@ -71,10 +71,10 @@ namespace BelraTix.Utils
             lock (lck)
             {
                 // Only one watchdog thread is ever created, so repeated calls are no-ops.
-                if (kt == null)
+                if (killThread == null)
                 {
-                    kt = new Thread(killAfterTime);
-                    kt.Start();
+                    killThread = new Thread(killAfterTime);
+                    killThread.Start();
                 }
             }
         }
@@ -85,11 +85,11 @@ namespace BelraTix.Utils
         {
             lock (lck)
             {
-                if (kt != null)
+                if (killThread != null)
                 {
                     // Abort raises ThreadAbortException in killAfterTime, whose finally closes the
                     // window if it was shown.
-                    kt.Abort();
+                    killThread.Abort();
                 }
             }
         }

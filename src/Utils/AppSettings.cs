@@ -65,8 +65,7 @@ namespace BelraTix.Utils
                 {
                     formatter = new BinaryFormatter();
                     stream = new FileStream(fullpath, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    AppSettings app = (AppSettings)formatter.Deserialize(stream);
-                    instance = app;
+                    instance = (AppSettings)formatter.Deserialize(stream);
                 }
                 catch (Exception) { }
                 finally
@@ -140,7 +139,7 @@ namespace BelraTix.Utils
                 return (String)settings[name];
             }
         }
-        public void setSettings(String name, object o) {
+        public void setSettings(String name, object value) {
             lock (slock)
             {
                 if (settings == null)
@@ -151,7 +150,7 @@ namespace BelraTix.Utils
                 // key.
                 if (settings.ContainsKey(name))
                     settings.Remove(name);
-                settings.Add(name, o);
+                settings.Add(name, value);
             }
         }
         #endregion

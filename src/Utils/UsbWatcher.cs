@@ -25,7 +25,7 @@ namespace BelraTix.Utils
         private ManagementScope scope;
         private ManagementEventWatcher watcher;
 
-        private static volatile Thread t = null;
+        private static volatile Thread connectThread = null;
 
         /// <summary>
         /// Returns null while "usbauto" is off. The instance is created lazily, with no locking.
@@ -52,12 +52,12 @@ namespace BelraTix.Utils
                 scope = new ManagementScope(@"root\CIMV2");
                 scope.Options.EnablePrivileges = true;
 
-                WqlEventQuery q = new WqlEventQuery();
-                q.EventClassName = "__InstanceCreationEvent";
+                WqlEventQuery query = new WqlEventQuery();
+                query.EventClassName = "__InstanceCreationEvent";
                 // WMI polls for creation events every 2 seconds.
-                q.WithinInterval = new TimeSpan(0, 0, 2);
-                q.Condition = "TargetInstance ISA 'Win32_USBControllerDevice' ";
-                watcher = new ManagementEventWatcher(scope, q);
+                query.WithinInterval = new TimeSpan(0, 0, 2);
+                query.Condition = "TargetInstance ISA 'Win32_USBControllerDevice' ";
+                watcher = new ManagementEventWatcher(scope, query);
 
                 watcher.EventArrived += watcher_EventArrived;
                 watcher.Start();
@@ -89,17 +89,17 @@ namespace BelraTix.Utils
                 ManagementBaseObject mbo = null;
                 if ((mbo = item.Value as ManagementBaseObject) != null)
                 {
-                    foreach (var transaction in mbo.Properties)
+                    foreach (var property in mbo.Properties)
                     {
                         // Null property values are added to the logged set as null entries.
-                        string s = (transaction != null && transaction.Value != null) ? transaction.Value.ToString() : null;
+                        string value = (property != null && property.Value != null) ? property.Value.ToString() : null;
 
-                        if (s != null)
+                        if (value != null)
                         {
-                            string l = s.ToLower();
-                            foreach (String ss in DEVICESSTRINGS)
+                            string lowerValue = value.ToLower();
+                            foreach (String deviceString in DEVICESSTRINGS)
                             {
-                                if (l.Contains(ss.ToLower()))
+                                if (lowerValue.Contains(deviceString.ToLower()))
                                 {
                                     found = true;
                                     break;
@@ -107,17 +107,17 @@ namespace BelraTix.Utils
                             }
                             if (found) break;
                         }
-                        if(!found) foundDevices.Add(s);
+                        if(!found) foundDevices.Add(value);
                     }
                 }
                 if (found) break;
             }
-            // Only one delayed connect runs at a time. t is volatile and is cleared by
+            // Only one delayed connect runs at a time. connectThread is volatile and is cleared by
             // runUsbConnect when it finishes.
-            if (found && !NetInit.UseUsb && t == null)
+            if (found && !NetInit.UseUsb && connectThread == null)
             {
-                t = new Thread(runUsbConnect);
-                t.Start();
+                connectThread = new Thread(runUsbConnect);
+                connectThread.Start();
             }
             if(!found) {
                 log.Debug("USB devices: " + String.Join("|", foundDevices.ToArray()));
@@ -152,7 +152,7 @@ namespace BelraTix.Utils
             catch (Exception) { }
             finally
             {
-                t = null;
+                connectThread = null;
             }
         }
     }

@@ -73,7 +73,7 @@ namespace BelraTix.Utils
         public static bool ticksDiffer(long a, long b)
         {
             long diff = Math.Abs(a - b);
-            if (diff > 10000000L) return true;
+            if (diff > TimeSpan.TicksPerSecond) return true;
             return false;
         }
     }
