@@ -8,14 +8,10 @@ using System.Security;
 
 namespace BelraTix.Net {
 	public struct ChangeAction {
-		public const int UPDATE = 1;
-		public const int MODIFY = 2;
-		public const int ADD = 3;
-		public const int DEL = 4;
-		public const int ACTION_UPDATE = UPDATE;
-		public const int ACTION_GET = MODIFY;
-		public const int ACTION_PUT = ADD;
-		public const int ACTION_DELETELOCAL = DEL;
+		public const int ACTION_UPDATE = 1;
+		public const int ACTION_GET = 2;
+		public const int ACTION_PUT = 3;
+		public const int ACTION_DELETELOCAL = 4;
 
 		public long id;
 		public string fid;

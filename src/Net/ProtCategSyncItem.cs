@@ -141,7 +141,7 @@ namespace BelraTix.Net
 					
 					// A sync log row with no local category means it was deleted locally since the
 					// last sync. It is marked ACTION_ADDTOPOCKET and, if nothing on the device
-					// claims it, ends up as a DEL in the final loop.
+					// claims it, ends up as an ACTION_DELETELOCAL in the final loop.
 					if (category==null) {
 						Category newcategory = new Category(null, 0);
 						newcategory.id = id;
@@ -186,67 +186,67 @@ namespace BelraTix.Net
 						select categ;
 					Category lookalike = lookalikes.Count()==0 ? null : lookalikes.First();
 					if (lookalike==null){
-						if (chitem.action == ProtSyncItem.ChItem.MODIFY){
-							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.ADD)); //pocket doesn't have => ADD
-						}else if (chitem.action == ProtSyncItem.ChItem.DELETE){
-							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.DEL)); //pocket that hasn't...
+						if (chitem.action == ProtSyncItem.ChItem.CHANGE_MODIFIED){
+							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.ACTION_PUT)); //PC doesn't have => PUT
+						}else if (chitem.action == ProtSyncItem.ChItem.CHANGE_REMOVED){
+							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.ACTION_DELETELOCAL)); //pocket that hasn't...
 						}
 					}else{
-						if (chitem.action == ProtSyncItem.ChItem.MODIFY){
-							returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.UPDATE));
-							// For a content match, UPDATE links the two and is always sent first;
+						if (chitem.action == ProtSyncItem.ChItem.CHANGE_MODIFIED){
+							returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.ACTION_UPDATE));
+							// For a content match, ACTION_UPDATE links the two and is always sent first;
 							// the second action says which side's data wins the conflict.
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
-								returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.ADD));
+								returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.ACTION_PUT));
 							}else{
-								returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.MODIFY));
+								returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.ACTION_GET));
 							}
 							// Removing the matched category keeps the final loop from also sending
 							// it as a new item.
 							list.Remove(lookalike);
-						}else if (chitem.action == ProtSyncItem.ChItem.DELETE){
-							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.DEL));
+						}else if (chitem.action == ProtSyncItem.ChItem.CHANGE_REMOVED){
+							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.ACTION_DELETELOCAL));
 						}
 					}
 				}else{
 					//The pocket has this category
 					
-					if (chitem.action == ProtSyncItem.ChItem.MODIFY){
+					if (chitem.action == ProtSyncItem.ChItem.CHANGE_MODIFIED){
 						if (category.action == Category.ACTION_NOTHING){
-							returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ADD));
+							returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_PUT));
 						}else if (category.action == Category.ACTION_MODIFIED){
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
-								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ADD));
+								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_PUT));
 							}else{
-								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.MODIFY));
+								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_GET));
 							}
 						}else if (category.action == Category.ACTION_ADDTOPOCKET){
 							// Deleted locally but changed on the device: with the device winning,
 							// the stale local link is dropped (id 0) and the device copy is
 							// re-added as new; otherwise the device copy is deleted.
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
-								returnlist.Add(new ChangeAction(0,category.entryid, ChangeAction.DEL));
-								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.ADD));
+								returnlist.Add(new ChangeAction(0,category.entryid, ChangeAction.ACTION_DELETELOCAL));
+								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.ACTION_PUT));
 							}else{
 								//option: conflictwin - outlook
-								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_DELETELOCAL));
 							}
 						}
-					}else if (chitem.action == ProtSyncItem.ChItem.DELETE){
+					}else if (chitem.action == ProtSyncItem.ChItem.CHANGE_REMOVED){
 						if (category.action == Category.ACTION_NOTHING){
-							returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.DEL));
+							returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_DELETELOCAL));
 						}else if (category.action == Category.ACTION_MODIFIED){
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
-								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_DELETELOCAL));
 							}else{
 								// Deleted on the device but changed locally: with the local side
 								// winning, the device deletion is confirmed and the local copy is
 								// pushed back with id 0, i.e. as a new item.
-								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.DEL));
-								returnlist.Add(new ChangeAction(0,category.entryid, ChangeAction.MODIFY));
+								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.ACTION_DELETELOCAL));
+								returnlist.Add(new ChangeAction(0,category.entryid, ChangeAction.ACTION_GET));
 							}
 						}else if (category.action == Category.ACTION_ADDTOPOCKET){
-							returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.DEL));
+							returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_DELETELOCAL));
 						}
 					}
 					list.Remove(category);
@@ -256,7 +256,7 @@ namespace BelraTix.Net
 			//remaining categories that still need an action on the pocket
 			foreach(Category categ in list)
 				if (categ.action != Category.ACTION_NOTHING)
-					returnlist.Add(new ChangeAction(categ.iid,categ.entryid,categ.action==Category.ACTION_MODIFIED ? ChangeAction.MODIFY : ChangeAction.DEL));
+					returnlist.Add(new ChangeAction(categ.iid,categ.entryid,categ.action==Category.ACTION_MODIFIED ? ChangeAction.ACTION_GET : ChangeAction.ACTION_DELETELOCAL));
 			
 			return returnlist.ToArray();
 		}

@@ -155,7 +155,7 @@ namespace BelraTix.Net
 					Contact contact = matches.Count()==0 ? null : matches.First();
 					
 					// A logged contact that is missing locally was deleted here; unless the device
-					// claims it, it becomes a DEL in the final loop.
+					// claims it, it becomes an ACTION_DELETELOCAL in the final loop.
 					if (contact==null) {
 						Contact newcontact = new Contact();
 						newcontact.id = id;
@@ -199,60 +199,60 @@ namespace BelraTix.Net
 						select icont;
 					Contact lookalike = lookalikes.Count()==0 ? null : lookalikes.First();
 					if (lookalike==null){
-						if (chitem.action == ProtSyncItem.ChItem.MODIFY){
-							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.ADD)); //pocket doesn't have => ADD
-						}else if (chitem.action == ProtSyncItem.ChItem.DELETE){
-							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.DEL)); //pocket that hasn't...
+						if (chitem.action == ProtSyncItem.ChItem.CHANGE_MODIFIED){
+							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.ACTION_PUT)); //PC doesn't have => PUT
+						}else if (chitem.action == ProtSyncItem.ChItem.CHANGE_REMOVED){
+							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.ACTION_DELETELOCAL)); //pocket that hasn't...
 						}
 					}else{
-						// Unlike categories, a content match sends only UPDATE, with no follow-up
+						// Unlike categories, a content match sends only ACTION_UPDATE, with no follow-up
 						// action chosen by the conflict winner.
-						if (chitem.action == ProtSyncItem.ChItem.MODIFY){
-							returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.UPDATE));
+						if (chitem.action == ProtSyncItem.ChItem.CHANGE_MODIFIED){
+							returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.ACTION_UPDATE));
 							list.Remove(lookalike);
-						}else if (chitem.action == ProtSyncItem.ChItem.DELETE){
-							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.DEL));
+						}else if (chitem.action == ProtSyncItem.ChItem.CHANGE_REMOVED){
+							returnlist.Add(new ChangeAction(chitem.id,"",ChangeAction.ACTION_DELETELOCAL));
 						}
 					}
 				}else{
 					//The pocket has this contact
 					
-					if (chitem.action == ProtSyncItem.ChItem.MODIFY){
+					if (chitem.action == ProtSyncItem.ChItem.CHANGE_MODIFIED){
 						if (contact.action == Contact.ACTION_NOTHING){
-							returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ADD));
+							returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_PUT));
 						}else if (contact.action == Contact.ACTION_MODIFIED){
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
-								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ADD));
+								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_PUT));
 							}else{
-								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.MODIFY));
+								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_GET));
 							}
 						}else if (contact.action == Contact.ACTION_ADDTOPOCKET){
 							// Deleted locally but changed on the device: with the device winning,
 							// the local link is dropped and the device copy is re-added; otherwise
 							// the device copy is deleted.
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
-								returnlist.Add(new ChangeAction(0,contact.entryid, ChangeAction.DEL));
-								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.ADD));
+								returnlist.Add(new ChangeAction(0,contact.entryid, ChangeAction.ACTION_DELETELOCAL));
+								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.ACTION_PUT));
 							}else{
 								//option: conflictwin - outlook
-								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_DELETELOCAL));
 							}
 						}
-					}else if (chitem.action == ProtSyncItem.ChItem.DELETE){
+					}else if (chitem.action == ProtSyncItem.ChItem.CHANGE_REMOVED){
 						if (contact.action == Contact.ACTION_NOTHING){
-							returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.DEL));
+							returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_DELETELOCAL));
 						}else if (contact.action == Contact.ACTION_MODIFIED){
 							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
-								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.DEL));
+								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_DELETELOCAL));
 							}else{
 								// Deleted on the device but changed locally: with the local side
 								// winning, the deletion is confirmed and the local copy is resent
 								// as new (id 0).
-								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.DEL));
-								returnlist.Add(new ChangeAction(0,contact.entryid, ChangeAction.MODIFY));
+								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.ACTION_DELETELOCAL));
+								returnlist.Add(new ChangeAction(0,contact.entryid, ChangeAction.ACTION_GET));
 							}
 						}else if (contact.action == Contact.ACTION_ADDTOPOCKET){
-							returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.DEL));
+							returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_DELETELOCAL));
 						}
 					}
 					list.Remove(contact);
@@ -262,7 +262,7 @@ namespace BelraTix.Net
 			//remaining contacts that still need an action on the pocket
 			foreach(Contact contact in list)
 				if (contact.action != Contact.ACTION_NOTHING)
-					returnlist.Add(new ChangeAction(contact.iid,contact.entryid,contact.action==Contact.ACTION_MODIFIED ? ChangeAction.MODIFY : ChangeAction.DEL));
+					returnlist.Add(new ChangeAction(contact.iid,contact.entryid,contact.action==Contact.ACTION_MODIFIED ? ChangeAction.ACTION_GET : ChangeAction.ACTION_DELETELOCAL));
 			
 			return returnlist.ToArray();
 		}

@@ -251,10 +251,8 @@ namespace BelraTix.Net {
 
 
         public class ChItem {
-            public const int MODIFY = 1;
-            public const int DELETE = 2;
-            public const int CHANGE_MODIFIED = MODIFY;
-            public const int CHANGE_REMOVED = DELETE;
+            public const int CHANGE_MODIFIED = 1;
+            public const int CHANGE_REMOVED = 2;
 
             public long id;
             public int action;

@@ -51,7 +51,7 @@ namespace BelraTix.Tests
             c.photo = Convert.ToBase64String(new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 });
             long id = a.add(c);
 
-            Assert.Contains(Tuple.Create(id, "", ChangeAction.ADD), a.sync());
+            Assert.Contains(Tuple.Create(id, "", ChangeAction.ACTION_PUT), a.sync());
             string fid = a.fids[id];
             Contact oc = outlook(fid);
             Assert.Equal("Ann", oc.scontact.firstname);
@@ -79,9 +79,9 @@ namespace BelraTix.Tests
 
             c.jobtitle = "Chief";
             a.put(id, c);
-            Assert.Contains(Tuple.Create(id, fid, ChangeAction.ADD), a.sync());
+            Assert.Contains(Tuple.Create(id, fid, ChangeAction.ACTION_PUT), a.sync());
             Assert.Equal("Chief", outlook(fid).scontact.jobtitle);
-            Assert.Contains(Tuple.Create(b.idOf(fid), fid, ChangeAction.MODIFY), b.sync());
+            Assert.Contains(Tuple.Create(b.idOf(fid), fid, ChangeAction.ACTION_GET), b.sync());
             Assert.Equal("Chief", b[fid]["jobtitle"]);
 
             c.department = "Sales";
@@ -93,7 +93,7 @@ namespace BelraTix.Tests
             b.remove(b.idOf(fid));
             b.sync();
             Assert.Null(outlook(fid));
-            Assert.Contains(Tuple.Create(id, fid, ChangeAction.DEL), a.sync());
+            Assert.Contains(Tuple.Create(id, fid, ChangeAction.ACTION_DELETELOCAL), a.sync());
             Assert.False(a.items.ContainsKey(id));
         }
 
@@ -110,14 +110,14 @@ namespace BelraTix.Tests
             a.put(id, c);
             o.jobtitle = "outlook";
             OController.Instance.changeContact(fid, o);
-            Assert.Contains(Tuple.Create(id, fid, ChangeAction.MODIFY), a.sync(1));
+            Assert.Contains(Tuple.Create(id, fid, ChangeAction.ACTION_GET), a.sync(1));
             Assert.Equal("outlook", a[fid]["jobtitle"]);
 
             c.jobtitle = "phone 2";
             a.put(id, c);
             o.jobtitle = "outlook 2";
             OController.Instance.changeContact(fid, o);
-            Assert.Contains(Tuple.Create(id, fid, ChangeAction.ADD), a.sync(0));
+            Assert.Contains(Tuple.Create(id, fid, ChangeAction.ACTION_PUT), a.sync(0));
             Assert.Equal("phone 2", outlook(fid).scontact.jobtitle);
         }
 
@@ -131,7 +131,7 @@ namespace BelraTix.Tests
             c.categories = "Work;Friends";
             long id = a.add(c);
 
-            Assert.Contains(Tuple.Create(id, fid, ChangeAction.UPDATE), a.sync());
+            Assert.Contains(Tuple.Create(id, fid, ChangeAction.ACTION_UPDATE), a.sync());
             Assert.Single(OController.Instance.getContacts(null), x => x.scontact.firstname == "Dee");
         }
     }
