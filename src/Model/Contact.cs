@@ -9,7 +9,7 @@ namespace BelraTix.Model
     {
         public const int ACTION_NOTHING = 0;
         public const int ACTION_MODIFIED = 1;
-        public const int ACTION_ADDTOPOCKET = 2;
+        public const int ACTION_DELETED = 2;
 
         public SContact scontact;
 

@@ -140,21 +140,21 @@ namespace BelraTix.Net
 					Category category = matches.Count()==0 ? null : matches.First();
 					
 					// A sync log row with no local category means it was deleted locally since the
-					// last sync. It is marked ACTION_ADDTOPOCKET and, if nothing on the device
+					// last sync. It is marked ACTION_DELETED and, if nothing on the device
 					// claims it, ends up as an ACTION_DELETELOCAL in the final loop.
 					if (category==null) {
 						Category newcategory = new Category(null, 0);
 						newcategory.id = id;
 						newcategory.iid = iid;
 						newcategory.entryid = entryid;
-						newcategory.action = Category.ACTION_ADDTOPOCKET;
+						newcategory.action = Category.ACTION_DELETED;
 						list.Add(newcategory);
 						continue;
 					}
 					
 					//Always make a "1" to all categories already synced. Perhaps, it has been 
 					// changed (the opposite didn't happen)
-					if (category.action!=Category.ACTION_ADDTOPOCKET){
+					if (category.action!=Category.ACTION_DELETED){
 						category.id = id;
 						category.iid = iid;
 						// A differing modification time counts as changed in either direction;
@@ -182,7 +182,7 @@ namespace BelraTix.Net
 					// local categories that were never logged (id==0). This pairs items that
 					// already exist on both sides instead of duplicating them.
 					var lookalikes = from categ in list where chitem.details!=null && chitem.details is Category && 
-						categ.equalsTc(chitem.details as Category) && categ.action!=Category.ACTION_ADDTOPOCKET && categ.id==0 
+						categ.equalsTc(chitem.details as Category) && categ.action!=Category.ACTION_DELETED && categ.id==0 
 						select categ;
 					Category lookalike = lookalikes.Count()==0 ? null : lookalikes.First();
 					if (lookalike==null){
@@ -220,7 +220,7 @@ namespace BelraTix.Net
 							}else{
 								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_GET));
 							}
-						}else if (category.action == Category.ACTION_ADDTOPOCKET){
+						}else if (category.action == Category.ACTION_DELETED){
 							// Deleted locally but changed on the device: with the device winning,
 							// the stale local link is dropped (id 0) and the device copy is
 							// re-added as new; otherwise the device copy is deleted.
@@ -245,7 +245,7 @@ namespace BelraTix.Net
 								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.ACTION_DELETELOCAL));
 								returnlist.Add(new ChangeAction(0,category.entryid, ChangeAction.ACTION_GET));
 							}
-						}else if (category.action == Category.ACTION_ADDTOPOCKET){
+						}else if (category.action == Category.ACTION_DELETED){
 							returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_DELETELOCAL));
 						}
 					}

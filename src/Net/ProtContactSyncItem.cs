@@ -161,14 +161,14 @@ namespace BelraTix.Net
 						newcontact.id = id;
 						newcontact.iid = iid;
 						newcontact.entryid = entryid;
-						newcontact.action = Contact.ACTION_ADDTOPOCKET;
+						newcontact.action = Contact.ACTION_DELETED;
 						list.Add(newcontact);
 						continue;
 					}
 					
 					//Always make a "1" to all contacts already synced. Perhaps, it has been 
 					// changed (the opposite didn't happen)
-					if (contact.action!=Contact.ACTION_ADDTOPOCKET){
+					if (contact.action!=Contact.ACTION_DELETED){
 						contact.id = id;
 						contact.iid = iid;
 						// Any difference in modification time, earlier or later, counts as
@@ -195,7 +195,7 @@ namespace BelraTix.Net
 					// An unknown device id falls back to a content match with never-logged local
 					// contacts (id==0), so duplicates are avoided on the first sync.
 					var lookalikes = from icont in list where chitem.details!=null && chitem.details is Contact && 
-						icont.equalsTc(chitem.details as Contact) && icont.action!=Contact.ACTION_ADDTOPOCKET && icont.id==0 
+						icont.equalsTc(chitem.details as Contact) && icont.action!=Contact.ACTION_DELETED && icont.id==0 
 						select icont;
 					Contact lookalike = lookalikes.Count()==0 ? null : lookalikes.First();
 					if (lookalike==null){
@@ -226,7 +226,7 @@ namespace BelraTix.Net
 							}else{
 								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_GET));
 							}
-						}else if (contact.action == Contact.ACTION_ADDTOPOCKET){
+						}else if (contact.action == Contact.ACTION_DELETED){
 							// Deleted locally but changed on the device: with the device winning,
 							// the local link is dropped and the device copy is re-added; otherwise
 							// the device copy is deleted.
@@ -251,7 +251,7 @@ namespace BelraTix.Net
 								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.ACTION_DELETELOCAL));
 								returnlist.Add(new ChangeAction(0,contact.entryid, ChangeAction.ACTION_GET));
 							}
-						}else if (contact.action == Contact.ACTION_ADDTOPOCKET){
+						}else if (contact.action == Contact.ACTION_DELETED){
 							returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_DELETELOCAL));
 						}
 					}
