@@ -38,8 +38,8 @@ namespace BelraTix
                 foreach (Contact c in OController.Instance.getContacts(true, null))
                 {
                     bool wrong = false;
-                    string bevents = linkedDates(c.scontact.birthday, c.specialevents, ContactSpecialEventAction.DELETE_CONTACT_UPDATE_CALENDAR, ref wrong);
-                    string aevents = linkedDates(c.scontact.anniversary, c.specialevents, ContactSpecialEventAction.DELETE_CONTACT_UPDATE_CALENDAR_2, ref wrong);
+                    string bevents = linkedDates(c.scontact.birthday, c.specialevents, ContactSpecialEventAction.BIRTHDAY, ref wrong);
+                    string aevents = linkedDates(c.scontact.anniversary, c.specialevents, ContactSpecialEventAction.ANNIVERSARY, ref wrong);
                     if (wrong)
                     {
                         list.Items.Add(new ListViewItem(new string[] { c.displayname,

@@ -6,7 +6,7 @@ namespace BelraTix.Outl
     /// </summary>
     static class ContactSpecialEventAction
     {
-        public const int DELETE_CONTACT_UPDATE_CALENDAR = 10;
-        public const int DELETE_CONTACT_UPDATE_CALENDAR_2 = 11;
+        public const int BIRTHDAY = 10;
+        public const int ANNIVERSARY = 11;
     }
 }

@@ -1855,7 +1855,7 @@ namespace BelraTix.Outl
                     if (bday.Length != 1){
                     	log.Debug("unexpected number of birthday events " + bday.Length);
                     } else {
-                    	bday[0].action = ContactSpecialEventAction.DELETE_CONTACT_UPDATE_CALENDAR;
+                    	bday[0].action = ContactSpecialEventAction.BIRTHDAY;
                         specialevents.Add(bday[0]);
                     }
                     
@@ -1875,7 +1875,7 @@ namespace BelraTix.Outl
                     if (anniv.Length != 1){
                     	log.Debug("unexpected number of anniversary events " + anniv.Length);
                     } else {
-                    	anniv[0].action = ContactSpecialEventAction.DELETE_CONTACT_UPDATE_CALENDAR_2;
+                    	anniv[0].action = ContactSpecialEventAction.ANNIVERSARY;
                         specialevents.Add(anniv[0]);
                     }
                 }
@@ -1910,7 +1910,7 @@ namespace BelraTix.Outl
 								Outlook.PropertyAccessor pa = i.PropertyAccessor;
 								try{
 									string tag = "http://schemas.microsoft.com/mapi/id/{00062004-0000-0000-C000-000000000046}/804D0102";
-									if (ccev.action == ContactSpecialEventAction.DELETE_CONTACT_UPDATE_CALENDAR_2) {
+									if (ccev.action == ContactSpecialEventAction.ANNIVERSARY) {
 										tag = "http://schemas.microsoft.com/mapi/id/{00062004-0000-0000-C000-000000000046}/804E0102";
 									}
 									pa.SetProperty(tag,pa.StringToBinary(cc.entryid));
