@@ -204,7 +204,7 @@ namespace BelraTix.Net {
                 // The "xml" channel uses the 20 second timeout. Numeric ports use the 30 minute
                 // timeout so that long transfers are not cut off.
                 if (idp.shortTimeout) {
-                    NetUtils.setShortTimeOut2 (tcpc.GetStream ());
+                    NetUtils.setUsbTimeOut (tcpc.GetStream ());
                 } else {
                     NetUtils.setLongTimeOut (tcpc.GetStream ());
                 }

@@ -130,7 +130,7 @@ namespace BelraTix.Net {
         /// This stream timeout covers the first data read on a USB-forwarded channel. It is longer
         /// than RECVTIMEOUT.
         /// </summary>
-        public static void setShortTimeOut2 (NetworkStream ns)
+        public static void setUsbTimeOut (NetworkStream ns)
         {
             // twenty seconds receive timeout for usb first data
             ns.ReadTimeout = 20000;
@@ -141,7 +141,7 @@ namespace BelraTix.Net {
             ns.ReadTimeout = RECVTIMEOUT;
         }
 
-        public static void setShortTimeOut2 (SslStream ns)
+        public static void setUsbTimeOut (SslStream ns)
         {
             // twenty seconds receive timeout for usb first data
             ns.ReadTimeout = 20000;

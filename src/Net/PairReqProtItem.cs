@@ -51,6 +51,6 @@ namespace BelraTix.Net {
             FMain.Instance.closeForm (fprq);
         }
 
-        public override string GetType2 () { return Resources.pairing_request; }
+        public override string getRequestName () { return Resources.pairing_request; }
     }
 }

@@ -33,7 +33,7 @@ namespace BelraTix.Net
             this.access = access;
         }
 
-        public override string GetType2()
+        public override string getRequestName()
         {
             return Properties.Resources.request_synccal;
         }
@@ -401,7 +401,7 @@ namespace BelraTix.Net
                             // A change on both sides is settled by conflwin: 0 keeps the device
                             // version (code 3), and any other value sends the local version (code
                             // 2).
-                            if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P) // target
+                            if (sreq.conflwin == ProtSyncRequest.CONFLICT_P) // target
                             {
                                 rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, ChangeAction.ACTION_PUT), isexcep); // change
                             }
@@ -412,7 +412,7 @@ namespace BelraTix.Net
                         }
                         else if (ievent.action == ProtSyncItem.REMOVED) // event is deleted on the other device
                         {
-                            if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P) // target device will win
+                            if (sreq.conflwin == ProtSyncRequest.CONFLICT_P) // target device will win
                             {
                                 // Deleted here but changed on the device, with the device winning:
                                 // the local entry's step is put first and recreation follows.
@@ -435,7 +435,7 @@ namespace BelraTix.Net
                         }
                         else if (ievent.action == ProtSyncItem.CHANGED) // change on the other device but delete here
                         {
-                            if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P) // target device will win
+                            if (sreq.conflwin == ProtSyncRequest.CONFLICT_P) // target device will win
                             {
                                 rvAdd(rv, new ChangeAction(chitem.id, ievent.entryid, ChangeAction.ACTION_DELETELOCAL), false);
                             }

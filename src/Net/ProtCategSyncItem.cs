@@ -18,7 +18,7 @@ namespace BelraTix.Net
 		
 		List<Category> categlist;
 		
-		public override String GetType2()
+		public override String getRequestName()
 		{
 			return Resources.request_synccategories;
 		}
@@ -196,7 +196,7 @@ namespace BelraTix.Net
 							returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.ACTION_UPDATE));
 							// For a content match, ACTION_UPDATE links the two and is always sent first;
 							// the second action says which side's data wins the conflict.
-							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+							if (sreq.conflwin==ProtSyncRequest.CONFLICT_P){
 								returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.ACTION_PUT));
 							}else{
 								returnlist.Add(new ChangeAction(chitem.id,lookalike.entryid,ChangeAction.ACTION_GET));
@@ -215,7 +215,7 @@ namespace BelraTix.Net
 						if (category.action == Category.ACTION_NOTHING){
 							returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_PUT));
 						}else if (category.action == Category.ACTION_MODIFIED){
-							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+							if (sreq.conflwin==ProtSyncRequest.CONFLICT_P){
 								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_PUT));
 							}else{
 								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_GET));
@@ -224,7 +224,7 @@ namespace BelraTix.Net
 							// Deleted locally but changed on the device: with the device winning,
 							// the stale local link is dropped (id 0) and the device copy is
 							// re-added as new; otherwise the device copy is deleted.
-							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+							if (sreq.conflwin==ProtSyncRequest.CONFLICT_P){
 								returnlist.Add(new ChangeAction(0,category.entryid, ChangeAction.ACTION_DELETELOCAL));
 								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.ACTION_PUT));
 							}else{
@@ -236,7 +236,7 @@ namespace BelraTix.Net
 						if (category.action == Category.ACTION_NOTHING){
 							returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_DELETELOCAL));
 						}else if (category.action == Category.ACTION_MODIFIED){
-							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+							if (sreq.conflwin==ProtSyncRequest.CONFLICT_P){
 								returnlist.Add(new ChangeAction(chitem.id,category.entryid, ChangeAction.ACTION_DELETELOCAL));
 							}else{
 								// Deleted on the device but changed locally: with the local side

@@ -21,7 +21,7 @@ namespace BelraTix.Net
 		List<Contact> contactlist;
 		List<CalEvent> calevents;
 		
-		public override String GetType2()
+		public override String getRequestName()
 		{
 			return Resources.request_synccontacts;
 		}
@@ -221,7 +221,7 @@ namespace BelraTix.Net
 						if (contact.action == Contact.ACTION_NOTHING){
 							returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_PUT));
 						}else if (contact.action == Contact.ACTION_MODIFIED){
-							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+							if (sreq.conflwin==ProtSyncRequest.CONFLICT_P){
 								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_PUT));
 							}else{
 								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_GET));
@@ -230,7 +230,7 @@ namespace BelraTix.Net
 							// Deleted locally but changed on the device: with the device winning,
 							// the local link is dropped and the device copy is re-added; otherwise
 							// the device copy is deleted.
-							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+							if (sreq.conflwin==ProtSyncRequest.CONFLICT_P){
 								returnlist.Add(new ChangeAction(0,contact.entryid, ChangeAction.ACTION_DELETELOCAL));
 								returnlist.Add(new ChangeAction(chitem.id,"", ChangeAction.ACTION_PUT));
 							}else{
@@ -242,7 +242,7 @@ namespace BelraTix.Net
 						if (contact.action == Contact.ACTION_NOTHING){
 							returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_DELETELOCAL));
 						}else if (contact.action == Contact.ACTION_MODIFIED){
-							if (sreq.conflwin==ProtSyncRequest1.CONFLICT_P){
+							if (sreq.conflwin==ProtSyncRequest.CONFLICT_P){
 								returnlist.Add(new ChangeAction(chitem.id,contact.entryid, ChangeAction.ACTION_DELETELOCAL));
 							}else{
 								// Deleted on the device but changed locally: with the local side

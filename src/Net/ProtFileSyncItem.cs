@@ -53,7 +53,7 @@ namespace BelraTix.Net
             }
         }
 
-        public override string GetType2()
+        public override string getRequestName()
         {
             return Resources.request_syncfiles;
         }
@@ -166,7 +166,7 @@ namespace BelraTix.Net
                     {
                         logFile(path, pc.IsDirectory() ? "" : FileUtils.calculateMd5(syncdir, path), pc.time, pc.sizepc, pc.directory);
                     }
-                    else if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P)
+                    else if (sreq.conflwin == ProtSyncRequest.CONFLICT_P)
                     {
                         conflicts.Add(path);
                         list.Add(item(dev, FileChangeAction.SENT));

@@ -55,6 +55,6 @@ namespace BelraTix.Net {
 
         public abstract void commit ();
         public abstract void abort ();
-        public abstract string GetType2 ();
+        public abstract string getRequestName ();
     }
 }

@@ -18,7 +18,7 @@ namespace BelraTix.Net
     {
         private List<Note> noteslist;
 
-        public override string GetType2() {
+        public override string getRequestName() {
             return Resources.request_syncnotes;
         }
 
@@ -219,13 +219,13 @@ namespace BelraTix.Net
                     } else if (note.action == Note.ACTION_UPDATE) {
                         // A conflwin of 0 lets the device change win. Any other value keeps the
                         // local side.
-                        if (this.sreq.conflwin == ProtSyncRequest1.CONFLICT_P) {
+                        if (this.sreq.conflwin == ProtSyncRequest.CONFLICT_P) {
                             actions.Add(new ChangeAction(chitem.id, note.entryid, ChangeAction.ACTION_PUT));
                         } else {
                             actions.Add(new ChangeAction(chitem.id, note.entryid, ChangeAction.ACTION_GET));
                         }
                     } else if (note.action == Note.ACTION_DELETE) {
-                        if (this.sreq.conflwin == ProtSyncRequest1.CONFLICT_P) {
+                        if (this.sreq.conflwin == ProtSyncRequest.CONFLICT_P) {
                             // The local record is dropped, and the device note is then put with an
                             // empty fid, so setNote creates it anew.
                             actions.Add(new ChangeAction(0, note.entryid, ChangeAction.ACTION_DELETELOCAL));
@@ -238,7 +238,7 @@ namespace BelraTix.Net
                     if (note.action == Note.ACTION_NONE) {
                         actions.Add(new ChangeAction(chitem.id, note.entryid, ChangeAction.ACTION_DELETELOCAL));
                     } else if (note.action == Note.ACTION_UPDATE) {
-                        if (this.sreq.conflwin == ProtSyncRequest1.CONFLICT_P) {
+                        if (this.sreq.conflwin == ProtSyncRequest.CONFLICT_P) {
                             actions.Add(new ChangeAction(chitem.id, note.entryid, ChangeAction.ACTION_DELETELOCAL));
                         } else {
                             actions.Add(new ChangeAction(chitem.id, "", ChangeAction.ACTION_DELETELOCAL));

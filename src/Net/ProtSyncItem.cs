@@ -97,7 +97,7 @@ namespace BelraTix.Net {
             try {
                 chactions = calculateChangeList ();
                 incProgress();
-                log.Info ("change list calculated for " + GetType2 ());
+                log.Info ("change list calculated for " + getRequestName ());
             } catch (AbortedException aex) {
                 Progression = SyncMain.STATUS_ERROR;
             } catch (Exception e) {

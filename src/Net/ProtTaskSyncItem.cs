@@ -34,7 +34,7 @@ namespace BelraTix.Net {
         /**
          * returns this type of item description
          * */
-        public override String GetType2()
+        public override String getRequestName()
         {
             return Resources.request_synctasks;
         }
@@ -413,7 +413,7 @@ namespace BelraTix.Net {
                         else if (t.action == ProtSyncItem.CHANGED)
                         {
                             //one made a change, the other - too
-                            if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P)
+                            if (sreq.conflwin == ProtSyncRequest.CONFLICT_P)
                             {
                                 actions.Add (new ChangeAction (chitem.id, t.entryid, ChangeAction.ACTION_PUT));
                             }
@@ -424,7 +424,7 @@ namespace BelraTix.Net {
                         }
                         else if (t.action == ProtSyncItem.REMOVED)
                         {
-                            if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P)
+                            if (sreq.conflwin == ProtSyncRequest.CONFLICT_P)
                             {
                                 // Client wins over a local delete: the local entry is dropped and
                                 // the client item is brought in again.
@@ -448,7 +448,7 @@ namespace BelraTix.Net {
                         else if (t.action == ProtSyncItem.CHANGED)
                         {
                             //one made a change, the other removed
-                            if (sreq.conflwin == ProtSyncRequest1.CONFLICT_P)
+                            if (sreq.conflwin == ProtSyncRequest.CONFLICT_P)
                             {
                                 actions.Add (new ChangeAction (chitem.id, t.entryid, ChangeAction.ACTION_DELETELOCAL));
                             }

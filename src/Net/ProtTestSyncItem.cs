@@ -26,7 +26,7 @@ namespace BelraTix.Net {
 			throw new NotSupportedException ();
 		}
 		
-		public override String GetType2()
+		public override String getRequestName()
         {
             return Resources.request_registrationverification;
             

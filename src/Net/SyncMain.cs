@@ -44,7 +44,7 @@ namespace BelraTix.Net
             // same id fall through to STATUS_ABORTED.
             if (item != null && item.Progression < 0)
             {
-                Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Properties.Resources.request_aborted, item.GetType2()));
+                Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Properties.Resources.request_aborted, item.getRequestName()));
                 Logger.logMessage(Logger.Severity.MESSAGE, "------------------------------");
                 ProtHandler.Instance.removeItem(id);
             }
@@ -114,7 +114,7 @@ namespace BelraTix.Net
             if (item != null)
             {
                 item.abort();
-                Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Properties.Resources.request_aborted, item.GetType2()));
+                Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Properties.Resources.request_aborted, item.getRequestName()));
                 Logger.logMessage(Logger.Severity.MESSAGE, "------------------------------");
             }
         }
@@ -129,7 +129,7 @@ namespace BelraTix.Net
                 // the client only receives the exception message in the OpResult.
                 ProtHandler.Instance.removeItem(id);
                 item.commit();
-                Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Properties.Resources.request_finished_ok, item.GetType2()));
+                Logger.logMessage(Logger.Severity.MESSAGE, String.Format(Properties.Resources.request_finished_ok, item.getRequestName()));
                 Logger.logMessage(Logger.Severity.MESSAGE, "------------------------------");
                 return new OpResult(0, "");
             }
@@ -155,7 +155,7 @@ namespace BelraTix.Net
             try
             {
                 item = ProtSyncItem.resolveSyncItem(sreq);
-                Logger.logMessage(Logger.Severity.MESSAGE, Properties.Resources.sync_initiated + " - " + item.GetType2());
+                Logger.logMessage(Logger.Severity.MESSAGE, Properties.Resources.sync_initiated + " - " + item.getRequestName());
             }
             catch (NotSupportedException)
             {
@@ -348,7 +348,7 @@ namespace BelraTix.Net
             // therefore the state before the calculation, not its result.
             int r = item.Progression;
             (item as ProtSyncItem).initCalcChangeList();
-            Logger.logMessage(Logger.Severity.MESSAGE, Properties.Resources.sync_calculated + " - " + item.GetType2());
+            Logger.logMessage(Logger.Severity.MESSAGE, Properties.Resources.sync_calculated + " - " + item.getRequestName());
             return r;
         }
 

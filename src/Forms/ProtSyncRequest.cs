@@ -3,7 +3,7 @@ namespace BelraTix.Forms
     /// <summary>
     /// Values of SyncReqest.conflwin, the side whose change wins when both changed an item.
     /// </summary>
-    static class ProtSyncRequest1
+    static class ProtSyncRequest
     {
         /// <summary>
         /// The device ("pocket") wins.
