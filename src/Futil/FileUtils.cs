@@ -101,7 +101,7 @@ namespace BelraTix.Futil
             return lastdatetime.ToUniversalTime().Ticks;
         }
 
-        public static void delecePath(String basedir, String unixpath)
+        public static void deletePath(String basedir, String unixpath)
         {
 
             var join = joinInBase(basedir, unixpath);
@@ -342,7 +342,7 @@ namespace BelraTix.Futil
 
         }
 
-        public static String crateTempFileByFile(String path, String suffix)
+        public static String createTempFileByFile(String path, String suffix)
         {
             String dir = Path.GetDirectoryName(path);
             String file = Path.GetFileNameWithoutExtension(path);

@@ -53,7 +53,7 @@ namespace BelraTix.Model
         /// </summary>
         public bool equalsTc(Note n)
         {
-            return Ut.streqvivalent(text, n.text) && Category.listIsEqual(categories, n.categories);
+            return Ut.strEquivalent(text, n.text) && Category.listIsEqual(categories, n.categories);
         }
     }
 }

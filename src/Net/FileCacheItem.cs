@@ -132,7 +132,7 @@ namespace BelraTix.Net
             {
                 // The ".part" file is in the target's folder, so the final move is a rename on the
                 // same volume.
-                partfile = FileUtils.crateTempFileByFile(fullpath, ".part");
+                partfile = FileUtils.createTempFileByFile(fullpath, ".part");
             }
             catch (Exception e)
             {
@@ -213,10 +213,10 @@ namespace BelraTix.Net
                                 }
                             }
 
-                            keptpath = FileUtils.crateTempFileByFile(Path.Combine(orgdir, orgBaseName + orgExt),origsuffix);
+                            keptpath = FileUtils.createTempFileByFile(Path.Combine(orgdir, orgBaseName + orgExt),origsuffix);
                         } else {
                             // simple, just add the extension as usual
-                            keptpath = FileUtils.crateTempFileByFile(fullpath, origsuffix);
+                            keptpath = FileUtils.createTempFileByFile(fullpath, origsuffix);
                         }
 
                         File.Move(fullpath, keptpath);

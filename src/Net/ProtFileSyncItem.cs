@@ -363,7 +363,7 @@ namespace BelraTix.Net
                     Logger.logMessage(Logger.Severity.MESSAGE, Resources.pc_directory_created + " " + path);
                     return "0";
                 case "DEL":
-                    FileUtils.delecePath(syncdir, path);
+                    FileUtils.deletePath(syncdir, path);
                     Dao.Instance.deleteFileLogItem(deviceid, path);
                     Logger.logMessage(Logger.Severity.MESSAGE, Resources.pc_deleted + " " + path);
                     return "0";

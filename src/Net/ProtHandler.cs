@@ -83,7 +83,7 @@ namespace BelraTix.Net
                                 break;
                             }
 
-                            if (protItems[otherId].isTimeouted())
+                            if (protItems[otherId].isTimedOut())
                             {
                                 protItems[otherId].abort();
                                 protItems.Remove(otherId);

@@ -49,7 +49,7 @@ namespace BelraTix.Net {
         /// <summary>
         /// An item idle for more than one minute since its last updateAccess counts as timed out.
         /// </summary>
-        public virtual bool isTimeouted () {
+        public virtual bool isTimedOut () {
             return (DateTime.Now - LastAccess).TotalMinutes > 1;
         }
 

@@ -320,7 +320,7 @@ namespace BelraTix.Outl
         	
         	
         	
-        	if (!Ut.streqvivalent(i.Body,c.description)) i.Body = c.description;
+        	if (!Ut.strEquivalent(i.Body,c.description)) i.Body = c.description;
        		i.Location = c.location;
 			
 			
@@ -1491,7 +1491,7 @@ namespace BelraTix.Outl
             i.BusinessAddressCity = c.bcity;
             i.BusinessAddressCountry = c.bcountry;
             i.Birthday = DateUtils.StringToDate(c.birthday);
-			if (!Ut.streqvivalent(i.Body,c.body)) i.Body = c.body;
+			if (!Ut.strEquivalent(i.Body,c.body)) i.Body = c.body;
             
             i.BusinessAddressState = c.bstate;
             i.BusinessAddressStreet = c.bstreet;
@@ -1704,7 +1704,7 @@ namespace BelraTix.Outl
                 }
                 
                 
-                if (!Ut.streqvivalent(ti.Body,task.body)) ti.Body = task.body;
+                if (!Ut.strEquivalent(ti.Body,task.body)) ti.Body = task.body;
                 ti.Subject = task.subject;
                 ti.Categories = task.categories;
                 ti.Importance = (Outlook.OlImportance)task.importance;

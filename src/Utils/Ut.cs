@@ -30,7 +30,7 @@ namespace BelraTix.Utils
         /// Equal when equal ignoring case (current culture) and all CR/LF characters. Null counts
         /// as empty.
         /// </summary>
-        public static bool streqvivalent(string s1, string s2)
+        public static bool strEquivalent(string s1, string s2)
         {
             return nz(s1).Replace("\r", "").Replace("\n", "").Equals(nz(s2).Replace("\r", "").Replace("\n", ""), StringComparison.CurrentCultureIgnoreCase);
         }
