@@ -107,7 +107,7 @@ namespace BelraTix
                     Logger.logMessage(Logger.Severity.WARNING, string.Format(Properties.Resources.email_address_invalid, Ut.nz(email)));
                 }
             }
-            MulticastServer.Instance.peekClient();
+            MulticastServer.Instance.wakeClient();
         }
 
         private void checkfun()

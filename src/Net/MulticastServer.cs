@@ -115,7 +115,7 @@ namespace BelraTix.Net
 					// Only an exact match triggers an answer; any other datagram is ignored.
 					if (cmd == "LOCALSYNMUCASTREQUEST")
 					{
-						peekClient();
+						wakeClient();
 					}
 				} // while
 			}
@@ -137,7 +137,7 @@ namespace BelraTix.Net
 			}
 		}
 
-		public void peekClient()
+		public void wakeClient()
 		{
 			lock (wakeLock)
 			{

@@ -94,7 +94,7 @@ namespace BelraTix.Net
             }
         }
 
-        public override int getChangeList()
+        public override int getChangeListSize()
         {
             return fchactions == null ? 0 : fchactions.Length;
         }

@@ -117,7 +117,7 @@ namespace BelraTix.Net {
 
         // wrappers for Outlook requests
 
-        public virtual int getChangeList () {
+        public virtual int getChangeListSize () {
             // A count of 0 means either that the calculation is still running or that there are no
             // changes. Callers tell the two apart through Progression.
             if (chactions == null) {

@@ -360,7 +360,7 @@ namespace BelraTix.Net
                 return STATUS_ERROR;
             // Returns the change list size, or STATUS_ERROR (-1) for an unknown or non-sync
             // request.
-            return (item as ProtSyncItem).getChangeList();
+            return (item as ProtSyncItem).getChangeListSize();
         }
 
         [XmlRpcMethod("belratix.GetChangeList")]
