@@ -9,7 +9,7 @@ namespace BelraTix
 {
     /// <summary>
     /// Asks the user to accept a phone's pairing request. The phone polls GetRequestStatus until
-    /// Progression turns positive (accepted) or -2 (refused, or the window closed).
+    /// Progression turns positive (accepted) or STATUS_ABORTED (refused, or the window closed).
     /// </summary>
     public class FPairRequest : Form
     {
@@ -50,7 +50,7 @@ namespace BelraTix
         {
             // Closing without accepting refuses the request.
             if (prqpi.Progression == 0)
-                prqpi.Progression = -2;
+                prqpi.Progression = SyncMain.STATUS_ABORTED;
         }
 
         protected override void Dispose(bool disposing)

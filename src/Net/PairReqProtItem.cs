@@ -30,8 +30,9 @@ namespace BelraTix.Net {
         }
 
         public override void commit () {
-            // Progression -2 marks a request that was not authorised, so committing it is refused.
-            if (Progression == -2) {
+            // A Progression of STATUS_ABORTED marks a request that was not authorised, so
+            // committing it is refused.
+            if (Progression == SyncMain.STATUS_ABORTED) {
                 throw new InvalidOperationException (Resources.unauthorized_operation);
             }
             Device d = new Device ();
